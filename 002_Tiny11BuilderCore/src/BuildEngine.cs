@@ -996,7 +996,7 @@ public sealed class BuildEngine(IProcessRunner runner, IMediaSourceFactory media
                     // Flushes through to the disk before the copy is re-read and hashed.
                     copy.Flush(true);
                 }
-                if (!(await Digest.HashAsync(partial, null, token).ConfigureAwait(false)).sha256.Equals(sha, StringComparison.OrdinalIgnoreCase))
+                if (!(await Digest.HashAsync(partial, null, token).ConfigureAwait(false)).Sha256.Equals(sha, StringComparison.OrdinalIgnoreCase))
                     throw new IOException("the copy on the output volume does not match the verified ISO");
                 File.Move(partial, output, overwrite: false);
             }

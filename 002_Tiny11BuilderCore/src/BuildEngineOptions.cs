@@ -27,4 +27,4 @@ public sealed record BuildExecutionPlan(bool OptimizedMount, bool FastWorkingIma
 }
 
 /// <summary>The exact binary, temporary store, and private log used by one DISM invocation.</summary>
-public sealed record DismExecutionSettings(string ScratchDirectory, string LogPath, bool OptimizedMount);
+public sealed record DismExecutionSettings(string ScratchDirectory, string LogPath, bool OptimizedMount = false);

@@ -29,3 +29,16 @@ public sealed record PolicyValue(
     string Key,
     string Name,
     object Value);
+
+public sealed record ExpertAction(ImageItemKind Kind, string Identity, ExpertActionMode Mode);
+
+public sealed record ProcessResult(int ExitCode, string Output);
+
+/// <summary>What staging copied from the source media and what it left out on purpose.</summary>
+internal sealed record MediaStagingResult(int CopiedFiles, long CopiedBytes, IReadOnlyList<string> OmittedFiles, long OmittedBytes);
+
+/// <summary>One category of redundant data removed from the mounted image.</summary>
+public sealed record ImageCleanupResult(string Name, int Files, long LogicalBytes);
+
+/// <summary>One update package as it was integrated, identified by its content.</summary>
+internal sealed record UpdatePackageResult(string Path, long Length, string Sha256);

@@ -1,7 +1,7 @@
 namespace Tiny11Builder.Core;
 
 /// <summary>One cleanup choice offered by the removal catalogue.</summary>
-public sealed record CleanupOption(string Id, string Title, string Description, string Category, OptionKind Kind, bool Balanced, bool Minimal, string[] Targets)
+public sealed record CleanupOption(string Id, string Title, string Description, string Category, OptionKind Kind, bool Balanced, bool Minimal, params string[] Targets)
 {
     /// <summary>
     /// Not a constructor parameter, so it stays false unless set in an initializer.

@@ -11,42 +11,10 @@ public enum FeatureRemovalState
 {
     Enabled,
     DisablePending,
-    /// <summary>
-    /// Accepted is true only for this state.
-    /// </summary>
     PayloadRemoved,
     DisabledPayloadRetained,
     Unknown
 }
-
-/// <summary>
-/// The exact returned state for one requested optional feature. Feature and
-/// capability state types are deliberately kept separate.
-/// </summary>
-public sealed record FeatureRemovalVerification(string Name, string? State, FeatureRemovalState Classification)
-{
-    /// <summary>Only a disabled feature with its payload removed is accepted.</summary>
-    public bool Accepted => Classification == FeatureRemovalState.PayloadRemoved;
-    /// <summary>
-    /// A null state and an empty state both read as "not present".
-    /// </summary>
-    public string Describe() => State is { Length: > 0 } value ? value : "not present";
-}
-
-public sealed record FeatureBatchResult(string Output, IReadOnlyList<FeatureRemovalVerification> Verification);
-
-/// <summary>The exact returned state for one requested capability.</summary>
-public sealed record RemovalVerification(string Name, string? State, RemovalProof Proof)
-{
-    /// <summary>
-    /// Only an explicit "Not Present" state passes. A name missing from the listing has a null
-    /// state, classifies as Unknown and is rejected.
-    /// </summary>
-    public bool Accepted => Proof == RemovalProof.Absent;
-    public string Describe() => State is { Length: > 0 } value ? value : "not present";
-}
-
-public sealed record BatchRemovalResult(string Output, IReadOnlyList<RemovalVerification> Verification);
 
 /// <summary>Thin command constructor/parser. Process transport stays in IProcessRunner.</summary>
 public sealed class DismClient(string executable, IProcessRunner runner, Action<string>? output = null, DismExecutionSettings? settings = null)
@@ -84,7 +52,7 @@ public sealed class DismClient(string executable, IProcessRunner runner, Action<
         var result = await runner.RunAsync(Executable, all, output, token).ConfigureAwait(false);
         // 3010 is the Windows reboot-required code; it is treated as success because these
         // commands run with /NoRestart. Any other non-zero code throws with DISM's output.
-        if (result.ExitCode is not 0 and not 3010) throw new DismCommandException(result.ExitCode, result.Output);
+        if (result.ExitCode is not 0 and not 3010) throw new DismCommandException($"DISM failed with exit code {result.ExitCode}.", result.ExitCode, result.Output);
         return result.Output;
     }
 
@@ -123,8 +91,7 @@ public sealed class DismClient(string executable, IProcessRunner runner, Action<
         if (featureNames.Count == 0) throw new ArgumentException("At least one feature is required.", nameof(featureNames));
         var arguments = new List<string> { "/Image:" + mount, "/Disable-Feature" };
         arguments.AddRange(featureNames.Select(name => "/FeatureName:" + name));
-        // /Remove also deletes the payload. Without it the state would read plain "Disabled" and
-        // fail verification.
+        // /Remove also deletes the payload, so the state should read "Disabled with Payload Removed".
         arguments.Add("/Remove");
         arguments.Add("/NoRestart");
         var output = await RunAsync(token, arguments.ToArray()).ConfigureAwait(false);

@@ -1,6 +1,6 @@
 namespace Tiny11Builder.Core;
 
-public sealed record FeatureRemovalVerification(string Name, string State, FeatureRemovalState Outcome)
+public sealed record FeatureRemovalVerification(string Name, string? State, FeatureRemovalState Outcome)
 {
     /// <summary>
     /// A disabled feature passes even when its payload remains or the disable awaits online

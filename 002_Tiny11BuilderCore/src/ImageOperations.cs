@@ -80,17 +80,17 @@ public sealed class ImageOperations : IImageOperations
                 // A Start of -1 means the value is missing or not a DWORD.
                 var start = key?.GetValue("Start") is int value ? value : -1;
                 var type = key?.GetValue("Type") is int value2 ? value2 : 0;
-                items.Add(new ImageInventoryItem(ImageItemKind.Service, name, $"Start={start}; type={type}; {key?.GetValue("DisplayName") ?? name}", IsCore: true));
+                items.Add(new ImageInventoryItem(ImageItemKind.Service, name, $"Start={start}; type={type}; {key?.GetValue("DisplayName") ?? name}", Protected: true));
             }
         }
         finally { PathSafety.DeleteOwnedDirectory(hive, Path.GetDirectoryName(mount)); }
-        // Every listed folder is marked core; IsCore does not filter anything.
+        // Every listed folder is marked core; Protected does not filter anything.
         foreach (var source in new[] { (Root: @"Windows\SystemApps", Kind: ImageItemKind.SystemApp), (Root: @"Windows\WinSxS", Kind: ImageItemKind.ComponentPayload) })
         {
             var folder = Path.Combine(mount, source.Root);
             if (!Directory.Exists(folder)) continue;
             foreach (var directory in Directory.EnumerateDirectories(folder))
-                items.Add(new ImageInventoryItem(source.Kind, Path.GetFileName(directory), "Protected payload. Removal can break boot, servicing, security or the shell.", IsCore: true));
+                items.Add(new ImageInventoryItem(source.Kind, Path.GetFileName(directory), "Protected payload. Removal can break boot, servicing, security or the shell.", Protected: true));
         }
         items.AddRange(FilePayloadCatalog.Read(mount));
         return items;

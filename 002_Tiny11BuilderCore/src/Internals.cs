@@ -14,7 +14,7 @@ public interface IProcessRunner
     Task<ProcessResult> RunAsync(
         string executable,
         IReadOnlyList<string> arguments,
-        Action<string> output,
+        Action<string>? output,
         CancellationToken cancellationToken,
         bool finishOnCancellation = true);
 }

@@ -6,7 +6,7 @@ namespace Tiny11Builder.Core;
 /// Deferred needs Pending proof and a state equal to "Uninstall Pending" once whitespace runs
 /// collapse and case is ignored; a null state never qualifies.
 /// </summary>
-public sealed record RemovalVerification(string Name, string State, RemovalProof Proof)
+public sealed record RemovalVerification(string Name, string? State, RemovalProof Proof)
 {
     public bool Deferred => Proof == RemovalProof.Pending
         && Regex.Replace(State ?? "", @"\s+", " ").Trim().Equals("Uninstall Pending", StringComparison.OrdinalIgnoreCase);

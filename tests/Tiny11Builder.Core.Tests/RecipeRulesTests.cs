@@ -1,0 +1,7 @@
+using Tiny11Builder.Core;
+
+namespace Tiny11Builder.Core.Tests;
+
+public class RecipeRulesTests
+{
+}
