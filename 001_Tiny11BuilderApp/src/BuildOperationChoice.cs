@@ -57,7 +57,7 @@ public sealed class BuildOperationChoice(string id, string title, string stage) 
             return UiText.Get(State switch
             {
                 Tiny11Builder.Core.BuildOperationState.Running => "Progress.InProgress",
-                Tiny11Builder.Core.BuildOperationState.Succeeded => "Progress.Done",
+                Tiny11Builder.Core.BuildOperationState.Completed => "Progress.Done",
                 Tiny11Builder.Core.BuildOperationState.Skipped => "Progress.Skipped",
                 Tiny11Builder.Core.BuildOperationState.Failed => "Progress.Failed",
                 Tiny11Builder.Core.BuildOperationState.Cancelled => "Progress.Cancelled",
@@ -72,7 +72,7 @@ public sealed class BuildOperationChoice(string id, string title, string stage) 
         {
             return State switch
             {
-                Tiny11Builder.Core.BuildOperationState.Succeeded => "\uE73E",
+                Tiny11Builder.Core.BuildOperationState.Completed => "\uE73E",
                 Tiny11Builder.Core.BuildOperationState.Failed => "\uE711",
                 Tiny11Builder.Core.BuildOperationState.Running => "\uE895",
                 Tiny11Builder.Core.BuildOperationState.Skipped => "\uE72A",

@@ -1,5 +1,3 @@
-using Tiny11Builder.Core.Build;
-
 namespace Tiny11Builder.App;
 
 /// <summary>The wording shown when one operation is cancelled.</summary>

@@ -149,7 +149,7 @@ internal sealed class CancellationFlow
             return;
         }
 
-        if (progress.State == BuildOperationState.Started)
+        if (progress.State == BuildOperationState.Running)
         {
             current = progress.Message;
             percent = null;
@@ -191,7 +191,7 @@ internal sealed class CancellationFlow
 
     private void ObserveCleanup(BuildProgress progress)
     {
-        if (Stage != CancelStage.Cancelling || !copy.CleansUp || progress.State != BuildOperationState.Started)
+        if (Stage != CancelStage.Cancelling || !copy.CleansUp || progress.State != BuildOperationState.Running)
         {
             return;
         }
@@ -306,11 +306,11 @@ internal sealed class CancellationFlow
 
         if (end.RecoveryRequired)
         {
-            title = subject + (end.Result == RunResult.Cancelled ? UiText.FromEnglish(", but recovery is needed") : UiText.FromEnglish(", and recovery is needed"));
+            title = subject + (end.Result == RunResult.Interrupted ? UiText.FromEnglish(", but recovery is needed") : UiText.FromEnglish(", and recovery is needed"));
             body = end.Message;
             status = "";
         }
-        else if (end.Result == RunResult.Completed)
+        else if (end.Result == RunResult.Succeeded)
         {
             // A completed result means the cancel had no effect. The wording depends on whether
             // the run finished before or after the user confirmed.
@@ -324,7 +324,7 @@ internal sealed class CancellationFlow
         {
             title = subject;
             body = end.Message;
-            status = end.Result == RunResult.Cancelled
+            status = end.Result == RunResult.Interrupted
                 ? copy.CleansUp ? UiText.FromEnglish("Cleanup finished.") : UiText.FromEnglish("Stopped.")
                 : "";
         }

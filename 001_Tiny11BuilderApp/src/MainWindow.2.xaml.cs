@@ -132,7 +132,7 @@ public sealed partial class MainWindow : Window
 
     FrameworkElement[] Panels => [WelcomePanel, SourcePanel, CleanupPanel, SettingsPanel, ReviewPanel, BuildPanel];
     BuildMode SelectedMode => (BuildMode)ModeChoice.SelectedIndex;
-    bool UsesCore => SelectedMode == BuildMode.Core || (SelectedMode == BuildMode.Custom && CustomCoreCheck.IsOn);
+    bool UsesCore => SelectedMode == BuildMode.Tiny11Core || (SelectedMode == BuildMode.Custom && CustomCoreCheck.IsOn);
     static string HostArchitecture => RuntimeInformation.OSArchitecture == Architecture.Arm64 ? "arm64" : "x64";
 
     void OnContentSizeChanged(object sender, SizeChangedEventArgs args) => UpdateWelcomeLayout();
@@ -249,7 +249,7 @@ public sealed partial class MainWindow : Window
         // Enum.IsDefined rejects numeric tags that TryParse still accepts.
         if (sender is Button { Tag: string tag } && Enum.TryParse<BuildMode>(tag, out BuildMode mode) && Enum.IsDefined(mode))
         {
-            if (mode == BuildMode.Custom) await EnterCustomAsync(requestedStep: true);
+            if (mode == BuildMode.Custom) await EnterCustomAsync(fromWelcome: true);
             else { ModeChoice.SelectedIndex = (int)mode; GoStep(1); }
             return;
         }
@@ -261,7 +261,7 @@ public sealed partial class MainWindow : Window
         if (busy || modalOpen) return;
         if (sender is Button { Tag: string tag } && Enum.TryParse<BuildMode>(tag, out BuildMode mode) && Enum.IsDefined(mode))
         {
-            if (mode == BuildMode.Custom) await EnterCustomAsync(requestedStep: false);
+            if (mode == BuildMode.Custom) await EnterCustomAsync(fromWelcome: false);
             else ModeChoice.SelectedIndex = (int)mode;
         }
     }
@@ -314,7 +314,7 @@ public sealed partial class MainWindow : Window
     BuildRecipe CreateRecipe() => new()
     {
         SourcePath = SourcePathBox.Text.Trim(), ImageIndex = image?.Index ?? 1, WorkspacePath = WorkspaceBox.Text.Trim(), OutputPath = OutputBox.Text.Trim(),
-        DismPath = servicingTool, OscdimgPath = isoTool, Mode = SelectedMode, Flavor = UsesCore ? BuildFlavor.HighlyCompressed : BuildFlavor.Standard,
+        DismPath = servicingTool, OscdimgPath = isoTool, Mode = SelectedMode, Flavor = UsesCore ? BuildFlavor.Core : BuildFlavor.Tiny11,
         CoreAcknowledged = coreAcknowledged, ExpertAcknowledged = ExpertAccepted, SelectedOptions = options.Where(o => o.Selected).Select(o => o.Option.Id).ToArray(),
         ExpertActions = inventory.Count > 0 ? inventory.Where(i => i.Selected).Select(i => i.Action).ToArray() : pendingActions,
         Compression = (Compression)CompressionChoice.SelectedIndex, CompactInstallation = CompactCheck.IsOn, EnableNetFx3 = NetFxCheck.IsOn,

@@ -23,6 +23,7 @@ using Microsoft.UI.Xaml.Media.Animation;
 using Microsoft.UI.Xaml.Shapes;
 using Windows.Storage;
 using WinRT.Interop;
+using Path = System.IO.Path;
 
 namespace Tiny11Builder.App;
 
@@ -243,7 +244,7 @@ public sealed partial class MainWindow : Window
                 if (restored is not null)
                 {
                     choice.Selected = true;
-                    choice.ModeIndex = restored.Mode == InventoryActionMode.Remove ? 0u : 1u;
+                    choice.ModeIndex = restored.Mode == ExpertActionMode.Remove ? 0 : 1;
                 }
                 // Any change to an item, including its selection or mode, refreshes the counts.
                 choice.PropertyChanged += (_, _) => UpdateCounts();

@@ -312,8 +312,6 @@ public sealed partial class MainWindow
     private Task<string?> PickFolder() => Pick(async () =>
     {
         var picker = new FolderPicker(AppWindow.Id);
-        // A folder picker needs at least one filter entry; "*" shows all folders.
-        picker.FileTypeFilter.Add("*");
         var folder = await picker.PickSingleFolderAsync();
         return folder?.Path;
     });

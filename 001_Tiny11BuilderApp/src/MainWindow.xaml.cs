@@ -39,14 +39,13 @@ public sealed partial class MainWindow : Window
     bool coreAcknowledged;
     bool modalOpen;
     OperationRun? active;
-    CancellationFlow cancelFlow = new();
+    CancellationFlow? cancelFlow;
     OperationKind? stoppedRun;
     bool stoppedHasCheckpoint;
     string? resumeJobFile;
     BuildResult? result;
     string? workDirectory;
     ScrollViewer? logScroller;
-    Func<DownloadProgress, string>? downloadText;
     bool? appliedContrast;
     NoticeAction noticeAction;
     readonly LanguageCatalogs languageCatalogs;

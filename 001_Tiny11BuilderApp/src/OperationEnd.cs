@@ -1,5 +1,3 @@
-using Tiny11Builder.Core.Build;
-
 namespace Tiny11Builder.App;
 
 /// <summary>How a finished operation is classified, which decides what the user may do next.</summary>

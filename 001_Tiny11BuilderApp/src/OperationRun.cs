@@ -1,7 +1,6 @@
 using System;
 using System.Threading;
 using System.Threading.Tasks;
-using Tiny11Builder.Core.Build;
 
 namespace Tiny11Builder.App;
 

@@ -1,5 +1,7 @@
 namespace Tiny11Builder.App;
 
+internal enum SupportDestination { Sponsors, Kofi, Patreon, PayPal }
+
 internal static class ProjectSupport
 {
     public static string Purpose => UiText.FromEnglish("Help fund development time, testing across Windows releases and fixes for reported problems. All app features remain free.");

@@ -77,7 +77,7 @@ internal static class ResumeSupport
         var flavor = CleanupCatalog.ModeForRecipe(recipe) switch
         {
             BuildMode.Tiny11 => "Tiny11",
-            BuildMode.Core => "Tiny11 Core",
+            BuildMode.Tiny11Core => "Tiny11 Core",
             _ => UiText.Get(recipe.Flavor == BuildFlavor.Core ? "Resume.CustomCore" : "Mode.Custom")
         };
         // Any compression other than Recovery or Maximum is shown as Fast.

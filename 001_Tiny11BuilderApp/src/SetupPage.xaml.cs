@@ -81,7 +81,7 @@ public sealed class OptionChoice : ObservableChoice
 public sealed class ActionModeChoice(ExpertActionMode mode) : ObservableChoice
 {
     public ExpertActionMode Mode { get; } = mode;
-    public string Title => UiText.Get(Mode == ExpertActionMode.PermanentRemoval ? "Common.Disable" : "Common.Remove");
+    public string Title => UiText.Get(Mode == ExpertActionMode.Remove ? "Common.Remove" : "Common.Disable");
     public void RefreshLanguage() => Notify(nameof(Title));
 }
 
@@ -92,19 +92,18 @@ public sealed class InventoryChoice : ObservableChoice
     public InventoryChoice(ImageInventoryItem item)
     {
         Item = item;
-        // Provisioned apps and package dependencies start at index 0 (permanent removal); every
-        // other kind starts at 1.
-        modeIndex = item.Kind is ImageItemKind.ProvisionedApp or ImageItemKind.PackageDependency ? 0 : 1;
-        // Order must match ModeIndex and Action: index 0 is PermanentRemoval, index 1 is
-        // DeltaPayload.
-        Modes = [new(ExpertActionMode.PermanentRemoval), new(ExpertActionMode.DeltaPayload)];
+        // Features and services start at index 1 (disable); every other kind can only be
+        // removed, so it starts at 0.
+        modeIndex = item.Kind is ImageItemKind.Feature or ImageItemKind.Service ? 1 : 0;
+        // Order must match ModeIndex and Action: index 0 is Remove, index 1 is Disable.
+        Modes = [new(ExpertActionMode.Remove), new(ExpertActionMode.Disable)];
     }
     public ImageInventoryItem Item { get; }
     public string Title => Item.Identity;
     public string Detail => UiText.GetOrEnglish("Kind." + Item.Kind, Item.Kind.ToString()) + " · " + Item.Detail;
     public string Risk => UiText.Get(Item.Protected ? "Inventory.Protected" : "Inventory.Application");
     public string ModeLabel => UiText.Format("Inventory.ActionFor", Title);
-    public bool HasModes => Item.Kind is ImageItemKind.PackageDependency or ImageItemKind.Capability;
+    public bool HasModes => Item.Kind is ImageItemKind.Feature or ImageItemKind.Service;
     public ActionModeChoice[] Modes { get; }
     public bool Selected { get => selected; set => Set(ref selected, value); }
     public int ModeIndex
@@ -115,7 +114,7 @@ public sealed class InventoryChoice : ObservableChoice
         set { if (value is 0 or 1) Set(ref modeIndex, value); }
     }
     public ExpertAction Action => new(Item.Kind, Item.Identity,
-        ModeIndex == 0 ? ExpertActionMode.PermanentRemoval : ExpertActionMode.DeltaPayload);
+        ModeIndex == 0 ? ExpertActionMode.Remove : ExpertActionMode.Disable);
     public void RefreshLanguage()
     {
         Notify(nameof(Detail));
@@ -241,7 +240,7 @@ public sealed class BuildStageChoice : ObservableChoice
             else { tally.Items[(int)stateBefore]--; tally.Items[(int)state]++; }
         }
         // Detail is kept only alongside a terminal state.
-        if (progress.Detail is not null && progress.State is BuildOperationState.Success or BuildOperationState.Skipped or BuildOperationState.Failed or BuildOperationState.Cancelled)
+        if (progress.Detail is not null && progress.State is BuildOperationState.Completed or BuildOperationState.Skipped or BuildOperationState.Failed or BuildOperationState.Cancelled)
             item.SetDetail(progress.Detail);
         RefreshStatus();
     }
@@ -250,9 +249,9 @@ public sealed class BuildStageChoice : ObservableChoice
         // Without tracked children the header alone decides: success is 1, otherwise Percent (null
         // as 0) clamped to 0-100, then scaled.
         if (!tallies.TryGetValue(progress.Stage, out var tally) || tally.ItemTotal == 0)
-            return progress.State is BuildOperationState.Success ? 1 : Math.Clamp(progress.Percent ?? 0, 0, 100) / 100;
+            return progress.State is BuildOperationState.Completed ? 1 : Math.Clamp(progress.Percent ?? 0, 0, 100) / 100;
         var items = tally.Items;
-        double resolved = items[(int)BuildOperationState.Success] + items[(int)BuildOperationState.Skipped];
+        double resolved = items[(int)BuildOperationState.Completed] + items[(int)BuildOperationState.Skipped];
         // Percent counts only for messages without a state; a header's percent is weighted by its
         // running children. Example: 10 items, 4 done, header at 50% with 2 running gives (4 + 0.5
         // × 2) / 10 = 0.5.
@@ -316,7 +315,7 @@ public sealed class BuildStageChoice : ObservableChoice
                 case BuildOperationState.Failed: failed += count; break;
                 case BuildOperationState.Cancelled: cancelled += count; break;
                 case BuildOperationState.Running: running = true; break;
-                case BuildOperationState.Success or BuildOperationState.Skipped: done += count; break;
+                case BuildOperationState.Completed or BuildOperationState.Skipped: done += count; break;
                 default: pending += count; break;
             }
         }
