@@ -935,7 +935,7 @@ public sealed class BuildEngine(IProcessRunner runner, IMediaSourceFactory media
         string bootData = s.Image.Architecture == "x64" && File.Exists(etfs)
             ? $"-bootdata:2#p0,e,b{etfs}#pEF,e,b{efi}" : $"-bootdata:1#pEF,e,b{efi}";
         ProcessResult result = await runner.RunAsync(s.Recipe.OscdimgPath,
-            ["-m", "-o", "-u2", "-udfver102", bootData, s.Staging, s.TemporaryIso], s.Log, token).ConfigureAwait(false);
+            ["-m", "-o", "-u2", "-udfver102", bootData, s.Staging, s.TemporaryIso], s.Log, token, finishOnCancellation: false).ConfigureAwait(false);
         // Success needs exit code 0 and a file of at least 34,816 bytes.
         if (result.ExitCode != 0 || !File.Exists(s.TemporaryIso) || new FileInfo(s.TemporaryIso).Length < 34_816L)
             throw new IOException($"oscdimg did not produce an ISO (exit {result.ExitCode}). {result.Output}");
