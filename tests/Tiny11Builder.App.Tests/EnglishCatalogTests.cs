@@ -24,8 +24,7 @@ public class EnglishCatalogTests
         // Every key-shaped literal, with the number of arguments when it is the key of a Format call.
         var keys = sources.SelectMany(Literals).Select(Unquote)
             .SelectMany(text => text.Split(';')).Select(part => part[(part.IndexOf('=') + 1)..])
-            .Where(KeyShape.IsMatch).Where(key => !key.StartsWith("AutomationProperties.", StringComparison.Ordinal))
-            .ToHashSet();
+            .Where(IsKey).ToHashSet();
         var formatted = sources.SelectMany(FormatKeys).ToLookup(call => call.Key, call => call.Arguments);
 
         // Keys the app composes: option texts by option id, inventory kinds by enum name.
@@ -48,6 +47,8 @@ public class EnglishCatalogTests
             .Where(path => !path.Split(Path.DirectorySeparatorChar).Any(part => part is "obj" or "bin"));
     }
 
+    static bool IsKey(string text) => KeyShape.IsMatch(text) && !text.StartsWith("AutomationProperties.", StringComparison.Ordinal);
+
     static IEnumerable<string> Literals(string source) => Literal.Matches(source).Select(m => m.Value);
 
     static string Unquote(string literal) => literal.TrimStart('@')[1..^1];
@@ -57,7 +58,7 @@ public class EnglishCatalogTests
         Lookup.Matches(source).Where(m => m.Groups[1].Value == "Format").SelectMany(m =>
         {
             var arguments = Arguments(source, m.Index + m.Length);
-            return Literals(arguments[0]).Select(Unquote).Where(KeyShape.IsMatch).Select(key => (key, arguments.Count - 1));
+            return Literals(arguments[0]).Select(Unquote).Where(IsKey).Select(key => (key, arguments.Count - 1));
         });
 
     /// <summary>Splits a call's arguments at the top-level commas, skipping string and character literals.</summary>
