@@ -130,6 +130,34 @@ public sealed partial class MainWindow : Window
         catch (Exception error) { ShowNotice(UiText.Get("Tools.NotReady"), ErrorText.Reason(error), InfoBarSeverity.Warning, OperationOutcomes.RequiresServicingTools(error) ? NoticeAction.OpenTools : NoticeAction.CopyDetails, error.ToString()); }
     }
 
+    bool HighContrast => accessibility.HighContrast;
+
+    /// <summary>
+    /// The caption buttons follow the page's theme, and take the system colours in high contrast.
+    /// A change of contrast also re-applies the chosen theme, which high contrast overrides.
+    /// </summary>
+    void ApplyContrast()
+    {
+        bool high = HighContrast;
+        var caption = AppWindow.TitleBar;
+        caption.ButtonForegroundColor = high ? null : Root.ActualTheme == ElementTheme.Dark ? Colors.White : Colors.Black;
+        caption.ButtonBackgroundColor = caption.ButtonInactiveBackgroundColor = high ? null : Colors.Transparent;
+        if (appliedContrast == high) return;
+        appliedContrast = high;
+        Root.RequestedTheme = high ? ElementTheme.Default : ChosenTheme;
+    }
+
+    /// <summary>
+    /// The theme choices are System, Light and Dark, the order of ElementTheme.
+    /// </summary>
+    ElementTheme ChosenTheme => (ElementTheme)Math.Max(0, ThemeChoice.SelectedIndex);
+
+    void OnThemeChanged(object sender, SelectionChangedEventArgs args)
+    {
+        // ActualThemeChanged then recolours the caption buttons through ApplyContrast.
+        if (initialized && !HighContrast) Root.RequestedTheme = ChosenTheme;
+    }
+
     FrameworkElement[] Panels => [WelcomePanel, SourcePanel, CleanupPanel, SettingsPanel, ReviewPanel, BuildPanel];
     BuildMode SelectedMode => (BuildMode)ModeChoice.SelectedIndex;
     bool UsesCore => SelectedMode == BuildMode.Tiny11Core || (SelectedMode == BuildMode.Custom && CustomCoreCheck.IsOn);
@@ -221,6 +249,27 @@ public sealed partial class MainWindow : Window
         UpdateNavigation();
         DispatcherQueue.TryEnqueue(() => RestoreFocus(focused));
     }
+
+    /// <summary>
+    /// Cancel shows only while an operation runs, Resume only on the build step of a stopped build
+    /// that kept its saved progress, and Next names what it does on the build step.
+    /// </summary>
+    void UpdateNavigation()
+    {
+        BackButton.IsEnabled = !busy && step > 0;
+        NextButton.IsEnabled = !busy;
+        CancelButton.Visibility = busy ? Visibility.Visible : Visibility.Collapsed;
+        CancelButton.IsEnabled = busy && !cancelRequested;
+        CancelHint.Text = busy ? CancelPrompts.For(running).Hint : "";
+        ResumeRunButton.Visibility = !busy && step == 5 && stoppedRun is not null && stoppedHasCheckpoint ? Visibility.Visible : Visibility.Collapsed;
+        ActionLabel.Text = UiText.Get(completed ? "Navigation.NewBuild" : step < 5 ? "Common.Next"
+            : stoppedRun == OperationKind.Resume && resumeJobFile is not null ? "Navigation.ResumeBuild" : "Navigation.StartBuild");
+        ActionArrow.Visibility = step < 5 ? Visibility.Visible : Visibility.Collapsed;
+        NavigationHint.Text = step == 1 && image?.IsSupported != true ? UiText.Get("Navigation.InspectFirst") : "";
+        ResumeButton.IsEnabled = RecoverButton.IsEnabled = !busy;
+        UpdatePackageButtons();
+    }
+
     async void OnRailChanged(object sender, SelectionChangedEventArgs args)
     {
         // The rail is put back on the current step at once. It only moves when GoStep runs, so a
@@ -283,7 +332,7 @@ public sealed partial class MainWindow : Window
         if (busy || modalOpen || target <= step || target >= 6) return;
         // Core consent is asked once before step 3 or later. Declining leaves the step unchanged.
         if (target >= 3 && UsesCore && !coreAcknowledged)
-        { coreAcknowledged = await Confirm(UiText.Get("Core.ConsentTitle"), UiText.Get("Core.ConsentBody"), UiText.Get("Core.Agree")); CoreConsentStatus.Text = UiText.Get(coreAcknowledged ? "Core.Accepted" : "Core.NotAccepted"); if (!coreAcknowledged) return; }
+        { coreAcknowledged = await ShowInteractiveDialogAsync(UiText.Get("Core.ConsentTitle"), UiText.Get("Core.ConsentBody"), UiText.Get("Core.Agree")); CoreConsentStatus.Text = UiText.Get(coreAcknowledged ? "Core.Accepted" : "Core.NotAccepted"); if (!coreAcknowledged) return; }
         await RunOperation(OperationKind.Check, async token =>
         {
             Working(UiText.Get("Navigation.CheckingChoices"));
@@ -323,6 +372,79 @@ public sealed partial class MainWindow : Window
         IsoSizeLimitBytes = SelectedMode == BuildMode.Custom ? recipeIsoSizeLimit : null,
         ShrinkBootImage = SelectedMode == BuildMode.Custom && ShrinkBootCheck.IsChecked == true
     };
+
+    /// <summary>
+    /// Puts a saved recipe on the page. The mode is applied first, which clears the earlier
+    /// choices and consents; consents are never restored, so they are given again. The image is
+    /// inspected again, and the recipe's edition is remembered for its source.
+    /// </summary>
+    void RestoreRecipe(BuildRecipe recipe)
+    {
+        BuildMode mode = CleanupCatalog.ModeForRecipe(recipe);
+        applyingMode = true;
+        ModeChoice.SelectedIndex = (int)mode;
+        applyingMode = false;
+        ApplyMode();
+        applyingMode = true;
+        SourcePathBox.Text = recipe.SourcePath;
+        WorkspaceBox.Text = recipe.WorkspacePath;
+        OutputBox.Text = recipe.OutputPath;
+        pendingSourcePath = recipe.SourcePath;
+        pendingImageIndex = recipe.ImageIndex;
+        ClearSelectedImage();
+        RecipeSelection.ApplyGroups(options, recipe.SelectedOptions);
+        pendingActions = recipe.ExpertActions;
+        ExpertPanel.Visibility = pendingActions.Length > 0 ? Visibility.Visible : Visibility.Collapsed;
+        CustomCoreCheck.IsOn = mode == BuildMode.Custom && recipe.Flavor == BuildFlavor.Core;
+        CompressionChoice.SelectedIndex = (int)recipe.Compression;
+        CompactCheck.IsOn = recipe.CompactInstallation;
+        NetFxCheck.IsOn = recipe.EnableNetFx3;
+        LocalAccountCheck.IsOn = recipe.PreferLocalAccount;
+        KeepFilesCheck.IsOn = recipe.KeepWorkingFiles;
+        TurboCheck.IsOn = recipe.TurboMode;
+        RedundantDataCheck.IsOn = recipe.RemoveRedundantData;
+        OmitSetupCheck.IsOn = recipe.OmitNetFx3SetupPayload;
+        updatePackages.Replace(recipe.UpdatePackages);
+        recipeIsoSizeLimit = recipe.IsoSizeLimitBytes;
+        ShrinkBootCheck.IsChecked = recipe.ShrinkBootImage;
+        applyingMode = false;
+        UpdateModePresentation();
+        FilterOptions();
+        UpdateCounts();
+        UpdatePackageButtons();
+    }
+
+    /// <summary>
+    /// A recipe file leaves empty paths to the ones on the page. With useCustom it is loaded as
+    /// Custom, whatever mode it was saved in.
+    /// </summary>
+    Task LoadRecipeAsync(bool useCustom) => RunOperation(OperationKind.Choose, async _ =>
+    {
+        if (await PickFile(".json") is not { } path) return;
+        RestoreRecipe(RecipeSelection.BindPaths(RecipeSelection.Read(path, useCustom), CreateRecipe()));
+        ShowNotice(UiText.Get("Recipe.Loaded"), UiText.Get("Recipe.InspectAgain"));
+    });
+
+    async void OnLoadRecipe(object sender, RoutedEventArgs args)
+    {
+        if (busy || modalOpen) return;
+        await LoadRecipeAsync(false);
+    }
+
+    /// <summary>
+    /// Write validates the recipe first, so an invalid one is reported and never saved.
+    /// </summary>
+    async void OnSaveRecipe(object sender, RoutedEventArgs args)
+    {
+        if (busy || modalOpen) return;
+        await RunOperation(OperationKind.Choose, async _ =>
+        {
+            BuildRecipe recipe = CreateRecipe();
+            if (await SaveFile("tiny11-recipe", ".json") is not { } path) return;
+            recipe.Write(path);
+            ShowNotice(UiText.Get("Recipe.Saved"), path);
+        });
+    }
 
     /// <summary>
     /// Only one operation runs at a time; a call made while busy returns without running its

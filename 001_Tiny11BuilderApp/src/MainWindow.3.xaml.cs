@@ -176,6 +176,46 @@ public sealed partial class MainWindow : Window
         AutomationProperties.SetItemStatus(card, UiText.Get(selected ? "Common.Selected" : "Common.NotSelected"));
     }
 
+    static string ModeName(BuildMode mode) => UiText.Get(mode switch
+    {
+        BuildMode.Tiny11 => "Mode.Tiny11",
+        BuildMode.Tiny11Core => "Mode.Tiny11Core",
+        _ => "Mode.Custom"
+    });
+
+    /// <summary>
+    /// Marks the chosen mode's cards and shows what belongs to it: the preset preview for a preset,
+    /// the custom choices and media settings for Custom, and the Core warning and consent whenever
+    /// Core removals apply.
+    /// </summary>
+    void UpdateModePresentation()
+    {
+        BuildMode mode = SelectedMode;
+        bool custom = mode == BuildMode.Custom;
+        MarkChoice(RegularModeCard, mode == BuildMode.Tiny11);
+        MarkChoice(CoreModeCard, mode == BuildMode.Tiny11Core);
+        MarkChoice(CustomModeCard, custom);
+        MarkChoice(Tiny11Selection, mode == BuildMode.Tiny11);
+        MarkChoice(CoreSelection, mode == BuildMode.Tiny11Core);
+        MarkChoice(CustomSelection, custom);
+        ModeDescription.Text = UiText.Get(mode switch
+        {
+            BuildMode.Tiny11 => "Cleanup.Tiny11Details",
+            BuildMode.Tiny11Core => "Cleanup.CoreDetails",
+            _ => "Cleanup.CustomDetails"
+        });
+        SourceMode.Text = UiText.Format("Source.Mode", ModeName(mode));
+        CoreWarning.IsOpen = UsesCore;
+        CoreConsentStatus.Visibility = UsesCore ? Visibility.Visible : Visibility.Collapsed;
+        CoreConsentStatus.Text = UiText.Get(coreAcknowledged ? "Core.Accepted" : "Core.NotAccepted");
+        PresetPreview.Visibility = custom ? Visibility.Collapsed : Visibility.Visible;
+        PresetCoreDetails.Visibility = mode == BuildMode.Tiny11Core ? Visibility.Visible : Visibility.Collapsed;
+        PresetCoreDetails.Text = UiText.Get("Preset.CoreDetails");
+        PresetOptionsList.ItemsSource = custom ? null : options.Where(option => option.Selected).ToList();
+        CustomChoices.Visibility = custom ? Visibility.Visible : Visibility.Collapsed;
+        CustomMediaSettings.Visibility = custom ? Visibility.Visible : Visibility.Collapsed;
+    }
+
     void OnChoicesChanged(object sender, RoutedEventArgs args)
     {
         if (!initialized || applyingMode) return;
@@ -193,6 +233,23 @@ public sealed partial class MainWindow : Window
     void OnOptionFilterChanged(object sender, SelectionChangedEventArgs args)
     {
         if (initialized) FilterOptions();
+    }
+
+    /// <summary>
+    /// The filter's items are All, Selected, Apps, Features, Settings and Files, in that order.
+    /// </summary>
+    void FilterOptions()
+    {
+        int filter = OptionFilter.SelectedIndex;
+        OptionsList.ItemsSource = options.Where(choice => filter switch
+        {
+            1 => choice.Selected,
+            2 => choice.Option.Kind == OptionKind.App,
+            3 => choice.Option.Kind is OptionKind.Feature or OptionKind.Capability,
+            4 => choice.Option.Kind == OptionKind.Policy,
+            5 => choice.Option.Kind == OptionKind.File,
+            _ => true
+        }).ToList();
     }
 
     void UpdateCounts()
@@ -220,7 +277,7 @@ public sealed partial class MainWindow : Window
     {
         if (busy || modalOpen || SelectedMode != BuildMode.Custom) return;
         if (image is null) { ShowNotice("Inspect an image first.", "Select an edition before listing its components.", InfoBarSeverity.Warning); return; }
-        if (!await Confirm("Protected components are included",
+        if (!await ShowInteractiveDialogAsync("Protected components are included",
             "This inventory includes boot drivers, security, licensing, system apps and component payloads. Removing them can make Windows unbootable, insecure or impossible to update. Protected packages may refuse removal. Direct payload removal is unsupported.\n\nContinue only for isolated testing, with backups and a known-good installer.",
             "Inspect components")) return;
         await RunOperation(OperationKind.Inventory, async token =>
@@ -291,6 +348,25 @@ public sealed partial class MainWindow : Window
         if (initialized) FilterInventory();
     }
 
+    /// <summary>
+    /// The filter's items are All, Selected, Apps, Features, Packages and Protected, in that
+    /// order. The search matches an item's name or detail, ignoring case.
+    /// </summary>
+    void FilterInventory()
+    {
+        string search = InventorySearch.Text.Trim();
+        int filter = InventoryFilter.SelectedIndex;
+        InventoryList.ItemsSource = inventory.Where(choice => filter switch
+        {
+            1 => choice.Selected,
+            2 => choice.Item.Kind is ImageItemKind.ProvisionedApp or ImageItemKind.SystemApp,
+            3 => choice.Item.Kind is ImageItemKind.Feature or ImageItemKind.Capability,
+            4 => choice.Item.Kind == ImageItemKind.Package,
+            5 => choice.Item.Protected,
+            _ => true
+        } && (choice.Title.Contains(search, StringComparison.OrdinalIgnoreCase) || choice.Detail.Contains(search, StringComparison.OrdinalIgnoreCase))).ToList();
+    }
+
     void OnClearExpert(object sender, RoutedEventArgs args)
     {
         foreach (var item in inventory) item.Selected = false;
@@ -320,6 +396,23 @@ public sealed partial class MainWindow : Window
             ? ""
             : "\n" + string.Join("\n", recipe.UpdatePackages.Select((path, index) =>
                 $"{index + 1}. {Path.GetFileName(path)}")));
+
+    /// <summary>
+    /// Shows the recipe that Next will build, card by card, and the whole of it as one text.
+    /// </summary>
+    void UpdateReview()
+    {
+        BuildRecipe recipe = CreateRecipe();
+        ReviewImage.Text = image is null ? UiText.Get("Image.NoneSelected") : UiText.Format("Image.Badge", image.Name, image.Architecture, image.Version.Build);
+        ReviewMode.Text = UiText.Format("Review.ModeSummary", ModeName(SelectedMode), YesNo(recipe.CoreAcknowledged), YesNo(recipe.ExpertAcknowledged))
+            + (SetupLabels.Legacy(recipe) is { } legacy ? "\n" + legacy : "");
+        ReviewRemovals.Text = (UiText.Format("Removals.SelectionCount", recipe.SelectedOptions.Length, recipe.ExpertActions.Length) + "\n" + CustomMediaSummary(recipe)).TrimEnd();
+        ReviewPaths.Text = UiText.Format("Review.PathsSummary", recipe.SourcePath, recipe.WorkspacePath, recipe.OutputPath);
+        ReviewOptions.Text = UiText.Format("Review.OptionsSummary", CompressionLabel(recipe.Compression), OnOff(recipe.CompactInstallation),
+            OnOff(recipe.EnableNetFx3), OnOff(recipe.PreferLocalAccount), OnOff(recipe.KeepWorkingFiles), OnOff(recipe.TurboMode),
+            OnOff(recipe.RemoveRedundantData), OnOff(recipe.OmitNetFx3SetupPayload)) + "\n" + UpdatePackagesSummary(recipe);
+        ReviewText.Text = string.Join("\n\n", ReviewImage.Text, ReviewMode.Text, ReviewRemovals.Text, ReviewPaths.Text, ReviewOptions.Text);
+    }
 
     void UpdateBuildDescription(BuildRecipe recipe)
     {
@@ -358,6 +451,89 @@ public sealed partial class MainWindow : Window
         OverallStep.Text = "";
         CurrentPercent.Text = "";
         HistoryCount.Text = StageSummary.Describe(board);
+    }
+
+    /// <summary>
+    /// A fresh build of the recipe on the page. The tools are located or fetched first, and the
+    /// paths are checked again, since they can change after the review.
+    /// </summary>
+    Task StartBuildAsync() => RunOperation(OperationKind.Build, async token =>
+    {
+        ResetBuildPage();
+        BeginBuildRun(UiText.Get("Build.RunningHeading"));
+        await EnsureToolsAsync(token);
+        BuildRecipe recipe = CreateRecipe();
+        PathSafety.Validate(recipe);
+        // A stop of this build is resumed from its own job, not from an earlier one.
+        resumeJobFile = null;
+        BuildResult built = await Task.Run(() => engine.BuildAsync(recipe, BuildProgressReporter(), token), token);
+        ShowBuildResult(built, false, recipe.TurboMode, recipe.UpdatePackages.Length);
+    });
+
+    /// <summary>
+    /// Continues a stopped build from its job.json. The job is read and described before anything
+    /// runs; its choices stay as saved, and only the tools are this machine's.
+    /// </summary>
+    async Task ResumeJobAsync(string jobFile)
+    {
+        ResumeCandidate candidate = ResumeSupport.Inspect(jobFile, JobCheckpoint.Exists);
+        if (candidate.Recipe is not { } saved)
+        {
+            ShowNotice(UiText.Get("Resume.NotPossible"), candidate.Problem ?? "", InfoBarSeverity.Warning);
+            return;
+        }
+        if (!await ShowInteractiveDialogAsync(UiText.Get("Resume.ConfirmTitle"), ResumeSupport.Describe(saved), UiText.Get("Resume.Start"))) return;
+        await RunOperation(OperationKind.Resume, async token =>
+        {
+            GoStep(5);
+            ResetBuildPage();
+            UpdateBuildDescription(saved);
+            BeginBuildRun(UiText.Get("Build.ResumingHeading"));
+            // Kept so that Next resumes this job again after a stop, with its logs in reach.
+            resumeJobFile = candidate.JobFile;
+            workDirectory = candidate.JobDirectory;
+            await EnsureToolsAsync(token);
+            BuildRecipe recipe = saved with { DismPath = servicingTool, OscdimgPath = isoTool };
+            BuildResult built = await Task.Run(() => engine.ResumeAsync(candidate.JobFile, recipe, BuildProgressReporter(), token), token);
+            ShowBuildResult(built, true, recipe.TurboMode, recipe.UpdatePackages.Length);
+        });
+    }
+
+    async void OnResume(object sender, RoutedEventArgs args)
+    {
+        if (busy || modalOpen) return;
+        if (await PickFile(".json") is { } jobFile) await ResumeJobAsync(jobFile);
+    }
+
+    /// <summary>
+    /// Resumes the build that just stopped, from the job folder it kept.
+    /// </summary>
+    async void OnResumeStopped(object sender, RoutedEventArgs args)
+    {
+        if (busy || modalOpen || workDirectory is not { } work) return;
+        await ResumeJobAsync(Path.Combine(work, ResumeSupport.JobFileName));
+    }
+
+    /// <summary>
+    /// Cleans up an interrupted job: its mount is discarded and its working files are deleted. A
+    /// job with saved progress is discarded only once the user confirms losing it.
+    /// </summary>
+    async void OnRecover(object sender, RoutedEventArgs args)
+    {
+        if (busy || modalOpen || await PickFile(".json") is not { } jobFile) return;
+        string directory = Path.GetDirectoryName(Path.GetFullPath(jobFile)) ?? "";
+        bool discard = JobCheckpoint.Exists(directory);
+        if (discard && !await ShowInteractiveDialogAsync(UiText.Get("Recover.DiscardTitle"), UiText.Get("Recover.DiscardBody"), UiText.Get("Recover.Discard"))) return;
+        await RunOperation(OperationKind.Recover, async token =>
+        {
+            Working(UiText.Get("Recover.Working"));
+            servicingTool = FindServicingTool() ?? "";
+            await Task.Run(() => ToolLocator.Validate(servicingTool, "dism.exe"), token);
+            await Task.Run(() => engine.RecoverAsync(jobFile, servicingTool, token, discard), token);
+            // A recovered job has no saved progress left to resume.
+            if (directory == workDirectory) stoppedHasCheckpoint = false;
+            ShowNotice(UiText.Get("Recover.Done"), directory);
+        });
     }
 
     void BeginBuildRun(string heading)
@@ -428,6 +604,69 @@ public sealed partial class MainWindow : Window
             metrics.Add(UiText.Format("CustomMedia.ResultSize", new FileInfo(built.IsoPath).Length, metricLimit));
         metrics.Add(UiText.Get("Result.TimingsSaved"));
         ResultMetrics.Text = string.Join("\n", metrics);
+    }
+
+    /// <summary>
+    /// Applies the queued progress to the stage board and the page, and hands each update to an
+    /// open cancel prompt. force renders the log even while it is hidden or being read.
+    /// </summary>
+    void FlushBuildProgress(bool force)
+    {
+        while (progressUpdates.TryDequeue(out BuildProgress? progress))
+        {
+            cancelFlow?.Observe(progress);
+            // Updates carrying only a percent are console progress bars, which are not logged.
+            if ((progress.Detail ?? (progress.Percent is null ? progress.Message : null)) is { } line) liveLog.Add(line);
+            int phase = board.Apply(progress);
+            if (phase < 0 || progress.OperationId is null) continue;
+            activePhase = phase;
+            (double start, double end) = BuildProgressText.Range(progress.Stage);
+            OverallBar.Value = start + (end - start) * board.Stages[phase].Fraction(progress);
+            BuildPercent.Text = $"{OverallBar.Value:0}%";
+            OverallStep.Text = UiText.Format("Progress.StageCount", phase + 1, board.Stages.Length);
+            CurrentStage.Text = board.Stages[phase].Title;
+            CurrentMessage.Text = UiText.FromEnglish(progress.Message);
+            if (progress.Percent is { } percent)
+            {
+                BuildBar.IsIndeterminate = false;
+                BuildBar.Value = percent;
+                CurrentPercent.Text = $"{percent:0}%";
+            }
+            HistoryCount.Text = StageSummary.Describe(board);
+        }
+        RefreshLog(force);
+    }
+
+    /// <summary>
+    /// The log is rendered while the details are open and no text in it is selected, or when
+    /// forced, and then scrolled to its newest line once laid out.
+    /// </summary>
+    void RefreshLog(bool force)
+    {
+        if (!liveLog.TryRender(BuildDetails.IsExpanded, BuildLog.SelectionLength > 0, force, out string text)) return;
+        BuildLog.Text = text;
+        logScroller ??= FindScroller(BuildLog);
+        DispatcherQueue.TryEnqueue(() => logScroller?.ChangeView(null, logScroller.ScrollableHeight, null, true));
+    }
+
+    static ScrollViewer? FindScroller(DependencyObject parent)
+    {
+        for (int index = 0; index < Microsoft.UI.Xaml.Media.VisualTreeHelper.GetChildrenCount(parent); index++)
+            if (Microsoft.UI.Xaml.Media.VisualTreeHelper.GetChild(parent, index) is var child && (child as ScrollViewer ?? FindScroller(child)) is { } found) return found;
+        return null;
+    }
+
+    /// <summary>
+    /// Lines that arrived while the log was closed are rendered once, as it opens.
+    /// </summary>
+    void OnDetailsExpanding(Expander sender, ExpanderExpandingEventArgs args) => RefreshLog(true);
+
+    /// <summary>
+    /// Rendering pauses while text is selected, and catches up once the selection is cleared.
+    /// </summary>
+    void OnLogSelectionChanged(object sender, RoutedEventArgs args)
+    {
+        if (BuildLog.SelectionLength == 0) RefreshLog(false);
     }
 
     /// <summary>

@@ -22,6 +22,37 @@ public sealed partial class MainWindow : Window
         return folder?.Path;
     }
 
+    /// <summary>
+    /// Asks before cancelling the running operation, then shows it stopping and how it ended. The
+    /// run gives out one prompt at a time, and the prompt hears of the run settling.
+    /// </summary>
+    private async void OnCancel(object sender, RoutedEventArgs args)
+    {
+        if (active is not { } run || modalOpen || Root.XamlRoot is null || CancellationFlow.TryBegin(run) is not { } flow) return;
+        cancelFlow = flow;
+        modalOpen = true;
+        Control? previousFocus = CurrentFocus();
+        CancelPrompt? prompt = null;
+        try
+        {
+            prompt = new CancelPrompt(flow, Root.XamlRoot, DialogTheme(), UpdateNavigation, OpenFolder, CopyToClipboard, ReportUiFailure);
+            _ = run.Settled.ContinueWith(_ => flow.RunSettled(), TaskScheduler.FromCurrentSynchronizationContext());
+            await prompt.ShowAsync();
+        }
+        catch (Exception error)
+        {
+            ReportUiFailure(UiText.Get("Cancel.PromptFailed"), error);
+        }
+        finally
+        {
+            prompt?.Detach();
+            flow.Close();
+            cancelFlow = null;
+            modalOpen = false;
+            RestoreFocus(previousFocus);
+        }
+    }
+
     /// <summary>One cancel dialog. It reports back through injected hooks rather than reaching into MainWindow,
     /// so the dialog itself is a small class while the operation and its log stay wherever MainWindow keeps them.
     /// <see cref="Detach"/> must run once the dialog closes, or the long-lived flow would keep a dead dialog

@@ -104,7 +104,7 @@ public sealed partial class MainWindow : Window
     /// This is an async void event handler, so every failure is caught here rather than left to
     /// escape.
     /// </summary>
-    private async void OpenSupport(object sender, RoutedEventArgs e)
+    private async void OnSupport(object sender, RoutedEventArgs e)
     {
         if (busy || modalOpen || Root.XamlRoot is null)
         {
@@ -210,15 +210,4 @@ internal sealed class UiProgress<T> : IProgress<T>
     private readonly Action<T> report;
     public UiProgress(Action<T> report) => this.report = report;
     public void Report(T value) => report(value);
-}
-
-internal sealed record OperationOutcome(OperationKind Kind, bool Cancelled, string Title, string Message,
-    NoticeLevel Level, string WorkDirectory, string Details, bool RecoveryRequired,
-    string Warning = "")
-{
-    public bool IsBuildRun => Kind is OperationKind.Build or OperationKind.Resume;
-    /// <summary>
-    /// An empty Warning gives Message alone; otherwise "Done." and "See log." give "Done. See log."
-    /// </summary>
-    public string FullMessage => Warning.Length == 0 ? Message : $"{Message} {Warning}";
 }

@@ -167,6 +167,59 @@ public sealed partial class MainWindow
         }
     }
 
+    private async void OnNoticeAction(object sender, RoutedEventArgs args)
+    {
+        try
+        {
+            string? answer = null;
+            switch (noticeAction)
+            {
+                case NoticeAction.OpenTools: await Windows.System.Launcher.LaunchUriAsync(new Uri(ImageToolsPage)); break;
+                case NoticeAction.OpenOfficialDownload: await Windows.System.Launcher.LaunchUriAsync(new Uri(officialDownloadPage)); break;
+                case NoticeAction.OpenLogs: if (workDirectory is not { } work || !OpenFolder(work)) answer = UiText.Get("Common.OpenLogsFailed"); break;
+                default: answer = UiText.Get(CopyToClipboard(noticeDetails) ? "Common.Copied" : "Common.CopyFailed"); break;
+            }
+            // Copying and a failed open answer on the button itself, since the notice stays open.
+            if (answer is null) return;
+            NoticeButton.Content = answer;
+            AutomationProperties.SetName(NoticeButton, answer);
+        }
+        catch (Exception error) { ReportUiFailure(UiText.Get("Notice.ActionFailed"), error); }
+    }
+
+    /// <summary>Where the Windows ADK Deployment Tools are offered.</summary>
+    private const string ImageToolsPage = "https://learn.microsoft.com/windows-hardware/get-started/adk-install";
+
+    private void OnOpenOutputFolder(object sender, RoutedEventArgs args)
+    {
+        if (result is { } built && !OpenFolder(Path.GetDirectoryName(built.IsoPath) ?? ""))
+            ShowNotice(UiText.Get("Result.FolderNotOpened"), built.IsoPath, InfoBarSeverity.Warning);
+    }
+
+    private void OnOpenLogs(object sender, RoutedEventArgs args)
+    {
+        if (workDirectory is not { } work || !OpenFolder(work))
+            ShowNotice(UiText.Get("Common.OpenLogsFailed"), workDirectory ?? "", InfoBarSeverity.Warning);
+    }
+
+    /// <summary>
+    /// Opens a folder in File Explorer. Returns false instead of throwing, when the folder is gone
+    /// or Explorer could not start.
+    /// </summary>
+    private static bool OpenFolder(string folder)
+    {
+        try
+        {
+            if (!Directory.Exists(folder)) return false;
+            using var explorer = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("explorer.exe") { ArgumentList = { folder } });
+            return explorer is not null;
+        }
+        catch (Exception)
+        {
+            return false;
+        }
+    }
+
     private void Working(string text)
     {
         BusyText.Text = UiText.FromEnglish(text);
@@ -258,29 +311,27 @@ public sealed partial class MainWindow
         if (!Uri.TryCreate(destination, UriKind.Absolute, out var uri)
             || uri.Scheme != Uri.UriSchemeHttps || uri.IsDefaultPort == false)
             return;
-        modalOpen = true;
-        var previousFocus = CurrentFocus();
+        // The dialog holds the modal gate and gives focus back itself.
+        if (!await ShowInteractiveDialogAsync("Leave Tiny11Builder?",
+            $"{destination}\n\nOpen this external QR or maintainer support destination in your browser?",
+            "Open destination")) return;
         try
         {
-            if (!await Confirm("Leave Tiny11Builder?",
-                $"{destination}\n\nOpen this external QR or maintainer support destination in your browser?",
-                "Open destination")) return;
-            try
-            {
-                await Windows.System.Launcher.LaunchUriAsync(uri);
-            }
-            catch (Exception error)
-            {
-                await ShowFailure("Support could not be opened.", error);
-            }
+            await Windows.System.Launcher.LaunchUriAsync(uri);
         }
-        finally
+        catch (Exception error)
         {
-            // Runs even if the dialog or launch throws, so the modal gate is always released and
-            // focus returns.
-            modalOpen = false;
-            RestoreFocus(previousFocus);
+            await ShowFailure("Support could not be opened.", error);
         }
+    }
+
+    /// <summary>
+    /// Shows a failure in the notice bar, with its full text ready to copy.
+    /// </summary>
+    private Task ShowFailure(string title, Exception error)
+    {
+        ShowNotice(title, ErrorText.Reason(error), InfoBarSeverity.Error, NoticeAction.CopyDetails, error.ToString());
+        return Task.CompletedTask;
     }
 
     // Every picker and dialog owns shared Tiny11Builder state. Gate before invoking any
@@ -363,14 +414,18 @@ public sealed partial class MainWindow
 
     private void OnSourceChanged(object sender, TextChangedEventArgs args)
     {
-        if (!initialized) return;
+        if (initialized) ClearSelectedImage();
+    }
+
+    private void ClearSelectedImage()
+    {
         // A new source makes the chosen edition and its inventory meaningless. Clamping reached to
         // 1 means the later steps must be reached again.
         image = null; 
         reached = Math.Min(reached, 1);
         // Clearing the pending choice stops a remembered edition from being restored onto a
         // different source.
-        pendingImageIndex = null; pendingSourcePath = "";
+        if (!SourcePathBox.Text.Trim().Equals(pendingSourcePath, StringComparison.OrdinalIgnoreCase)) { pendingImageIndex = null; pendingSourcePath = ""; }
         EditionChoice.ItemsSource = null;
         ImageBadge.Text = UiText.FromEnglish("No image selected");
         ClearInventory(true);

@@ -65,20 +65,59 @@ public sealed partial class MainWindow : Window
             // The previous image is cleared before the mode switch, so it never carries into the
             // custom flow.
             ClearSelectedImage();
-            SetMode(ModeKind.Custom);
+            ModeChoice.SelectedIndex = (int)BuildMode.Custom;
             if (!await ConfigureWorkFolderAsync(fromWelcome))
                 return;
             if (!await LoadImageAsync(true))
             {
                 // Only an entry from the welcome screen goes back there after a failed image load.
                 if (fromWelcome)
-                    await ShowWelcomeAsync();
+                    GoStep(0);
                 return;
             }
             BuildCustomChoices();
             // Set only after the image loads, so a failed or abandoned load keeps the previous
             // workDirectory.
             workDirectory = WorkspaceBox.Text.Trim();
-            ShowStep(fromWelcome ? Step.CustomConfiguration : Step.Configuration, false);
+            GoStep(fromWelcome ? Step.CustomConfiguration : Step.Configuration);
+    }
+
+    /// <summary>
+    /// From the welcome screen the work folder has not been shown yet, so it is always asked for;
+    /// elsewhere a folder already entered is kept. False when the picker is dismissed.
+    /// </summary>
+    async Task<bool> ConfigureWorkFolderAsync(bool fromWelcome)
+    {
+        if (!fromWelcome && WorkspaceBox.Text.Trim().Length > 0)
+            return true;
+        if (await PickFolder() is not { } folder)
+            return false;
+        WorkspaceBox.Text = folder;
+        return true;
+    }
+
+    /// <summary>
+    /// Asks for an ISO and inspects it, on the source step when showSource is set so the
+    /// inspection's notices and editions are in view. True only when a supported edition is selected.
+    /// </summary>
+    async Task<bool> LoadImageAsync(bool showSource)
+    {
+        if (showSource)
+            GoStep(Step.Sources);
+        if (await PickFile(".iso") is not { } path)
+            return false;
+        SourcePathBox.Text = path;
+        await RunOperation(OperationKind.Inspect, InspectSourceAsync);
+        return image?.IsSupported == true;
+    }
+
+    /// <summary>
+    /// Custom starts from an empty selection, so the choices open on the full option list.
+    /// </summary>
+    void BuildCustomChoices()
+    {
+        OptionFilter.SelectedIndex = 0;
+        FilterOptions();
+        UpdateCounts();
     }
 }

@@ -5,6 +5,17 @@ using Tiny11Builder.Core;
 
 namespace Tiny11Builder.App;
 
+internal sealed record OperationOutcome(OperationKind Kind, bool Cancelled, string Title, string Message,
+    NoticeLevel Level, string? WorkDirectory, string Details, bool RecoveryRequired,
+    string Warning = "")
+{
+    public bool IsBuildRun => Kind is OperationKind.Build or OperationKind.Resume;
+    /// <summary>
+    /// An empty Warning gives Message alone; otherwise "Done." and "See log." give "Done. See log."
+    /// </summary>
+    public string FullMessage => Warning.Length == 0 ? Message : $"{Message} {Warning}";
+}
+
 /// <summary>
 /// Classifies how each operation ended. Every screen used to re-discover cancellation by type and
 /// every one hard-coded its own words; this is the single answer.
