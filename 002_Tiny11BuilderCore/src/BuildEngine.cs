@@ -271,6 +271,262 @@ public sealed class BuildEngine(IProcessRunner runner, IMediaSourceFactory media
         }
     }
 
+    // Builds a new ISO from a recipe. The stages run in BuildProgressText's order up to the commit, whose checkpoint lets a stopped
+    // build resume; the tail shared with ResumeAsync then edits Setup, compresses, makes the ISO and publishes it.
+    public async Task<BuildResult> BuildAsync(BuildRecipe recipe, IProgress<BuildProgress>? progress, CancellationToken token)
+    {
+        ArgumentNullException.ThrowIfNull(recipe);
+        // Measures this run; a later resume adds its own time to the checkpoint's.
+        Stopwatch uninterruptedActiveTime = Stopwatch.StartNew();
+        recipe.ValidateOptions();
+        PathSafety.Validate(recipe);
+        if (string.IsNullOrEmpty(recipe.OscdimgPath)) throw new InvalidDataException("Windows ADK oscdimg.exe is required to create a bootable ISO.");
+        host.ValidateTools(recipe);
+        using IMediaSource media = mediaFactory.Open(PathSafety.Full(recipe.SourcePath));
+        string sourceWim = InstallationMedia.ImageFile(media.RootPath);
+        WindowsImage image = await new DismClient(recipe.DismPath, runner).GetImageAsync(sourceWim, recipe.ImageIndex, token).ConfigureAwait(false);
+        host.ValidateImage(recipe, image);
+        BuildExecutionPlan execution = BuildExecutionPlan.Create(recipe, Environment.ProcessorCount, options.AllowOptimizedMount);
+        using BuildJob job = BuildJob.Create(recipe.WorkspacePath, "build", execution.BufferedLog);
+        BuildOperationTracker tracking = new(progress, job.Log);
+        string directory = job.Directory, scratch = Path.Combine(directory, "scratch");
+        var s = new BuildSession
+        {
+            Recipe = recipe, Job = job, Tracking = tracking, CancellationProgress = progress, Execution = execution, Image = image,
+            Dism = new(recipe.DismPath, runner, tracking.Output,
+                new DismExecutionSettings(scratch, Path.Combine(directory, "dism.log"), execution.OptimizedMount)),
+            EfiRelative = @"efi\microsoft\boot\efisys.bin", Staging = Path.Combine(directory, "media"), Mount = Path.Combine(directory, "mount"),
+            WorkingWim = Path.Combine(directory, "working.wim"), TemporaryIso = Path.Combine(directory, "output.iso"),
+            ReportPath = Path.Combine(directory, "report.json"), Scratch = scratch, Elapsed = uninterruptedActiveTime
+        };
+        try
+        {
+            s.Stage("Prepare", "Saving the recipe and preparing the job folder.", token);
+            job.Log($"=== Build requested {DateTimeOffset.UtcNow:O}: source {recipe.SourcePath} index {recipe.ImageIndex} ({image.Summary}); output {recipe.OutputPath} ===");
+            // The checkpoint binds resume to these exact bytes.
+            recipe.Write(Path.Combine(directory, JobCheckpoint.RecipeFileName));
+            Directory.CreateDirectory(scratch);
+            Directory.CreateDirectory(s.Mount);
+            var installFile = new FileInfo(sourceWim);
+            SourceIdentity source = new()
+            {
+                Location = PathSafety.Full(recipe.SourcePath), ImageIndex = recipe.ImageIndex, InstallFile = Path.GetRelativePath(media.RootPath, sourceWim),
+                InstallLength = installFile.Length, InstallLastWriteUtc = installFile.LastWriteTimeUtc
+            };
+            s.SetupPending = SetupInstaller.RequiresBootEdit(recipe);
+
+            s.Stage("Copy media", "Copying the installation media, without its installation images, into the job folder.", token);
+            s.StagingResult = await StageMediaAsync(s, media.RootPath, token).ConfigureAwait(false);
+
+            s.Stage("Export edition", "Exporting the selected edition into a working image.", token);
+            await s.Dism.RunAsync(token, "/Export-Image", "/SourceImageFile:" + sourceWim, $"/SourceIndex:{recipe.ImageIndex}", "/DestinationImageFile:" + s.WorkingWim,
+                execution.WorkingCompression(InstallationMedia.WorkingCompression(sourceWim)), "/CheckIntegrity").ConfigureAwait(false);
+            Digest.RequireCompleteWim(s.WorkingWim, "The exported working image");
+            IReadOnlyList<WindowsImage> exported = await s.Dism.GetImagesAsync(s.WorkingWim, token).ConfigureAwait(false);
+            RequireSameImage(exported, image, "The exported working image");
+            // Keeps the identity DISM reports for the exported image.
+            s.Image = exported[0];
+
+            s.Stage("Mount", "Mounting the working image for offline servicing.", token);
+            await MountAsync(s, token).ConfigureAwait(false);
+            await ServiceImageAsync(s, Path.Combine(media.RootPath, "sources", "sxs"), token).ConfigureAwait(false);
+
+            s.Stage("Commit", "Saving the serviced image and its verified progress.", token);
+            await s.Dism.RunAsync(token, "/Unmount-Image", "/MountDir:" + s.Mount, "/Commit").ConfigureAwait(false);
+            s.Mounted = false;
+            await SaveCommittedCheckpointAsync(s, source).ConfigureAwait(false);
+            return await RunTailAsync(s, token).ConfigureAwait(false);
+        }
+        catch (Exception error)
+        {
+            throw await FailAsync(s, error).ConfigureAwait(false);
+        }
+    }
+
+    /// <summary>
+    /// Copies the media with the plan's workers. The installation images are left out, because the compressed image replaces
+    /// them, and so is sources\sxs (the .NET 3.5 payload) when the recipe omits it. The answer file is written after the copy.
+    /// </summary>
+    private static async Task<MediaStagingResult> StageMediaAsync(BuildSession s, string root, CancellationToken token)
+    {
+        if (!File.Exists(Path.Combine(root, s.EfiRelative))) throw new InvalidDataException($"The source media has no UEFI boot image ({s.EfiRelative}).");
+        var images = new HashSet<string>(new[] { "install.wim", "install.esd" }.Select(name => Path.Combine(root, "sources", name)), StringComparer.OrdinalIgnoreCase);
+        string sxs = Path.Combine("sources", "sxs") + Path.DirectorySeparatorChar;
+        var files = MediaManifest.Files(root).Where(file => !images.Contains(file))
+            .Select(file => (Path: file, Relative: Path.GetRelativePath(root, file), new FileInfo(file).Length)).ToArray();
+        var omitted = files.Where(file => s.Recipe.OmitNetFx3SetupPayload && file.Relative.StartsWith(sxs, StringComparison.OrdinalIgnoreCase)).ToArray();
+        var copied = files.Except(omitted).ToArray();
+        Directory.CreateDirectory(s.Staging);
+        int done = 0;
+        await Parallel.ForEachAsync(copied, new ParallelOptions { MaxDegreeOfParallelism = s.Execution.CopyWorkers, CancellationToken = token }, async (file, cancellation) =>
+        {
+            string target = Path.Combine(s.Staging, file.Relative);
+            Directory.CreateDirectory(Path.GetDirectoryName(target)!);
+            // A new file is written, so the read-only attribute of files on an ISO is not carried over.
+            await using (FileStream input = File.OpenRead(file.Path), output = new(target, FileMode.CreateNew, FileAccess.Write, FileShare.None, 1048576, FileOptions.Asynchronous))
+                await input.CopyToAsync(output, cancellation).ConfigureAwait(false);
+            s.Log($"Copied setup file {Interlocked.Increment(ref done)} of {copied.Length}: {file.Relative}");
+        }).ConfigureAwait(false);
+        foreach (var file in omitted) s.Log("Omitted from the setup media: " + file.Relative);
+        // Replaces any answer file of the source. It only chooses Compact OS; every Setup page stays interactive.
+        File.WriteAllText(Path.Combine(s.Staging, "autounattend.xml"), $"""
+            <?xml version="1.0" encoding="utf-8"?>
+            <unattend xmlns="urn:schemas-microsoft-com:unattend">
+              <settings pass="windowsPE">
+                <component name="Microsoft-Windows-Setup" processorArchitecture="{(s.Image.Architecture == "x64" ? "amd64" : s.Image.Architecture)}" publicKeyToken="31bf3856ad364e35" language="neutral" versionScope="nonSxS">
+                  <ImageInstall><OSImage><Compact>{(s.Recipe.CompactInstallation ? "true" : "false")}</Compact></OSImage></ImageInstall>
+                </component>
+              </settings>
+            </unattend>
+            """);
+        return new(copied.Length, copied.Sum(file => file.Length), omitted.Select(file => file.Relative).ToArray(), omitted.Sum(file => file.Length));
+    }
+
+    /// <summary>
+    /// The optimized mount is tried only when the plan allows it. A DISM that refuses it (exit 87 or 4350) is noted in the
+    /// workspace's advisory cache, and the image is mounted normally.
+    /// </summary>
+    private static async Task MountAsync(BuildSession s, CancellationToken token)
+    {
+        string[] mount = ["/Mount-Image", "/ImageFile:" + s.WorkingWim, "/Index:1", "/MountDir:" + s.Mount];
+        // Set before mounting so a mount that fails part way is discarded by FailAsync.
+        s.Mounted = true;
+        if (s.Execution.OptimizedMount)
+        {
+            try
+            {
+                await s.Dism.RunAsync(token, mount).ConfigureAwait(false);
+                s.UsedOptimizedMount = true;
+            }
+            catch (DismCommandException failure) when (failure.ExitCode is 87 or 4350)
+            {
+                MountOptimizationCache.TryRecordUnavailable(s.Recipe.WorkspacePath, s.Dism.Executable, failure.ExitCode, s.Log);
+                s.Log($"DISM refused the optimized mount (exit code {failure.ExitCode}); mounting normally.");
+                await DiscardMountAsync(s.Dism, s.Mount).ConfigureAwait(false);
+            }
+            s.Dism.DisableOptimizedMount();
+        }
+        if (!s.UsedOptimizedMount) await s.Dism.RunAsync(token, mount).ConfigureAwait(false);
+    }
+
+    /// <summary>
+    /// Begins the stage. A stage with nothing to do is recorded as skipped with the reason, so the history names every stage.
+    /// </summary>
+    private static bool Enter(BuildSession s, string stage, string description, string? skipReason, CancellationToken token)
+    {
+        s.Stage(stage, description, token);
+        if (skipReason is not null) s.Tracking.SkipStage(skipReason);
+        return skipReason is null;
+    }
+
+    /// <summary>
+    /// The stages between mount and commit. DISM actions of the recipe run in Custom servicing; its direct file, system-app,
+    /// component and service actions run with the advanced payloads, after DISM has finished with the component store.
+    /// </summary>
+    private async Task ServiceImageAsync(BuildSession s, string netFxSource, CancellationToken token)
+    {
+        BuildRecipe recipe = s.Recipe;
+        DismClient dism = s.Dism;
+        string image = "/Image:" + s.Mount;
+        CleanupOption[] Chosen(OptionKind kind) => CleanupCatalog.Options.Where(option => option.Kind == kind && recipe.SelectedOptions.Contains(option.Id)).ToArray();
+        ExpertAction[] dismActions = recipe.ExpertActions.Where(action => action.Kind is ImageItemKind.ProvisionedApp or ImageItemKind.Package
+            or ImageItemKind.Capability or ImageItemKind.Feature).ToArray();
+        ExpertAction[] nativeActions = recipe.ExpertActions.Except(dismActions).ToArray();
+
+        if (Enter(s, "Inventory", "Checking the custom actions against the mounted image.", recipe.ExpertActions.Length == 0 ? "No custom actions were chosen." : null, token))
+            ImageInventory.ValidateActions(recipe.ExpertActions, await ImageInventory.ReadAsync(dism, imageOperations, s.Mount, token).ConfigureAwait(false));
+
+        if (Enter(s, "Integrate updates", "Adding the chosen Windows update packages.", recipe.UpdatePackages.Length == 0 ? "No update packages were chosen." : null, token))
+        {
+            for (int i = 0; i < recipe.UpdatePackages.Length; i++)
+            {
+                string package = PathSafety.Full(recipe.UpdatePackages[i]), copy = Path.Combine(s.Job.Directory, "updates", $"{i + 1}", Path.GetFileName(package));
+                await s.Tracking.RunAsync("update:" + package, "Integrate updates", "Integrate update " + Path.GetFileName(package), async () =>
+                {
+                    // The package is copied into the job first, so the file hashed is the file DISM adds.
+                    Directory.CreateDirectory(Path.GetDirectoryName(copy)!);
+                    File.Copy(package, copy);
+                    (long length, string sha256) = await Digest.HashAsync(copy, null, token).ConfigureAwait(false);
+                    await dism.RunAsync(token, image, "/Add-Package", "/PackagePath:" + copy).ConfigureAwait(false);
+                    s.Updates.Add(new(package, length, sha256));
+                }).ConfigureAwait(false);
+            }
+            // Pending states recorded here decide component cleanup and refuse component payload removal.
+            s.UpdatePackageStates = ImageInventory.ParseIdentityStates(await dism.RunAsync(token, image, "/Get-Packages").ConfigureAwait(false), "Package Identity", ImageItemKind.Package);
+        }
+
+        if (Enter(s, "Custom servicing", "Applying the custom DISM actions.", dismActions.Length == 0 ? "No custom DISM actions were chosen." : null, token))
+        {
+            foreach (ExpertAction action in dismActions.Where(action => action.Kind != ImageItemKind.Capability))
+                await s.Tracking.RunAsync($"expert:{action.Kind}:{action.Identity}", "Custom servicing", $"{action.Mode} {action.Kind}: {action.Identity}",
+                    () => ApplyDismActionAsync(dism, s.Mount, action, token)).ConfigureAwait(false);
+            await RemoveCapabilitiesAsync(s, dismActions.Where(action => action.Kind == ImageItemKind.Capability).Select(action => action.Identity).ToArray(),
+                recipe.TurboMode, "Custom servicing", token, expert: true).ConfigureAwait(false);
+        }
+
+        CleanupOption[] apps = Chosen(OptionKind.App);
+        if (Enter(s, "Remove apps", "Removing the chosen provisioned apps.", apps.Length == 0 ? "No app groups were chosen." : null, token))
+            foreach (ProvisionedApp app in DismClient.ParseApps(await dism.RunAsync(token, image, "/Get-ProvisionedAppxPackages").ConfigureAwait(false))
+                .Where(app => apps.Any(option => CleanupCatalog.MatchesApp(option, app))))
+                await s.Tracking.RunAsync("app:" + app.PackageName, "Remove apps", "Remove app: " + app.DisplayName,
+                    () => ApplyDismActionAsync(dism, s.Mount, new(ImageItemKind.ProvisionedApp, app.PackageName, ExpertActionMode.Remove), token)).ConfigureAwait(false);
+
+        string[] features = Chosen(OptionKind.Feature).SelectMany(option => option.Targets).ToArray();
+        string[] capabilities = Chosen(OptionKind.Capability).SelectMany(option => option.Targets).ToArray();
+        if (Enter(s, "Optional features", "Disabling the chosen optional features and removing the chosen capabilities.",
+            features.Length + capabilities.Length == 0 ? "No optional features or capabilities were chosen." : null, token))
+        {
+            if (features.Length > 0)
+            {
+                // Only features this image exposes are disabled, e.g. one of the two Internet Explorer names.
+                IReadOnlyDictionary<string, string> present = DismClient.ParseFeatures(await dism.RunAsync(token, image, "/Get-Features").ConfigureAwait(false));
+                string[] names = features.Where(present.ContainsKey).ToArray();
+                FeatureBatchResult? result = null;
+                await s.Tracking.RunBatchAsync(names.Select(name => ("feature:" + name, "Disable feature: " + name)).ToArray(), "Optional features",
+                    async () => result = await dism.DisableFeaturesWithStatesAsync(s.Mount, names, token).ConfigureAwait(false), "optional features",
+                    id => result?.Items.FirstOrDefault(item => ("feature:" + item.Name).Equals(id, StringComparison.OrdinalIgnoreCase)) is { } found ? Sentence("verified " + found.Describe()) : null).ConfigureAwait(false);
+                s.Features.AddRange(result?.Items ?? []);
+            }
+            if (capabilities.Length > 0)
+            {
+                // A capability identity continues after "~" with language and version, so a target covers every installed language.
+                string[] names = ImageInventory.ParseIdentityStates(await dism.RunAsync(token, image, "/Get-Capabilities").ConfigureAwait(false), "Capability Identity", ImageItemKind.Capability)
+                    .Where(item => DismClient.ClassifyCapabilityState(item.Detail) == RemovalProof.Present &&
+                        capabilities.Any(target => item.Identity.StartsWith(target + "~", StringComparison.OrdinalIgnoreCase)))
+                    .Select(item => item.Identity).ToArray();
+                await RemoveCapabilitiesAsync(s, names, recipe.TurboMode, "Optional features", token).ConfigureAwait(false);
+            }
+        }
+        WarnDeferredCapabilities(s);
+
+        if (Enter(s, "Component cleanup", "Cleaning up superseded components.", recipe.SelectedOptions.Contains("cleanup") ? null : "Component cleanup was not chosen.", token))
+            await CleanComponentsAsync(s, token).ConfigureAwait(false);
+
+        if (Enter(s, ".NET 3.5", "Enabling .NET Framework 3.5 from the installation media.", recipe.EnableNetFx3 ? null : ".NET Framework 3.5 was not chosen.", token))
+            await s.Tracking.RunAsync("netfx3", ".NET 3.5", "Enable .NET Framework 3.5",
+                () => dism.RunAsync(token, image, "/Enable-Feature", "/FeatureName:NetFx3", "/All", "/LimitAccess", "/Source:" + netFxSource)).ConfigureAwait(false);
+
+        s.Stage("Windows settings", "Writing the chosen settings into the offline registry.", token);
+        registry.Apply(s.Mount, recipe, s.Log);
+
+        string[] files = Chosen(OptionKind.File).Select(option => option.Id).ToArray();
+        bool payloads = Enter(s, "Advanced payloads", "Removing the chosen files directly from the image.",
+            files.Length + nativeActions.Length == 0 ? "No direct file removals were chosen." : null, token);
+        // Also guards Core pruning when this stage has nothing to remove.
+        if (RemovesComponentPayloads(recipe)) await EnsureNoPendingOperationsAsync(s, token).ConfigureAwait(false);
+        if (payloads)
+        {
+            if (nativeActions.Length > 0) imageOperations.ApplyNativeActions(s.Mount, nativeActions, s.Log, recipe.TurboMode);
+            if (files.Length > 0) imageOperations.RemoveOriginalFiles(s.Mount, s.Image.Architecture, OriginalFileOptions(s), s.Log, recipe.TurboMode);
+        }
+
+        if (Enter(s, "Core pruning", "Removing the component payloads that Core does not keep.", recipe.Flavor == BuildFlavor.Core ? null : "Only Core prunes component payloads.", token))
+            imageOperations.TrimCore(s.Mount, s.Image.Architecture, s.Log, token, recipe.TurboMode);
+
+        if (Enter(s, "Redundant data", "Removing redundant data from the image.", recipe.RemoveRedundantData ? null : "Redundant data removal was not chosen.", token))
+            s.Cleanup = imageOperations.CleanRedundantData(s.Mount, s.Log, token);
+    }
+
     // Finishes a build from its saved progress after a stop or crash. The frozen settings must match the job's recipe; the output file, tools,
     // final compression and keeping working files may change. A committed image is verified before it is compressed again.
     // The EFI boot image is taken from the checkpoint.
@@ -1222,7 +1478,7 @@ public sealed class BuildEngine(IProcessRunner runner, IMediaSourceFactory media
         // The checkpoint is retired before its files are deleted, so a later resume cannot trust
         // half-deleted work.
         if (checkpointed) CheckpointStore.Retire(directory, "checkpoint.discarded.json");
-        foreach (string child in new[] { "media", "mount", "scratch", "setup", "compress" }) PathSafety.DeleteOwnedDirectory(Path.Combine(directory, child), directory);
+        foreach (string child in new[] { "media", "mount", "scratch", "setup", "compress", "updates" }) PathSafety.DeleteOwnedDirectory(Path.Combine(directory, child), directory);
         DeleteWorkingWim(directory);
         File.WriteAllText(jobFile, JsonSerializer.Serialize(state with { Status = "recovered", Stage = "Discarded working copy" }, JsonDefaults.Options));
     }

@@ -150,7 +150,7 @@ internal static class CheckpointStore
             throw new InvalidDataException("The saved media list lacks the boot, setup or answer files.");
 
         var compressedImage = checkpoint.CompressedImage;
-        // The compressed file name must follow the recorded compression, for example Maximum needs
+        // The compressed file name must follow the recorded compression, for example Recovery needs
         // sources\install.esd. It must also be one of the staged media files.
         if (checkpoint.Phase == "compressed")
         {
@@ -174,10 +174,10 @@ internal static class CheckpointStore
     }
 
     /// <summary>
-    /// Only Maximum maps to .esd; every other value maps to .wim.
+    /// Only Recovery maps to .esd, the format /Compress:recovery writes; every other value maps to .wim.
     /// </summary>
     public static string CompressedRelativePath(Compression compression) =>
-        compression == Compression.Maximum ? @"sources\install.esd" : @"sources\install.wim";
+        compression == Compression.Recovery ? @"sources\install.esd" : @"sources\install.wim";
 
     /// <summary>The checkpoint names the exact recipe digest, so a stale recipe file is harmless.</summary>
     public static void Delete(string jobDirectory)
