@@ -411,7 +411,6 @@ public sealed partial class MainWindow : Window
         UpdateModePresentation();
         FilterOptions();
         UpdateCounts();
-        UpdatePackageButtons();
     }
 
     /// <summary>
