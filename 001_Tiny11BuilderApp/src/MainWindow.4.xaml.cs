@@ -21,7 +21,7 @@ public sealed partial class MainWindow : Window
     private TextBlock SupportPurpose;
     private InfoBar SupportError;
     /// <summary>
-    /// KofiLink, SponsorsLink and two unnamed link buttons all route to OnSupportDestination, which
+    /// KofiLink, SponsorsLink and two unnamed link buttons all route to OpenSupportLink, which
     /// must tell the destinations apart by sender.
     /// </summary>
     private HyperlinkButton KofiLink;
@@ -180,13 +180,13 @@ public sealed partial class MainWindow : Window
         SupportError = new InfoBar();
 
         var firstSupportDestination = new HyperlinkButton();
-        firstSupportDestination.Click += OnSupportDestination;
+        firstSupportDestination.Click += OpenSupportLink;
         var secondSupportDestination = new HyperlinkButton();
-        secondSupportDestination.Click += OnSupportDestination;
+        secondSupportDestination.Click += OpenSupportLink;
         KofiLink = new HyperlinkButton();
-        KofiLink.Click += OnSupportDestination;
+        KofiLink.Click += OpenSupportLink;
         SponsorsLink = new HyperlinkButton();
-        SponsorsLink.Click += OnSupportDestination;
+        SponsorsLink.Click += OpenSupportLink;
 
         SidebarScroller = new ScrollViewer();
         BusyBar = new ProgressBar();
@@ -449,7 +449,7 @@ public sealed partial class MainWindow : Window
         NextButton.Content = Row(ActionLabel, ActionArrow);
         var actions = Row(BackButton, CancelButton, ResumeRunButton, NextButton);
         Place(actions, 0, 1);
-        Fill(ActionArea, Stack(NavigationHint, BusyText), actions);
+        Fill(ActionArea, Stack(NavigationHint, BusyText, CancelHint), actions);
         var page = Tracks(new Grid(), 3, 1);
         page.RowDefinitions[0].Height = GridLength.Auto;
         page.RowDefinitions[2].Height = GridLength.Auto;
@@ -464,9 +464,9 @@ public sealed partial class MainWindow : Window
         // Welcome: the three mode cards, whose Tags name the BuildMode each one starts.
         WelcomeTitle.FontSize = 28;
         Translated(WelcomeTitle, "Text=Welcome.Title");
-        ModeCard(RegularModeCard, BuildMode.Tiny11, "Welcome.Tiny11", "Welcome.Tiny11Description");
-        ModeCard(CoreModeCard, BuildMode.Tiny11Core, "Welcome.Core", "Welcome.CoreDescription");
-        ModeCard(CustomModeCard, BuildMode.Custom, "Welcome.Custom", "Welcome.CustomDescription");
+        ModeCard(RegularModeCard, BuildMode.Tiny11, "Mode.Tiny11", "Welcome.Tiny11Description");
+        ModeCard(CoreModeCard, BuildMode.Tiny11Core, "Mode.Tiny11Core", "Welcome.CoreDescription");
+        ModeCard(CustomModeCard, BuildMode.Custom, "Mode.Custom", "Welcome.CustomDescription");
         Fill(Tracks(ModeCards, 3, 3), RegularModeCard, CoreModeCard, CustomModeCard);
         var welcomeIntro = HintText("Welcome.Intro");
         Tracks(WelcomePanel, 3, 1);
@@ -479,7 +479,7 @@ public sealed partial class MainWindow : Window
 
         // Source: the download card and the local media card, which ArrangeSourceCards places.
         Translated(downloadLatestButton, "Content=Source.DownloadLatest");
-        Translated(DownloadUrlBox, "Header=Source.DownloadUrl;PlaceholderText=Source.DownloadUrlPlaceholder");
+        Translated(DownloadUrlBox, "Header=Source.DownloadUrl");
         Translated(PublishedHashBox, "Header=Source.PublishedHash;PlaceholderText=Source.PublishedHashPlaceholder");
         Translated(downloadButton, "Content=Source.Download");
         DownloadBar.Maximum = 100;
@@ -633,7 +633,6 @@ public sealed partial class MainWindow : Window
         Fill(ReviewPanel, Heading("Review.Title"), ReviewCards, ReviewText, Row(saveRecipeButton, loadRecipeButton));
 
         // Build: heading, progress, stages, the result and the technical log.
-        BuildGlyph.Glyph = "\uE7C5";
         BuildGlyph.FontSize = 28;
         BuildHeading.FontSize = 28;
         BuildDescription.Style = (Style)Application.Current.Resources["Hint"];
@@ -679,7 +678,6 @@ public sealed partial class MainWindow : Window
         Translated(openOutputFolderButton, "Content=Result.OpenFolder");
         Translated(openLogsButton, "Content=Common.OpenLogs");
         Translated(resultSupportLink, "Content=Support.Open");
-        ResultPanel.Visibility = Visibility.Collapsed;
         ResultPanel.Child = Stack(Label("Result.Title", 18), ResultWarnings, ResultPath, ResultHash, ResultMetrics,
             Row(openOutputFolderButton, openLogsButton), resultSupportLink);
         CardLook(ResultPanel);
@@ -695,7 +693,7 @@ public sealed partial class MainWindow : Window
         BuildDetails.Content = BuildLog;
         Fill(BuildPanel, Row(BuildGlyph, BuildActivity, BuildHeading), BuildDescription,
             Pair(OverallStep, BuildPercent), OverallBar, Pair(CurrentStage, CurrentPercent), BuildBar,
-            CurrentMessage, CancelHint, HistoryCount, BuildStages, ResultPanel, BuildDetails);
+            CurrentMessage, HistoryCount, BuildStages, ResultPanel, BuildDetails);
         foreach (var panel in new StackPanel[] { SourcePanel, CleanupPanel, SettingsPanel, ReviewPanel, BuildPanel })
             panel.Spacing = 16;
 
@@ -711,6 +709,9 @@ public sealed partial class MainWindow : Window
         SupportError.Severity = InfoBarSeverity.Error;
         Translated(SupportDialog, "Title=Support.Title;CloseButtonText=Common.Close");
         SupportDialog.Content = Stack(SupportPurpose, SponsorsLink, KofiLink, firstSupportDestination, secondSupportDestination, SupportError);
+
+        // The build page starts in its waiting state, with no result shown.
+        ResetBuildPage();
     }
 
     /// <summary>
@@ -796,7 +797,7 @@ public sealed partial class MainWindow : Window
     }
 
     /// <summary>
-    /// The Tag is the SupportDestination name that the support link handlers read.
+    /// The Tag is the SupportDestination name that OpenSupportLink reads.
     /// </summary>
     static void SupportLink(HyperlinkButton link, SupportDestination destination, string key)
     {

@@ -32,11 +32,13 @@ public class EnglishCatalogTests
         keys.UnionWith(CleanupCatalog.Options.SelectMany(o => new[] { $"Option.{o.Id}.Title", $"Option.{o.Id}.Description" }));
         keys.UnionWith(Enum.GetNames<ImageItemKind>().Select(kind => "Kind." + kind));
 
-        Assert.Empty(keys.Where(key => !english.Contains(key)).Order());
-        Assert.Empty(keys.Where(key => english.Contains(key)).Select(key =>
+        string[] missing = [.. keys.Where(key => !english.Contains(key)).Order()];
+        Assert.True(missing.Length == 0, "Missing from en.json: " + string.Join(", ", missing));
+        string[] mismatched = [.. keys.Where(key => english.Contains(key)).Select(key =>
                 (Key: key, Expected: Placeholders(english.Get(key)), Passed: formatted[key].DefaultIfEmpty(0).ToArray()))
             .Where(use => use.Passed.Any(count => count != use.Expected))
-            .Select(use => $"{use.Key}: text has {use.Expected}, callers pass {string.Join("/", use.Passed)}"));
+            .Select(use => $"{use.Key}: text has {use.Expected}, callers pass {string.Join("/", use.Passed)}")];
+        Assert.True(mismatched.Length == 0, "Placeholders differ: " + string.Join("; ", mismatched));
     }
 
     static IEnumerable<string> AppSources()
