@@ -485,6 +485,8 @@ public sealed partial class MainWindow : Window
         if (!await ShowInteractiveDialogAsync(UiText.Get("Resume.ConfirmTitle"), ResumeSupport.Describe(saved), UiText.Get("Resume.Start"))) return;
         await RunOperation(OperationKind.Resume, async token =>
         {
+            // A build finished earlier no longer describes the page once another run starts.
+            completed = false;
             GoStep(5);
             ResetBuildPage();
             UpdateBuildDescription(saved);
