@@ -39,7 +39,7 @@ public sealed class OscdimgAcquirer
             var log = Path.Combine(toolsDirectory, "adksetup.log");
             status.Report("Downloading the Windows ADK installer from Microsoft…");
             await File.WriteAllBytesAsync(setup, await DownloadAsync(status, token).ConfigureAwait(false), token).ConfigureAwait(false);
-            // The installer runs only once its Microsoft signature is confirmed.
+            // The installer runs only once it is checked like any tool: a full path to adksetup.exe without reparse points.
             validate(setup, "adksetup.exe");
             status.Report("Installing the Windows ADK Deployment Tools (oscdimg)…");
             var result = await runner.RunAsync(setup, ["/quiet", "/norestart", "/ceip", "off",

@@ -1,8 +1,8 @@
 namespace Tiny11Builder.Core;
 
 /// <summary>
-/// Compares what stays the same across an export: size and description change, the edition,
-/// build and architecture do not.
+/// Compares what stays the same across an export and servicing: size, description and the revision
+/// (an integrated update raises it) change, the edition, build and architecture do not.
 /// </summary>
 internal static class WindowsImageIdentity
 {
@@ -10,5 +10,5 @@ internal static class WindowsImageIdentity
         actual.Edition.Equals(expected.Edition, StringComparison.OrdinalIgnoreCase)
         && actual.Architecture.Equals(expected.Architecture, StringComparison.OrdinalIgnoreCase)
         && actual.Installation.Equals(expected.Installation, StringComparison.OrdinalIgnoreCase)
-        && actual.Version == expected.Version;
+        && actual.Version.ToString(3) == expected.Version.ToString(3);
 }

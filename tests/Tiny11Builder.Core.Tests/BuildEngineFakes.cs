@@ -46,9 +46,10 @@ internal sealed class FakeWindows(string dism, string oscdimg) : IProcessRunner,
         switch (verb)
         {
             case "/Get-WimInfo":
+                // A committed image reports the revision that its integrated update raised.
                 if (!File.Exists(Arg("/WimFile"))) return Task.FromResult(new ProcessResult(2, "Error: 2"));
                 text = a.Any(x => x.StartsWith("/Index:")) ? "Name : Windows 11 Pro\nDescription : Windows 11 Pro\nSize : 16,123,456 bytes\nArchitecture : x64\n" +
-                    "Version : 10.0.26100\nServicePack Build : 1742\nEdition : Professional\nInstallation : Client\n" : "Index : 1\nName : Windows 11 Pro\n";
+                    "Version : 10.0.26100\nServicePack Build : " + (File.ReadAllText(Arg("/WimFile")).Contains("serviced") ? 2000 : 1742) + "\nEdition : Professional\nInstallation : Client\n" : "Index : 1\nName : Windows 11 Pro\n";
                 break;
             case "/Export-Image":
                 uint flags = Arg("/Compress") switch { "max" => 0x40000u, "fast" => 0x20000u, "recovery" => 0x80000u, _ => 0u };
