@@ -119,4 +119,23 @@ public sealed class BuildEngineTests : IDisposable
         Assert.True(File.Exists(Path.Combine(recipe.WorkspacePath, "mount-optimization.json")));
         Assert.Contains("\"UsedOptimizedMount\": false", File.ReadAllText(result.ReportPath));
     }
+
+    [Fact]
+    public async Task InspectListsTheEditionsOfTheSource()
+    {
+        IReadOnlyList<WindowsImage> images = await Engine().InspectAsync(recipe.SourcePath, recipe.DismPath, CancellationToken.None);
+
+        Assert.Equal("Windows 11 Pro | 1 | 26100.1742", string.Join(" | ", images.Select(image => $"{image.Name} | {image.Index} | {image.Version.Build}.{image.Version.Revision}")));
+    }
+
+    [Fact]
+    public async Task InventoryListsTheMountedImageAndDiscardsItUnchanged()
+    {
+        IReadOnlyList<ImageInventoryItem> items = await Engine().InventoryAsync(recipe, null, CancellationToken.None);
+
+        Assert.Contains(items, item => item.Kind == ImageItemKind.Feature && item.Identity == "Recall");
+        Assert.Contains(items, item => item.Kind == ImageItemKind.Service && item.Identity == "DiagTrack" && item.Protected);
+        Assert.Empty(fake.Mounts);
+        Assert.DoesNotContain(fake.Calls, call => call.Contains("/Commit"));
+    }
 }
