@@ -267,6 +267,7 @@ public sealed partial class MainWindow : Window
         ActionArrow.Visibility = step < 5 ? Visibility.Visible : Visibility.Collapsed;
         NavigationHint.Text = step == 1 && image?.IsSupported != true ? UiText.Get("Navigation.InspectFirst") : "";
         ResumeButton.IsEnabled = RecoverButton.IsEnabled = !busy;
+        ExportInventoryButton.IsEnabled = !busy && inventory.Count > 0;
         UpdatePackageButtons();
     }
 
