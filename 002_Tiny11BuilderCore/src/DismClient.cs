@@ -116,7 +116,8 @@ public sealed class DismClient(string executable, IProcessRunner runner, Action<
     /// <summary>
     /// Execute one unattended, no-restart removal transaction for many exact identities.
     /// The trusted effect comes from a second verification read: every requested name
-    /// after a successful DISM call must be exactly absent. A mixed result throws.
+    /// after a successful DISM call must be absent, or its removal deferred ("Uninstall Pending")
+    /// until first boot. Any other state throws.
     /// </summary>
     public async Task<BatchRemovalResult> RemoveCapabilitiesAsync(string mount, IReadOnlyList<string> capabilityNames, CancellationToken token)
     {

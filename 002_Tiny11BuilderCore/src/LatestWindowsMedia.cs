@@ -72,7 +72,7 @@ public sealed class LatestWindowsMedia(HttpClient client)
             foreach (var sku in skus)
                 if (Named(sku, current.EnglishName)) return sku;
         foreach (var sku in skus)
-            if (Named(sku, "English (United States)")) return sku;
+            if (Named(sku, "English")) return sku;
         return null;
     }
 

@@ -55,7 +55,7 @@ public static class ToolLocator
 
     /// <summary>
     /// The ADK DISM when it is installed, valid and newer than the system DISM, otherwise the system
-    /// DISM; null when neither exists. Every installed DISM that is not used is reported with
+    /// DISM; null when neither exists. An installed DISM that fails validation is reported with
     /// "Skipped installed DISM", which the app matches.
     /// </summary>
     public static string? FindDism(Action<string> diagnostic)
@@ -73,7 +73,7 @@ public static class ToolLocator
                     diagnostic($"Using installed DISM {FileVersion(installed)}: {installed}");
                     return installed;
                 }
-                diagnostic($"Skipped installed DISM {FileVersion(installed)} ({installed}): it is not newer than the system DISM {FileVersion(system)}.");
+                diagnostic($"Installed DISM {FileVersion(installed)} ({installed}) is not newer than the system DISM {FileVersion(system)}.");
             }
             catch (Exception error) when (error is IOException or InvalidDataException or UnauthorizedAccessException)
             {

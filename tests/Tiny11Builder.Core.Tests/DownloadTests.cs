@@ -53,7 +53,8 @@ public sealed class DownloadTests : IDisposable
             return Text("""
                 <select id="product-edition"><option value="" selected="selected">Select Download</option>
                 <option value="2935">Windows 11 (older)</option><option value="3262">Windows 11 (multi-edition ISO for x64 devices)</option></select>
-                <table><tr><td>English 64-bit</td><td>0000000000000000000000000000000000000000000000000000000000000000</td></tr>
+                <table><tr><td>English 64-bit</td><td>2222222222222222222222222222222222222222222222222222222222222222</td></tr>
+                <tr><td>English International 64-bit</td><td>3333333333333333333333333333333333333333333333333333333333333333</td></tr>
                 <tr><td>French 64-bit</td><td>
             """ + IsoHash.ToLowerInvariant() + """
                 </td></tr><tr><td>Chinese Simplified 64-bit</td><td>1111111111111111111111111111111111111111111111111111111111111111</td></tr></table>
@@ -62,7 +63,8 @@ public sealed class DownloadTests : IDisposable
         if (uri.AbsolutePath.EndsWith("/getskuinformationbyproductedition"))
         {
             Assert.Contains("ProductEditionId=3262", query);
-            return Text("""{"Skus":[{"Id":"1","Language":"English (United States)","ProductDisplayName":"Windows 11"},""" +
+            return Text("""{"Skus":[{"Id":"4","Language":"English International","LocalizedLanguage":"English (United Kingdom)"},""" +
+                """{"Id":"1","Language":"English","LocalizedLanguage":"English (United States)","ProductDisplayName":"Windows 11"},""" +
                 """{"Id":"2","Language":"French","ProductDisplayName":"Windows 11"},{"Id":"3","Language":"Chinese (Simplified)","ProductDisplayName":"Windows 11"}]}""");
         }
         if (uri.AbsolutePath.EndsWith("/GetProductDownloadLinksBySku"))
@@ -94,7 +96,7 @@ public sealed class DownloadTests : IDisposable
 
     [Theory]
     [InlineData("zh-CN", "Chinese (Simplified)", "1111111111111111111111111111111111111111111111111111111111111111")]
-    [InlineData("de-DE", "English (United States)", null)]
+    [InlineData("ga-IE", "English", "2222222222222222222222222222222222222222222222222222222222222222")]
     public async Task TheNearestLanguageIsChosenWithItsOwnPublishedHash(string culture, string language, string? hash)
     {
         using var http = new HttpClient(Microsoft());
