@@ -269,7 +269,6 @@ public sealed partial class MainWindow : Window
             ? Visibility.Visible : Visibility.Collapsed;
         RecipeLimitText.Text = recipeIsoSizeLimit is { } limitBytes
             ? UiText.Format("CustomMedia.ReviewLimit", limitBytes) : "";
-        ExportInventoryButton.IsEnabled = !busy && inventory.Count > 0;
         UpdateNavigation();
     }
 
