@@ -109,9 +109,12 @@ internal sealed class BuildOperationTracker
     }
     public void Plan(string id, string stage, string title)
     {
-        // Add throws on a duplicate id, so callers check ContainsKey before planning.
-        operations.Add(id, new Operation(stage, title));
-        Publish(id, BuildOperationState.Pending, null);
+        lock (gate)
+        {
+            // Add throws on a duplicate id, so callers check ContainsKey before planning.
+            operations.Add(id, new Operation(stage, title));
+            Publish(id, BuildOperationState.Pending, null);
+        }
     }
 
     public void BeginStage(string stage, string title)
@@ -361,24 +364,27 @@ internal sealed class BuildOperationTracker
 
     private void Publish(string id, BuildOperationState state, string? detail = null)
     {
-        // Throws for an id that was never planned, which is why every caller plans first.
-        var operation = operations[id];
-        if (state == BuildOperationState.Running)
+        lock (gate)
         {
-            started[id] = clock.ElapsedTicks;
+            // Throws for an id that was never planned, which is why every caller plans first.
+            var operation = operations[id];
+            if (state == BuildOperationState.Running)
+            {
+                started[id] = clock.ElapsedTicks;
+            }
+            else if (state is BuildOperationState.Completed or BuildOperationState.Failed or BuildOperationState.Cancelled or BuildOperationState.Skipped &&
+                started.TryGetValue(id, out var begun))
+            {
+                // Durations are recorded only for ids that were marked Running in this tracker. An
+                // operation that is planned and then skipped, or one brought in by Restore, keeps its
+                // old duration or none. A difference of 2 × Stopwatch.Frequency ticks gives 2000 ms.
+                durations[id] = (clock.ElapsedTicks - begun) * 1000.0 /
+                    Stopwatch.Frequency;
+            }
+            // Detail is replaced, not merged, so publishing with null clears the earlier detail.
+            operations[id] = operation with { State = state, Detail = detail };
+            progress?.Report(new BuildProgress(operation.Stage, operation.Title, null, id, state, detail));
         }
-        else if (state is BuildOperationState.Completed or BuildOperationState.Failed or BuildOperationState.Cancelled or BuildOperationState.Skipped &&
-            started.TryGetValue(id, out var begun))
-        {
-            // Durations are recorded only for ids that were marked Running in this tracker. An
-            // operation that is planned and then skipped, or one brought in by Restore, keeps its
-            // old duration or none. A difference of 2 × Stopwatch.Frequency ticks gives 2000 ms.
-            durations[id] = (clock.ElapsedTicks - begun) * 1000.0 /
-                Stopwatch.Frequency;
-        }
-        // Detail is replaced, not merged, so publishing with null clears the earlier detail.
-        operations[id] = operation with { State = state, Detail = detail };
-        progress?.Report(new BuildProgress(operation.Stage, operation.Title, null, id, state, detail));
     }
 
     private sealed record Operation(string Stage, string Title, BuildOperationState State = BuildOperationState.Pending, string? Detail = null);

@@ -49,10 +49,10 @@ public sealed class ImageOperations : IImageOperations
         // The scratch folder sits beside the mount, inside the job folder, and gets a fresh name
         // on every call.
         var hive = Path.Combine(parent, "inventory-hive-" + Guid.NewGuid().ToString("N"));
-        Directory.CreateDirectory(hive);
         var systemHive = Path.Combine(hive, "SYSTEM");
         var offlineSystemHive = Path.Combine(mount, @"Windows\System32\config\SYSTEM");
         ImageFileAccess.ValidateFile(offlineSystemHive);
+        Directory.CreateDirectory(hive);
         try
         {
             // The .LOG1 and .LOG2 files are copied with the hive when present, so the copy loads

@@ -138,4 +138,16 @@ public sealed class BuildEngineTests : IDisposable
         Assert.Empty(fake.Mounts);
         Assert.DoesNotContain(fake.Calls, call => call.Contains("/Commit"));
     }
+
+    [Fact]
+    public async Task ToolOutputOnAnotherThreadLosesNoOperationTheBuildPlans()
+    {
+        BuildOperationTracker tracking = new(null, _ => { });
+        using Barrier start = new(2);
+        await Task.WhenAll(
+            Task.Run(() => { start.SignalAndWait(); for (int i = 0; i < 20000; i++) tracking.Output("Plan payload: " + i); }),
+            Task.Run(() => { start.SignalAndWait(); for (int i = 0; i < 20000; i++) tracking.Plan("stage:" + i, "Apply", "Stage " + i); }));
+
+        Assert.Equal(40000, tracking.Snapshot.Count);
+    }
 }
