@@ -44,8 +44,8 @@ public class EnglishCatalogTests
     static IEnumerable<string> AppSources()
     {
         var directory = new DirectoryInfo(AppContext.BaseDirectory);
-        while (!Directory.Exists(Path.Combine(directory.FullName, "001_Tiny11BuilderApp"))) directory = directory.Parent!;
-        return Directory.EnumerateFiles(Path.Combine(directory.FullName, "001_Tiny11BuilderApp"), "*.cs", SearchOption.AllDirectories)
+        while (!Directory.Exists(Path.Combine(directory.FullName, "Tiny11Builder.App"))) directory = directory.Parent!;
+        return Directory.EnumerateFiles(Path.Combine(directory.FullName, "Tiny11Builder.App"), "*.cs", SearchOption.AllDirectories)
             .Where(path => !path.Split(Path.DirectorySeparatorChar).Any(part => part is "obj" or "bin"));
     }
 
