@@ -297,7 +297,7 @@ public sealed class BuildEngine(IProcessRunner runner, IMediaSourceFactory media
                 new DismExecutionSettings(scratch, Path.Combine(directory, "dism.log"), execution.OptimizedMount)),
             EfiRelative = @"efi\microsoft\boot\efisys.bin", Staging = Path.Combine(directory, "media"), Mount = Path.Combine(directory, "mount"),
             WorkingWim = Path.Combine(directory, "working.wim"), TemporaryIso = Path.Combine(directory, "output.iso"),
-            ReportPath = Path.Combine(directory, "report.json"), Scratch = scratch, Elapsed = uninterruptedActiveTime
+            ReportPath = Path.Combine(directory, "report.json"), Scratch = scratch, ActiveTime = uninterruptedActiveTime
         };
         try
         {
@@ -320,7 +320,7 @@ public sealed class BuildEngine(IProcessRunner runner, IMediaSourceFactory media
 
             s.Stage("Export edition", "Exporting the selected edition into a working image.", token);
             await s.Dism.RunAsync(token, "/Export-Image", "/SourceImageFile:" + sourceWim, $"/SourceIndex:{recipe.ImageIndex}", "/DestinationImageFile:" + s.WorkingWim,
-                execution.WorkingCompression(InstallationMedia.WorkingCompression(sourceWim)), "/CheckIntegrity").ConfigureAwait(false);
+                execution.WorkingCompression(InstallationMedia.SourceCompression(sourceWim)), "/CheckIntegrity").ConfigureAwait(false);
             Digest.RequireCompleteWim(s.WorkingWim, "The exported working image");
             IReadOnlyList<WindowsImage> exported = await s.Dism.GetImagesAsync(s.WorkingWim, token).ConfigureAwait(false);
             RequireSameImage(exported, image, "The exported working image");
@@ -524,7 +524,7 @@ public sealed class BuildEngine(IProcessRunner runner, IMediaSourceFactory media
             imageOperations.TrimCore(s.Mount, s.Image.Architecture, s.Log, token, recipe.TurboMode);
 
         if (Enter(s, "Redundant data", "Removing redundant data from the image.", recipe.RemoveRedundantData ? null : "Redundant data removal was not chosen.", token))
-            s.Cleanup = imageOperations.CleanRedundantData(s.Mount, s.Log, token);
+            s.RedundantData = imageOperations.CleanRedundantData(s.Mount, s.Log, token);
     }
 
     // Finishes a build from its saved progress after a stop or crash. The frozen settings must match the job's recipe; the output file, tools,
@@ -581,13 +581,13 @@ public sealed class BuildEngine(IProcessRunner runner, IMediaSourceFactory media
                 Execution = checkpoint.Report.Execution, Image = checkpoint.Image,
                 EfiRelative = checkpoint.EfiBootImage, Staging = Path.Combine(directory, "media"), Mount = mount,
                 WorkingWim = Path.Combine(directory, "working.wim"), TemporaryIso = Path.Combine(directory, "output.iso"),
-                ReportPath = Path.Combine(directory, "report.json"), Scratch = scratch, Elapsed = uninterruptedActiveTime,
+                ReportPath = Path.Combine(directory, "report.json"), Scratch = scratch, ActiveTime = uninterruptedActiveTime,
                 PriorActive = TimeSpan.FromMilliseconds(checkpoint.ActiveMilliseconds), ResumedFrom = checkpoint.Phase,
                 UsedOptimizedMount = checkpoint.Report.UsedOptimizedMount,
                 StagingResult = checkpoint.Report.SetupMedia,
                 BootImageBytesBefore = checkpoint.Report.BootImageBytesBefore,
                 BootImageBytesAfter = checkpoint.Report.BootImageBytesAfter,
-                Cleanup = checkpoint.Report.RedundantData,
+                RedundantData = checkpoint.Report.RedundantData,
                 Checkpoint = checkpoint,
                 SetupPending = verified.SetupPending,
                 CompressPending = checkpoint.Phase == "committed",
@@ -625,11 +625,11 @@ public sealed class BuildEngine(IProcessRunner runner, IMediaSourceFactory media
                 {
                     // A crash between the move and the checkpoint: the verified staged boot.wim IS the finished edit.
                     session.Log("The edited Windows Setup image was already in place; recording that.");
-                    string bootWim0 = Path.Combine(session.Staging, "sources\\boot.wim");
+                    string bootWim = Path.Combine(session.Staging, "sources\\boot.wim");
                     UpdateCheckpoint(session, saved => saved with
                     {
                         SetupState = "applied",
-                        StagedMedia = ReplaceEntry(saved.StagedMedia, new(@"sources\boot.wim", new FileInfo(bootWim0).Length, saved.EditedBootSha256))
+                        StagedMedia = ReplaceEntry(saved.StagedMedia, new(@"sources\boot.wim", new FileInfo(bootWim).Length, saved.EditedBootSha256))
                     });
                 }
                 return await RunTailAsync(session, token).ConfigureAwait(false);
@@ -666,8 +666,8 @@ public sealed class BuildEngine(IProcessRunner runner, IMediaSourceFactory media
         // The "is" pattern binds to SetupState alone, so this is a compressed checkpoint whose
         // Setup edit was still "pending" or "replacing". That state is accepted only when the
         // requested recipe needs the legacy installer.
-        bool setupPending = !committed && checkpoint.SetupState is "pending" or "replacing";
-        if (setupPending && !SetupInstaller.RequiresLegacy(requested))
+        bool setupUnfinished = !committed && checkpoint.SetupState is "pending" or "replacing";
+        if (setupUnfinished && !SetupInstaller.RequiresLegacy(requested))
             throw new InvalidDataException("The saved progress is inconsistent: the image is compressed but Setup was never finished.");
         string recipePath = Path.Combine(directory, "recipe.json");
         PathSafety.RejectReparsePoints(recipePath);
@@ -702,7 +702,7 @@ public sealed class BuildEngine(IProcessRunner runner, IMediaSourceFactory media
         // The Setup state must agree with whether the recipe needs a boot edit. One mismatch is
         // accepted: the recipe needs only the legacy installer, has no hardware-bypass, the
         // checkpoint says "not-required" and the report has no legacy installer enabled yet. That
-        // case is then made pending by the last clause of setupPending2.
+        // case is then made pending by the last clause of setupPending.
         if (SetupInstaller.RequiresBootEdit(original) != (checkpoint.SetupState != "not-required") &&
             (!SetupInstaller.RequiresLegacy(original) || original.SelectedOptions.Contains("hardware-bypass") ||
              checkpoint.SetupState != "not-required" || checkpoint.Report.LegacyInstallerEnabled))
@@ -792,13 +792,13 @@ public sealed class BuildEngine(IProcessRunner runner, IMediaSourceFactory media
             Digest.RequireCompleteWim(compressedFile, "The saved compressed installation image");
             RequireSameImage(await dism.GetImagesAsync(compressedFile, token).ConfigureAwait(false), checkpoint.Image, "The saved compressed installation image");
         }
-        bool alternatePermitted = checkpoint.SetupState == "replacing" &&
+        bool setupAlreadyApplied = checkpoint.SetupState == "replacing" &&
             matchedAlternate.Contains(@"sources\boot.wim", StringComparer.OrdinalIgnoreCase);
         // Setup runs again in three cases: it never started, it was "replacing" but the staged
         // boot.wim did not match the edited hash, or the recipe needs the legacy installer and the
         // saved report does not show it enabled.
-        bool setupPending2 = checkpoint.SetupState is "pending" || (checkpoint.SetupState == "replacing" && !alternatePermitted) || (SetupInstaller.RequiresLegacy(original) && !checkpoint.Report.LegacyInstallerEnabled);
-        return new(checkpoint, setupPending2, alternatePermitted, staleSetupMount, staleHiveJournals);
+        bool setupPending = checkpoint.SetupState is "pending" || (checkpoint.SetupState == "replacing" && !setupAlreadyApplied) || (SetupInstaller.RequiresLegacy(original) && !checkpoint.Report.LegacyInstallerEnabled);
+        return new(checkpoint, setupPending, setupAlreadyApplied, staleSetupMount, staleHiveJournals);
     }
 
     /// <summary>
@@ -947,7 +947,7 @@ public sealed class BuildEngine(IProcessRunner runner, IMediaSourceFactory media
                 UsedOptimizedMount = s.UsedOptimizedMount,
                 Execution = s.Execution,
                 SetupMedia = s.StagingResult,
-                RedundantData = s.Cleanup,
+                RedundantData = s.RedundantData,
                 Features = [.. s.Features],
                 Capabilities = [.. s.Capabilities],
                 Warnings = s.WarningSnapshot(),
@@ -1328,8 +1328,8 @@ public sealed class BuildEngine(IProcessRunner runner, IMediaSourceFactory media
                 s.Execution,
                 UsedOptimizedMount = s.UsedOptimizedMount,
                 SetupMedia = s.StagingResult,
-                RedundantData = s.Cleanup,
-                RemovedDataBytes = s.Cleanup.Sum(item => item.LogicalBytes),
+                RedundantData = s.RedundantData,
+                RemovedDataBytes = s.RedundantData.Sum(item => item.LogicalBytes),
                 Features = s.Features,
                 Capabilities = s.Capabilities,
                 Updates = s.Updates,
@@ -1351,7 +1351,7 @@ public sealed class BuildEngine(IProcessRunner runner, IMediaSourceFactory media
         Step("The stage timings (timings.json) could not be written", () => File.WriteAllText(Path.Combine(s.Job.Directory, "timings.json"), TimingsJson(s)));
         Step("The log could not be flushed", s.Job.Flush);
         return new(recipe.OutputPath, sha, s.ReportPath, s.Job.Directory, s.TotalActive,
-            s.Cleanup.Sum(item => item.LogicalBytes), s.StagingResult?.OmittedBytes ?? 0)
+            s.RedundantData.Sum(item => item.LogicalBytes), s.StagingResult?.OmittedBytes ?? 0)
         { Warnings = s.Warnings.ToArray(), IsoSizeLimitBytes = recipe.IsoSizeLimitBytes };
     }
 
@@ -1554,7 +1554,7 @@ public sealed class BuildEngine(IProcessRunner runner, IMediaSourceFactory media
         public required string TemporaryIso { get; init; }
         public required string ReportPath { get; init; }
         public required string Scratch { get; init; }
-        public required Stopwatch Elapsed { get; init; }
+        public required Stopwatch ActiveTime { get; init; }
         public TimeSpan PriorActive { get; init; }
         public string? ResumedFrom { get; init; }
         public bool UsedOptimizedMount { get; set; }
@@ -1570,7 +1570,7 @@ public sealed class BuildEngine(IProcessRunner runner, IMediaSourceFactory media
         /// </summary>
         public bool CompressPending { get; set; } = true;
         public string StageName { get; set; } = "Prepare";
-        public IReadOnlyList<ImageCleanupResult> Cleanup { get; set; } = [];
+        public IReadOnlyList<ImageCleanupResult> RedundantData { get; set; } = [];
         public List<UpdatePackageResult> Updates { get; } = [];
         public IReadOnlyList<ImageInventoryItem> UpdatePackageStates { get; set; } = [];
         public List<FeatureRemovalVerification> Features { get; } = [];
@@ -1580,7 +1580,7 @@ public sealed class BuildEngine(IProcessRunner runner, IMediaSourceFactory media
         /// <summary>
         /// Earlier runs plus this one, e.g. 40 saved minutes + 5 running minutes = 45.
         /// </summary>
-        public TimeSpan TotalActive => PriorActive + Elapsed.Elapsed;
+        public TimeSpan TotalActive => PriorActive + ActiveTime.Elapsed;
 
         public void Log(string text) => Tracking.Output(text);
 

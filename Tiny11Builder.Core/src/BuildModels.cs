@@ -78,7 +78,7 @@ public sealed record BuildRecipe
              (Mode is { } preset && preset != BuildMode.Custom)))
             throw new InvalidDataException(
                 "Custom ISO size limits must be between 64 MB and 4 GB (decimal bytes).");
-        if (ShrinkBootImage && Mode is { } preset2 && preset2 != BuildMode.Custom)
+        if (ShrinkBootImage && Mode is { } shrinkMode && shrinkMode != BuildMode.Custom)
             throw new InvalidDataException("Shrinking boot.wim is a Custom option.");
         // Cleanup ids must be unique under case-sensitive comparison. The null check must come
         // before the loop over SelectedOptions.

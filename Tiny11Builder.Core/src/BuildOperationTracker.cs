@@ -271,11 +271,11 @@ internal sealed class BuildOperationTracker
     {
         // Every line is logged, even when no operation is open or the line is blank.
         log(text);
-        foreach (var (MessagePrefix, State) in PayloadMessages)
+        foreach (var (prefix, state) in PayloadMessages)
         {
-            if (text.StartsWith(MessagePrefix, StringComparison.Ordinal))
+            if (text.StartsWith(prefix, StringComparison.Ordinal))
             {
-                var payload = text[MessagePrefix.Length..];
+                var payload = text[prefix.Length..];
                 var id = "payload:" + payload;
                 if (!operations.ContainsKey(id))
                 {
@@ -283,17 +283,17 @@ internal sealed class BuildOperationTracker
                     // current.
                     Plan(id, Stage, "Remove payload: " + payload);
                 }
-                if (State != BuildOperationState.Pending)
+                if (state != BuildOperationState.Pending)
                 {
-                    Publish(id, State);
+                    Publish(id, state);
                 }
-                if (State == BuildOperationState.Running)
+                if (state == BuildOperationState.Running)
                 {
                     currentPercent = null;
                 }
                 // Any payload message other than "Removing" clears the current item, so later
                 // output is charged to the open stage, not to a payload that has finished.
-                itemId = State == BuildOperationState.Running ? id : null;
+                itemId = state == BuildOperationState.Running ? id : null;
                 return;
             }
         }

@@ -148,9 +148,9 @@ internal static class MediaManifest
         if (unexpected is not null)
             throw new InvalidDataException("The saved media contains an unexpected file: " + unexpected);
 
-        var missing = present.ToHashSet(StringComparer.OrdinalIgnoreCase);
+        var presentSet = present.ToHashSet(StringComparer.OrdinalIgnoreCase);
         // An expected entry whose path is not among the present files is missing.
-        var missingEntry = expected.FirstOrDefault(entry => !missing.Contains(entry.RelativePath));
+        var missingEntry = expected.FirstOrDefault(entry => !presentSet.Contains(entry.RelativePath));
         if (missingEntry is not null)
             throw new InvalidDataException("A saved media file is missing: " + missingEntry.RelativePath);
 

@@ -186,12 +186,12 @@ public sealed class DismClient(string executable, IProcessRunner runner, Action<
             var separator = name == "Version" ? @"[ \t]+:" : @"[ \t]*:";
             // Anchors apply per line, and trailing spaces, tabs and carriage returns are dropped
             // so CRLF output parses. When a label repeats, the last match wins.
-            var all = Regex.Matches(text, @"(?m)^[ \t]*" + Regex.Escape(name) + separator + @"[ \t]*(.*?)[ \t\r]*$");
-            var values = all.Count > 0 ? all[^1] : Match.Empty;
+            var matches = Regex.Matches(text, @"(?m)^[ \t]*" + Regex.Escape(name) + separator + @"[ \t]*(.*?)[ \t\r]*$");
+            var last = matches.Count > 0 ? matches[^1] : Match.Empty;
             // An empty value fails unless allowEmpty is set, which only Description uses.
-            if (!values.Success || (!allowEmpty && values.Groups[1].Value.Length <= 0))
+            if (!last.Success || (!allowEmpty && last.Groups[1].Value.Length <= 0))
                 throw new InvalidDataException($"DISM image metadata is missing '{name}'.");
-            return values.Groups[1].Value.Trim();
+            return last.Groups[1].Value.Trim();
         }
         if (!Version.TryParse(Field("Version"), out var version)) throw new InvalidDataException("DISM returned an invalid Windows version.");
         var servicePack = Regex.Match(text, @"(?m)^\s*ServicePack Build\s*:\s*(\d+)\s*$");

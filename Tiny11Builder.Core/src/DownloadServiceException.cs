@@ -5,5 +5,5 @@ public sealed class DownloadServiceException(string message, Exception? inner = 
     /// <summary>
     /// Defaults to Microsoft's Windows 11 download page unless Unavailable sets it.
     /// </summary>
-    public string OfficialPage { get; init; } = "https://www.microsoft.com/software-download/windows11";
+    public string OfficialPage { get; init; } = OfficialImageDownloader.DownloadPage;
 }

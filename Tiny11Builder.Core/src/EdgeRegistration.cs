@@ -20,7 +20,7 @@ internal static class EdgeRegistration
         using var software = OfflineRegistry.Load(Path.Combine(mount, @"Windows\System32\config\SOFTWARE"), writable: true);
         // Each entry holds the uninstall subkey name, the folder under Microsoft whose presence
         // blocks deletion, and the DisplayName values accepted for that key.
-        var candidates = new[]
+        var candidates = new (string UninstallKey, string Folder, string[] DisplayNames)[]
         {
             ("Microsoft Edge", "Edge", new[] { "Microsoft Edge" }),
             ("Microsoft Edge Update", "EdgeUpdate", new[] { "Microsoft Edge Update" }),
@@ -41,39 +41,39 @@ internal static class EdgeRegistration
                 continue;
             foreach (var candidate in candidates)
             {
-                if (!parent.GetSubKeyNames().Contains(candidate.Item1, StringComparer.OrdinalIgnoreCase))
+                if (!parent.GetSubKeyNames().Contains(candidate.UninstallKey, StringComparer.OrdinalIgnoreCase))
                     continue;
 
                 var filesRemain = new[] { "Program Files", "Program Files (x86)" }.Any(root =>
-                    ImageFileAccess.Exists(Path.Combine(mount, root, "Microsoft", candidate.Item2)));
+                    ImageFileAccess.Exists(Path.Combine(mount, root, "Microsoft", candidate.Folder)));
                 // WebView also counts its System32 folder as remaining files.
-                if (candidate.Item2 == "EdgeWebView")
+                if (candidate.Folder == "EdgeWebView")
                     filesRemain |= ImageFileAccess.Exists(Path.Combine(mount, @"Windows\System32\Microsoft-Edge-Webview"));
                 if (filesRemain)
                 {
-                    log($"Retained offline uninstall entry because matching files remain: {parentName}\\{candidate.Item1}");
+                    log($"Retained offline uninstall entry because matching files remain: {parentName}\\{candidate.UninstallKey}");
                     continue;
                 }
 
-                using (var existing = parent.OpenSubKey(candidate.Item1)!)
+                using (var existing = parent.OpenSubKey(candidate.UninstallKey)!)
                 {
                     // Deletes only when DisplayName is an accepted name and Publisher is Microsoft
                     // Corporation; a missing value never matches, so the key is kept.
-                    if (!candidate.Item3.Contains(existing.GetValue("DisplayName") as string, StringComparer.OrdinalIgnoreCase)
+                    if (!candidate.DisplayNames.Contains(existing.GetValue("DisplayName") as string, StringComparer.OrdinalIgnoreCase)
                         || !string.Equals(existing.GetValue("Publisher") as string, "Microsoft Corporation", StringComparison.OrdinalIgnoreCase))
                     {
-                        log($"Retained offline uninstall entry with an unexpected identity: {parentName}\\{candidate.Item1}");
+                        log($"Retained offline uninstall entry with an unexpected identity: {parentName}\\{candidate.UninstallKey}");
                         continue;
                     }
                 }
 
                 // The list was opened read-only above, so it is reopened writable for the delete.
                 using var target = OfflineRegistry.OpenWriteKey(software.Root, parentName);
-                OfflineRegistry.DeleteKeyTree(target, candidate.Item1);
+                OfflineRegistry.DeleteKeyTree(target, candidate.UninstallKey);
                 // A key that survives deletion throws instead of being logged as removed.
-                if (target.GetSubKeyNames().Contains(candidate.Item1, StringComparer.OrdinalIgnoreCase))
-                    throw new IOException($"The offline installed-program entry could not be removed: {candidate.Item1}");
-                log($"Removed offline Edge uninstall entry: {parentName}\\{candidate.Item1}");
+                if (target.GetSubKeyNames().Contains(candidate.UninstallKey, StringComparer.OrdinalIgnoreCase))
+                    throw new IOException($"The offline installed-program entry could not be removed: {candidate.UninstallKey}");
+                log($"Removed offline Edge uninstall entry: {parentName}\\{candidate.UninstallKey}");
             }
         }
     }

@@ -62,8 +62,8 @@ public static class FilePayloadCatalog
             if (Directory.Exists(Path.Combine(mount, folder)))
                 items.Add(new ImageInventoryItem(ImageItemKind.FilePayload, folder, "Folder and all children. Direct removal bypasses servicing and can break Windows, input or applications.", true));
 
-        // One=true lists immediate subfolders; false lists immediate files only. Neither recurses.
-        var bounded = new (string Folder, bool One)[]
+        // Subfolders=true lists immediate subfolders; false lists immediate files only. Neither recurses.
+        var bounded = new (string Folder, bool Subfolders)[]
         {
             (@"Windows\System32", false), (@"Windows\System32\drivers", false), (@"Windows\Fonts", false), (@"Windows\SystemResources", false),
             (@"Windows\System32\DriverStore\FileRepository", true), (@"Windows\assembly", true), (@"Windows\WinSxS\Manifests", false)
@@ -76,7 +76,7 @@ public static class FilePayloadCatalog
             // Runs before enumeration, so a root that fails the check throws instead of being
             // listed.
             PathSafety.RejectReparsePoints(root);
-            foreach (var path in source.One ? Directory.EnumerateDirectories(root) : Directory.EnumerateFiles(root))
+            foreach (var path in source.Subfolders ? Directory.EnumerateDirectories(root) : Directory.EnumerateFiles(root))
             {
                 var relative = Path.GetRelativePath(mount, path);
                 if (!IsValidPath(relative))
@@ -84,8 +84,8 @@ public static class FilePayloadCatalog
                 ImageFileAccess.ValidateFile(path);
                 // The logical length can overstate the space freed, since hard-linked files share
                 // data.
-                var size = source.One ? "Folder and all children." : $"Logical file size: {new FileInfo(path).Length:N0} bytes; hard links may share data.";
-                items.Add(new ImageInventoryItem(ImageItemKind.FilePayload, relative, size + " Direct removal can break boot, drivers, rendering, languages or applications.", true));
+                var detail = source.Subfolders ? "Folder and all children." : $"Logical file size: {new FileInfo(path).Length:N0} bytes; hard links may share data.";
+                items.Add(new ImageInventoryItem(ImageItemKind.FilePayload, relative, detail + " Direct removal can break boot, drivers, rendering, languages or applications.", true));
             }
         }
 

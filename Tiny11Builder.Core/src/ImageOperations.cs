@@ -48,11 +48,11 @@ public sealed class ImageOperations : IImageOperations
         var parent = Path.GetDirectoryName(mount)!;
         // The scratch folder sits beside the mount, inside the job folder, and gets a fresh name
         // on every call.
-        var hive = Path.Combine(parent, "inventory-hive-" + Guid.NewGuid().ToString("N"));
-        var systemHive = Path.Combine(hive, "SYSTEM");
+        var scratch = Path.Combine(parent, "inventory-hive-" + Guid.NewGuid().ToString("N"));
+        var systemHive = Path.Combine(scratch, "SYSTEM");
         var offlineSystemHive = Path.Combine(mount, @"Windows\System32\config\SYSTEM");
         ImageFileAccess.ValidateFile(offlineSystemHive);
-        Directory.CreateDirectory(hive);
+        Directory.CreateDirectory(scratch);
         try
         {
             // The .LOG1 and .LOG2 files are copied with the hive when present, so the copy loads
@@ -78,12 +78,12 @@ public sealed class ImageOperations : IImageOperations
             {
                 using var key = services.OpenSubKey(name);
                 // A Start of -1 means the value is missing or not a DWORD.
-                var start = key?.GetValue("Start") is int value ? value : -1;
-                var type = key?.GetValue("Type") is int value2 ? value2 : 0;
+                var start = key?.GetValue("Start") is int startValue ? startValue : -1;
+                var type = key?.GetValue("Type") is int typeValue ? typeValue : 0;
                 items.Add(new ImageInventoryItem(ImageItemKind.Service, name, $"Start={start}; type={type}; {key?.GetValue("DisplayName") ?? name}", Protected: true));
             }
         }
-        finally { PathSafety.DeleteOwnedDirectory(hive, Path.GetDirectoryName(mount)); }
+        finally { PathSafety.DeleteOwnedDirectory(scratch, Path.GetDirectoryName(mount)); }
         // Every listed folder is marked core; Protected does not filter anything.
         foreach (var source in new[] { (Root: @"Windows\SystemApps", Kind: ImageItemKind.SystemApp), (Root: @"Windows\WinSxS", Kind: ImageItemKind.ComponentPayload) })
         {
@@ -121,18 +121,18 @@ public sealed class ImageOperations : IImageOperations
         var root = hive.Root;
         // Every ControlSetNNN is changed, not just the current one, so falling back to another set
         // does not bring a service back.
-        foreach (var selectName in root.GetSubKeyNames().Where(n => Regex.IsMatch(n, @"^ControlSet\d{3}$")))
+        foreach (var controlSetName in root.GetSubKeyNames().Where(n => Regex.IsMatch(n, @"^ControlSet\d{3}$")))
         {
-            using var services = OfflineRegistry.OpenWriteKey(root, selectName + @"\Services");
+            using var services = OfflineRegistry.OpenWriteKey(root, controlSetName + @"\Services");
             foreach (var action in serviceActions)
             {
-                if (!services.GetSubKeyNames().Contains(action.Identity, StringComparer.OrdinalIgnoreCase)) { log("Not present in " + selectName + ": service " + action.Identity); continue; }
+                if (!services.GetSubKeyNames().Contains(action.Identity, StringComparer.OrdinalIgnoreCase)) { log("Not present in " + controlSetName + ": service " + action.Identity); continue; }
                 // Disable sets Start to 4; any other mode deletes the whole service key.
                 if (action.Mode == ExpertActionMode.Disable)
                     using (var current = OfflineRegistry.OpenWriteKey(services, action.Identity))
                         current.SetValue("Start", 4, RegistryValueKind.DWord);
                 else OfflineRegistry.DeleteKeyTree(services, action.Identity);
-                log($"Expert {action.Mode}: {selectName}\\Services\\{action.Identity}. Shared executable files are not deleted.");
+                log($"Expert {action.Mode}: {controlSetName}\\Services\\{action.Identity}. Shared executable files are not deleted.");
             }
         }
     }
@@ -146,8 +146,8 @@ public sealed class ImageOperations : IImageOperations
             Remove(mount, relative, log, turboMode: turboMode);
         // Missing OneDrive or Edge targets are logged by Remove and skipped.
         if (options.Contains("onedrive-files"))
-            foreach (var one in new[] { @"Windows\System32\OneDriveSetup.exe", @"Windows\SysWOW64\OneDriveSetup.exe" })
-                Remove(mount, one, log, turboMode: turboMode);
+            foreach (var installer in new[] { @"Windows\System32\OneDriveSetup.exe", @"Windows\SysWOW64\OneDriveSetup.exe" })
+                Remove(mount, installer, log, turboMode: turboMode);
         if (!options.Contains("edge-files")) return;
         foreach (var root in new[] { "Program Files", "Program Files (x86)" })
             foreach (var component in new[] { "Edge", "EdgeCore", "EdgeUpdate", "EdgeWebView" })

@@ -50,10 +50,10 @@ public sealed class IsoMedia : IMediaSource
         try
         {
             uint size = 2048;
-            var value = new StringBuilder(1024);
+            var physicalPath = new StringBuilder(1024);
             // A failed lookup means the disk is not attached yet. If it is already attached, it is
             // not attached again.
-            if (GetVirtualDiskPhysicalPath(handle, ref size, value) != 0)
+            if (GetVirtualDiskPhysicalPath(handle, ref size, physicalPath) != 0)
             {
                 var parameters = new AttachParameters { Version = 1 };
                 Check(AttachVirtualDisk(handle, 0, 0x00000001, 0, ref parameters, 0), "Attach ISO read-only");
@@ -61,12 +61,12 @@ public sealed class IsoMedia : IMediaSource
             // Polls up to 50 times, 100 ms apart, about 5 s, for a drive letter.
             for (var i = 0; i < 50; i++)
             {
-                size = 2048; value.Clear();
-                if (GetVirtualDiskPhysicalPath(handle, ref size, value) == 0)
+                size = 2048; physicalPath.Clear();
+                if (GetVirtualDiskPhysicalPath(handle, ref size, physicalPath) == 0)
                 {
                     // Drops the 4-character "\\.\" prefix to build the NT device name that
                     // QueryDosDevice reports.
-                    var device = @"\Device\" + value.ToString()[4..];
+                    var device = @"\Device\" + physicalPath.ToString()[4..];
                     foreach (var drive in DriveInfo.GetDrives())
                     {
                         var target = new StringBuilder(1024);
@@ -96,7 +96,7 @@ public sealed class IsoMedia : IMediaSource
 
 public static class InstallationMedia
 {
-    public static string WorkingCompression(string imageFile)
+    public static string SourceCompression(string imageFile)
     {
         using var stream = File.OpenRead(imageFile);
         // Reads 24 bytes: an 8-byte magic, then flags at offset 16 in little-endian order.

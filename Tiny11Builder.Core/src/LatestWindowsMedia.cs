@@ -97,12 +97,12 @@ public sealed class LatestWindowsMedia(HttpClient client)
     }
 
     private Task<string> GetAsync(Uri uri, Uri referrer, OfficialTransport transport, CancellationToken token) =>
-        transport.RunAsync(uri, async (tls12, attempt) =>
+        transport.RunAsync(uri, async (tls12, attemptToken) =>
         {
             using var request = OfficialTransport.Request(uri, tls12);
             request.Headers.Referrer = referrer;
-            using var response = await client.SendAsync(request, attempt).ConfigureAwait(false);
+            using var response = await client.SendAsync(request, attemptToken).ConfigureAwait(false);
             if (!response.IsSuccessStatusCode) throw OfficialTransport.StatusError(response);
-            return await response.Content.ReadAsStringAsync(attempt).ConfigureAwait(false);
+            return await response.Content.ReadAsStringAsync(attemptToken).ConfigureAwait(false);
         }, token);
 }

@@ -147,7 +147,7 @@ public sealed class OfficialImageDownloader
         {
             // The lambda captures a copy because uri is reassigned when a redirect is followed.
             var current = uri;
-            var response = await transport.RunAsync(current, async (tls12, attempt) =>
+            var response = await transport.RunAsync(current, async (tls12, attemptToken) =>
             {
                 using var request = OfficialTransport.Request(current, tls12);
                 if (offset > 0)
@@ -156,7 +156,7 @@ public sealed class OfficialImageDownloader
                     request.Headers.IfRange = new System.Net.Http.Headers.RangeConditionHeaderValue(
                         System.Net.Http.Headers.EntityTagHeaderValue.Parse(etag!));
                 }
-                var response = await client.SendAsync(request, HttpCompletionOption.ResponseHeadersRead, attempt).ConfigureAwait(false);
+                var response = await client.SendAsync(request, HttpCompletionOption.ResponseHeadersRead, attemptToken).ConfigureAwait(false);
                 // A 416 is passed through so the caller can detect an already complete part.
                 if (response.IsSuccessStatusCode || IsRedirect(response.StatusCode) ||
                     response.StatusCode == System.Net.HttpStatusCode.RequestedRangeNotSatisfiable)

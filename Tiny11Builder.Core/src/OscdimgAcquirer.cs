@@ -59,12 +59,12 @@ public sealed class OscdimgAcquirer
         for (var redirects = 0; redirects < 6; redirects++)
         {
             var current = uri;
-            var (body, next) = await transport.RunAsync(current, async (tls12, attempt) =>
+            var (body, next) = await transport.RunAsync(current, async (tls12, attemptToken) =>
             {
                 using var request = OfficialTransport.Request(current, tls12);
-                using var response = await client.SendAsync(request, attempt).ConfigureAwait(false);
+                using var response = await client.SendAsync(request, attemptToken).ConfigureAwait(false);
                 if (response.IsSuccessStatusCode)
-                    return ((byte[]?)await response.Content.ReadAsByteArrayAsync(attempt).ConfigureAwait(false), (Uri?)null);
+                    return ((byte[]?)await response.Content.ReadAsByteArrayAsync(attemptToken).ConfigureAwait(false), (Uri?)null);
                 if ((int)response.StatusCode is 301 or 302 or 307 or 308 && response.Headers.Location is { } location)
                     return (null, location.IsAbsoluteUri ? location : new Uri(current, location));
                 throw OfficialTransport.StatusError(response);

@@ -32,15 +32,15 @@ internal sealed class FakeWindows(string dism, string oscdimg) : IProcessRunner,
         token.ThrowIfCancellationRequested();
         if (executable == oscdimg) return Task.FromResult(WriteIso(arguments[^2], arguments[^1]));
         Assert.Equal(dism, executable);
-        string[] a = arguments.Where(x => x != "/English" && !x.StartsWith("/ScratchDir:") && !x.StartsWith("/LogPath:") && !x.StartsWith("/LogLevel:")).ToArray();
-        string verb = a.First(x => !x.StartsWith("/Image:"));
-        Calls.Add(a);
-        int code = Hook?.Invoke(a) ?? 0;
+        string[] args = arguments.Where(x => x != "/English" && !x.StartsWith("/ScratchDir:") && !x.StartsWith("/LogPath:") && !x.StartsWith("/LogLevel:")).ToArray();
+        string verb = args.First(x => !x.StartsWith("/Image:"));
+        Calls.Add(args);
+        int code = Hook?.Invoke(args) ?? 0;
         token.ThrowIfCancellationRequested();
         if (code != 0) return Task.FromResult(new ProcessResult(code, $"Error: {code}"));
         if (!verb.StartsWith("/Get-")) Events.Add(verb);
-        string Arg(string name) => a.First(x => x.StartsWith(name + ":", StringComparison.OrdinalIgnoreCase))[(name.Length + 1)..];
-        IEnumerable<string> All(string name) => a.Where(x => x.StartsWith(name + ":")).Select(x => x[(name.Length + 1)..]);
+        string Arg(string name) => args.First(x => x.StartsWith(name + ":", StringComparison.OrdinalIgnoreCase))[(name.Length + 1)..];
+        IEnumerable<string> All(string name) => args.Where(x => x.StartsWith(name + ":")).Select(x => x[(name.Length + 1)..]);
         string List(string label, Dictionary<string, string> items) => string.Concat(items.Select(item => $"{label} : {item.Key}\nState : {item.Value}\n\n"));
         string text = "The operation completed successfully.";
         switch (verb)
@@ -48,7 +48,7 @@ internal sealed class FakeWindows(string dism, string oscdimg) : IProcessRunner,
             case "/Get-WimInfo":
                 // A committed image reports the revision that its integrated update raised.
                 if (!File.Exists(Arg("/WimFile"))) return Task.FromResult(new ProcessResult(2, "Error: 2"));
-                text = a.Any(x => x.StartsWith("/Index:")) ? "Name : Windows 11 Pro\nDescription : Windows 11 Pro\nSize : 16,123,456 bytes\nArchitecture : x64\n" +
+                text = args.Any(x => x.StartsWith("/Index:")) ? "Name : Windows 11 Pro\nDescription : Windows 11 Pro\nSize : 16,123,456 bytes\nArchitecture : x64\n" +
                     "Version : 10.0.26100\nServicePack Build : " + (File.ReadAllText(Arg("/WimFile")).Contains("serviced") ? 2000 : 1742) + "\nEdition : Professional\nInstallation : Client\n" : "Index : 1\nName : Windows 11 Pro\n";
                 break;
             case "/Export-Image":
@@ -63,7 +63,7 @@ internal sealed class FakeWindows(string dism, string oscdimg) : IProcessRunner,
                 apps = new(StringComparer.Ordinal) { ["Microsoft.BingNews_4.1.0.0_neutral_~_8wekyb3d8bbwe"] = "Microsoft.BingNews", ["Microsoft.WindowsCalculator_11.0.0.0_neutral_~_8wekyb3d8bbwe"] = "Microsoft.WindowsCalculator" };
                 break;
             case "/Unmount-Image":
-                if (a.Contains("/Commit")) File.AppendAllText(Mounts[Arg("/MountDir")], "serviced");
+                if (args.Contains("/Commit")) File.AppendAllText(Mounts[Arg("/MountDir")], "serviced");
                 Mounts.Remove(Arg("/MountDir"));
                 break;
             case "/Get-MountedWimInfo": text = string.Concat(Mounts.Select(mount => $"Mount Dir : {mount.Key}\nImage File : {mount.Value}\nImage Index : 1\n")); break;
@@ -73,11 +73,11 @@ internal sealed class FakeWindows(string dism, string oscdimg) : IProcessRunner,
             case "/Get-Packages": text = List("Package Identity", packages); break;
             case "/Add-Package": packages["Package_for_" + Path.GetFileNameWithoutExtension(Arg("/PackagePath"))] = "Installed"; break;
             case "/Remove-ProvisionedAppxPackage": Assert.True(apps.Remove(Arg("/PackageName"))); break;
-            case "/Disable-Feature": foreach (string name in All("/FeatureName")) features[name] = a.Contains("/Remove") ? "Disabled with Payload Removed" : "Disabled"; break;
+            case "/Disable-Feature": foreach (string name in All("/FeatureName")) features[name] = args.Contains("/Remove") ? "Disabled with Payload Removed" : "Disabled"; break;
             case "/Remove-Capability": foreach (string name in All("/CapabilityName")) capabilities[name] = "Not Present"; break;
             case "/Enable-Feature": features[Arg("/FeatureName")] = "Enabled"; break;
             case "/Cleanup-Image": break;
-            default: throw new InvalidOperationException("Unexpected DISM call: " + string.Join(' ', a));
+            default: throw new InvalidOperationException("Unexpected DISM call: " + string.Join(' ', args));
         }
         foreach (string line in text.Split('\n')) output?.Invoke(line);
         return Task.FromResult(new ProcessResult(0, text));
