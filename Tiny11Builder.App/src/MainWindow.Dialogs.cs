@@ -92,7 +92,7 @@ public sealed partial class MainWindow : Window
 
         if (result == ContentDialogResult.Primary)
         {
-            ModeChoice.SelectedIndex = 2;
+            ModeChoice.SelectedIndex = (int)BuildMode.Custom;
             if (fromWelcome)
             {
                 GoStep(Step.Sources);

@@ -21,7 +21,7 @@ public sealed partial class MainWindow : Window
     private TextBlock SupportPurpose;
     private InfoBar SupportError;
     /// <summary>
-    /// KofiLink, SponsorsLink and two unnamed link buttons all route to OpenSupportLink, which
+    /// KofiLink, SponsorsLink and the local patreonLink and payPalLink buttons all route to OpenSupportLink, which
     /// must tell the destinations apart by sender.
     /// </summary>
     private HyperlinkButton KofiLink;
@@ -54,11 +54,11 @@ public sealed partial class MainWindow : Window
     private TextBox ResultHash;
     private TextBlock ResultMetrics;
     private TextBlock CancelHint;
-    private ProgressBar BuildBar;
+    private ProgressBar CurrentBar;
     private TextBlock CurrentPercent;
     private ProgressBar OverallBar;
     private TextBlock OverallStep;
-    private TextBlock BuildPercent;
+    private TextBlock OverallPercent;
     private TextBlock CurrentStage;
     private TextBlock CurrentMessage;
     private ProgressRing BuildActivity;
@@ -179,10 +179,10 @@ public sealed partial class MainWindow : Window
         SupportPurpose = new TextBlock();
         SupportError = new InfoBar();
 
-        var firstSupportDestination = new HyperlinkButton();
-        firstSupportDestination.Click += OpenSupportLink;
-        var secondSupportDestination = new HyperlinkButton();
-        secondSupportDestination.Click += OpenSupportLink;
+        var patreonLink = new HyperlinkButton();
+        patreonLink.Click += OpenSupportLink;
+        var payPalLink = new HyperlinkButton();
+        payPalLink.Click += OpenSupportLink;
         KofiLink = new HyperlinkButton();
         KofiLink.Click += OpenSupportLink;
         SponsorsLink = new HyperlinkButton();
@@ -232,11 +232,11 @@ public sealed partial class MainWindow : Window
         ResultHash = new TextBox();
         ResultMetrics = new TextBlock();
         CancelHint = new TextBlock();
-        BuildBar = new ProgressBar();
+        CurrentBar = new ProgressBar();
         CurrentPercent = new TextBlock();
         OverallBar = new ProgressBar();
         OverallStep = new TextBlock();
-        BuildPercent = new TextBlock();
+        OverallPercent = new TextBlock();
         CurrentStage = new TextBlock();
         CurrentMessage = new TextBlock();
         BuildActivity = new ProgressRing();
@@ -316,9 +316,9 @@ public sealed partial class MainWindow : Window
         ExpertConsent.Checked += OnChoicesChanged;
         ExpertConsent.Unchecked += OnChoicesChanged;
         InventorySearch = new TextBox();
-        InventorySearch.TextChanged += OnInventoryFilterChanged;
+        InventorySearch.TextChanged += OnInventorySearchChanged;
         InventoryFilter = new ComboBox();
-        InventoryFilter.SelectionChanged += OnInventoryFilterSelection;
+        InventoryFilter.SelectionChanged += OnInventoryFilterChanged;
         ExpertCount = new TextBlock();
         InventoryList = new ListView();
         var clearExpertButton = new Button();
@@ -637,7 +637,7 @@ public sealed partial class MainWindow : Window
         BuildHeading.FontSize = 28;
         BuildDescription.Style = (Style)Application.Current.Resources["Hint"];
         OverallBar.Maximum = 100;
-        BuildBar.Maximum = 100;
+        CurrentBar.Maximum = 100;
         foreach (var text in new[] { CurrentStage, CurrentMessage, CancelHint, HistoryCount, ResultMetrics })
             text.TextWrapping = TextWrapping.Wrap;
         CurrentStage.FontWeight = FontWeights.SemiBold;
@@ -692,7 +692,7 @@ public sealed partial class MainWindow : Window
         BuildDetails.HorizontalContentAlignment = HorizontalAlignment.Stretch;
         BuildDetails.Content = BuildLog;
         Fill(BuildPanel, Row(BuildGlyph, BuildActivity, BuildHeading), BuildDescription,
-            Pair(OverallStep, BuildPercent), OverallBar, Pair(CurrentStage, CurrentPercent), BuildBar,
+            Pair(OverallStep, OverallPercent), OverallBar, Pair(CurrentStage, CurrentPercent), CurrentBar,
             CurrentMessage, HistoryCount, BuildStages, ResultPanel, BuildDetails);
         foreach (var panel in new StackPanel[] { SourcePanel, CleanupPanel, SettingsPanel, ReviewPanel, BuildPanel })
             panel.Spacing = 16;
@@ -703,12 +703,12 @@ public sealed partial class MainWindow : Window
         // The support links carry the SupportDestination each one opens.
         SupportLink(SponsorsLink, SupportDestination.Sponsors, "Support.Sponsors");
         SupportLink(KofiLink, SupportDestination.Kofi, "Support.Kofi");
-        SupportLink(firstSupportDestination, SupportDestination.Patreon, "Support.Patreon");
-        SupportLink(secondSupportDestination, SupportDestination.PayPal, "Support.PayPal");
+        SupportLink(patreonLink, SupportDestination.Patreon, "Support.Patreon");
+        SupportLink(payPalLink, SupportDestination.PayPal, "Support.PayPal");
         SupportPurpose.TextWrapping = TextWrapping.Wrap;
         SupportError.Severity = InfoBarSeverity.Error;
         Translated(SupportDialog, "Title=Support.Title;CloseButtonText=Common.Close");
-        SupportDialog.Content = Stack(SupportPurpose, SponsorsLink, KofiLink, firstSupportDestination, secondSupportDestination, SupportError);
+        SupportDialog.Content = Stack(SupportPurpose, SponsorsLink, KofiLink, patreonLink, payPalLink, SupportError);
 
         // The build page starts in its waiting state, with no result shown.
         ResetBuildPage();

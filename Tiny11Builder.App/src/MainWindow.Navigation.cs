@@ -19,15 +19,12 @@ namespace Tiny11Builder.App;
 
 public sealed partial class MainWindow : Window
 {
-    /// <summary>
-    /// The null final argument is kept as passed.
-    /// </summary>
-    readonly BuildEngine engine = new(new ProcessRunner(), new MediaSourceFactory(), new OfflineRegistry(), new ImageOperations(), new BuildHost(), null);
+    readonly BuildEngine engine = new(new ProcessRunner(), new MediaSourceFactory(), new OfflineRegistry(), new ImageOperations(), new BuildHost());
     readonly List<OptionChoice> options = CleanupCatalog.Options.Select(o => new OptionChoice(o, false)).ToList();
     List<InventoryChoice> inventory = [];
     ExpertAction[] pendingActions = [];
     string pendingSourcePath = "";
-    string officialDownloadPage = "https://www.microsoft.com/software-download/windows11";
+    string officialDownloadPage = OfficialImageDownloader.DownloadPage;
     string servicingTool = "";
     string isoTool = ToolLocator.FindOscdimg();
     readonly BuildStageBoard board = new();
@@ -86,7 +83,7 @@ public sealed partial class MainWindow : Window
         board.RefreshLanguage();
         BuildStages.ItemsSource = board.Stages;
         progressTimer.Tick += (_, _) => { FlushBuildProgress(false); DrainDownload(); };
-        ((FrameworkElement)Root).ActualThemeChanged += (_, _) => ApplyContrast();
+        Root.ActualThemeChanged += (_, _) => ApplyContrast();
         Activated += (_, _) => ApplyContrast();
         Closed += (_, _) => progressTimer.Stop();
         LatestDownloadDescription.Text = UiText.Format("Download.DefaultDescription", HostArchitecture.ToUpperInvariant(), CultureInfo.CurrentUICulture.NativeName);
@@ -260,12 +257,12 @@ public sealed partial class MainWindow : Window
         NextButton.IsEnabled = !busy;
         CancelButton.Visibility = busy ? Visibility.Visible : Visibility.Collapsed;
         CancelButton.IsEnabled = busy && !cancelRequested;
-        CancelHint.Text = busy ? CancelPrompts.For(running).Hint : "";
+        CancelHint.Text = busy ? CancelPrompts.For(runningKind).Hint : "";
         ResumeRunButton.Visibility = !busy && step == 5 && stoppedRun is not null && stoppedHasCheckpoint ? Visibility.Visible : Visibility.Collapsed;
         ActionLabel.Text = UiText.Get(completed ? "Navigation.NewBuild" : step < 5 ? "Common.Next"
             : stoppedRun == OperationKind.Resume && resumeJobFile is not null ? "Navigation.ResumeBuild" : "Navigation.StartBuild");
         ActionArrow.Visibility = step < 5 ? Visibility.Visible : Visibility.Collapsed;
-        NavigationHint.Text = step == 1 && image?.IsSupported != true ? UiText.Get("Navigation.InspectFirst") : "";
+        NavigationHint.Text = step == Step.Sources && image?.IsSupported != true ? UiText.Get("Navigation.InspectFirst") : "";
         ResumeButton.IsEnabled = RecoverButton.IsEnabled = !busy;
         ExportInventoryButton.IsEnabled = !busy && inventory.Count > 0;
         UpdatePackageButtons();
@@ -283,7 +280,7 @@ public sealed partial class MainWindow : Window
         bool expertAccepted = !RequiresExpertAcknowledgement || ExpertAccepted;
         if (!StepNavigation.CanSelect(target, step, reached, image?.IsSupported == true, expertAccepted, busy, completed, modalOpen))
         {
-            if (!busy && !modalOpen) ShowNotice(UiText.Get("Navigation.StepNotReady"), image?.IsSupported != true && target >= 2 ? UiText.Get("Navigation.InspectFirst") : UiText.Get("Navigation.CompletePrevious"), InfoBarSeverity.Warning);
+            if (!busy && !modalOpen) ShowNotice(UiText.Get("Navigation.StepNotReady"), image?.IsSupported != true && target >= Step.Configuration ? UiText.Get("Navigation.InspectFirst") : UiText.Get("Navigation.CompletePrevious"), InfoBarSeverity.Warning);
             return;
         }
         // Moving back skips all checks. Moving forward goes through the same validation as the
@@ -300,7 +297,7 @@ public sealed partial class MainWindow : Window
         if (sender is Button { Tag: string tag } && Enum.TryParse<BuildMode>(tag, out BuildMode mode) && Enum.IsDefined(mode))
         {
             if (mode == BuildMode.Custom) await EnterCustomAsync(fromWelcome: true);
-            else { ModeChoice.SelectedIndex = (int)mode; GoStep(1); }
+            else { ModeChoice.SelectedIndex = (int)mode; GoStep(Step.Sources); }
             return;
         }
         ShowNotice("Build mode could not be selected.", "The selected card does not identify a valid build mode.", InfoBarSeverity.Error);
@@ -321,7 +318,7 @@ public sealed partial class MainWindow : Window
         if (busy || modalOpen) return;
         // After a finished build, Next starts another one. Core consent is reset and a new
         // timestamped output name is made in the same folder.
-        if (completed) { completed = false; coreAcknowledged = false; UpdateModePresentation(); OutputBox.Text = Path.Combine(Path.GetDirectoryName(OutputBox.Text)!, $"tiny11-{DateTime.Now:yyyyMMdd-HHmmss}.iso"); ResetBuildPage(); GoStep(1); return; }
+        if (completed) { completed = false; coreAcknowledged = false; UpdateModePresentation(); OutputBox.Text = Path.Combine(Path.GetDirectoryName(OutputBox.Text)!, $"tiny11-{DateTime.Now:yyyyMMdd-HHmmss}.iso"); ResetBuildPage(); GoStep(Step.Sources); return; }
         // A build stopped during a resume continues from its job file. Otherwise a new build
         // starts.
         if (step == 5) await (stoppedRun == OperationKind.Resume && resumeJobFile is { } file ? ResumeJobAsync(file) : StartBuildAsync());
@@ -339,8 +336,8 @@ public sealed partial class MainWindow : Window
             Working(UiText.Get("Navigation.CheckingChoices"));
             // The checks build up with the target: step 2 needs an inspected image, step 3 needs
             // valid options, and step 4 also needs tools, paths and an image that fits the recipe.
-            if (target >= 2 && image is null) throw new InvalidOperationException(UiText.Get("Navigation.InspectFirst"));
-            if (target >= 2) image!.Validate();
+            if (target >= Step.Configuration && image is null) throw new InvalidOperationException(UiText.Get("Navigation.InspectFirst"));
+            if (target >= Step.Configuration) image!.Validate();
             if (target >= 3) CreateRecipe().ValidateOptions();
             if (target >= 4)
             {
@@ -440,7 +437,7 @@ public sealed partial class MainWindow : Window
         await RunOperation(OperationKind.Choose, async _ =>
         {
             BuildRecipe recipe = CreateRecipe();
-            if (await SaveFile("tiny11-recipe", ".json") is not { } path) return;
+            if (await PickSaveFile("tiny11-recipe", ".json") is not { } path) return;
             recipe.Write(path);
             ShowNotice(UiText.Get("Recipe.Saved"), path);
         });
@@ -531,6 +528,6 @@ public sealed partial class MainWindow : Window
     /// <summary>
     /// When no operation is active, Other is returned.
     /// </summary>
-    OperationKind running => active?.Kind ?? OperationKind.Other;
+    OperationKind runningKind => active?.Kind ?? OperationKind.Other;
     bool cancelRequested => active?.CancelRequested == true;
 }

@@ -337,12 +337,12 @@ public sealed partial class MainWindow : Window
         UpdateCounts();
     }
 
-    void OnInventoryFilterChanged(object sender, TextChangedEventArgs args)
+    void OnInventorySearchChanged(object sender, TextChangedEventArgs args)
     {
         if (initialized) FilterInventory();
     }
 
-    void OnInventoryFilterSelection(object sender, SelectionChangedEventArgs args)
+    void OnInventoryFilterChanged(object sender, SelectionChangedEventArgs args)
     {
         if (initialized) FilterInventory();
     }
@@ -443,10 +443,10 @@ public sealed partial class MainWindow : Window
         CurrentMessage.Text = UiText.FromEnglish("No changes have been made.");
         BuildGlyph.Glyph = "\uE7C5";
         BuildActivity.IsActive = false;
-        BuildBar.IsIndeterminate = false;
-        BuildBar.Value = 0;
+        CurrentBar.IsIndeterminate = false;
+        CurrentBar.Value = 0;
         OverallBar.Value = 0;
-        BuildPercent.Text = "0%";
+        OverallPercent.Text = "0%";
         OverallStep.Text = "";
         CurrentPercent.Text = "";
         HistoryCount.Text = StageSummary.Describe(board);
@@ -541,7 +541,7 @@ public sealed partial class MainWindow : Window
     {
         BuildHeading.Text = UiText.FromEnglish(heading);
         BuildActivity.IsActive = true;
-        BuildBar.IsIndeterminate = true;
+        CurrentBar.IsIndeterminate = true;
     }
 
     void ShowBuildResult(BuildResult built, bool resumed, bool turbo, int updateCount)
@@ -574,12 +574,12 @@ public sealed partial class MainWindow : Window
         if (resumed) board.MarkEarlierPhasesDone();
         board.Complete();
         OverallBar.Value = 100;
-        BuildPercent.Text = "100%";
+        OverallPercent.Text = "100%";
         OverallStep.Text = UiText.FromEnglish("All stages done");
         CurrentPercent.Text = "100%";
         HistoryCount.Text = StageSummary.Describe(board);
-        BuildBar.IsIndeterminate = false;
-        BuildBar.Value = 100;
+        CurrentBar.IsIndeterminate = false;
+        CurrentBar.Value = 100;
         CurrentMessage.Text = UiText.FromEnglish(warnings.Count > 0
             ? "The ISO was saved with warnings. See the skipped work and other details below."
             : "The ISO and build report have been saved. Test the ISO in a VM before use.");
@@ -623,14 +623,14 @@ public sealed partial class MainWindow : Window
             activePhase = phase;
             (double start, double end) = BuildProgressText.Range(progress.Stage);
             OverallBar.Value = start + (end - start) * board.Stages[phase].Fraction(progress);
-            BuildPercent.Text = $"{OverallBar.Value:0}%";
+            OverallPercent.Text = $"{OverallBar.Value:0}%";
             OverallStep.Text = UiText.Format("Progress.StageCount", phase + 1, board.Stages.Length);
             CurrentStage.Text = board.Stages[phase].Title;
             CurrentMessage.Text = UiText.FromEnglish(progress.Message);
             if (progress.Percent is { } percent)
             {
-                BuildBar.IsIndeterminate = false;
-                BuildBar.Value = percent;
+                CurrentBar.IsIndeterminate = false;
+                CurrentBar.Value = percent;
                 CurrentPercent.Text = $"{percent:0}%";
             }
             HistoryCount.Text = StageSummary.Describe(board);

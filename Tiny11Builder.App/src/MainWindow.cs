@@ -122,7 +122,7 @@ public sealed partial class MainWindow
     private void StopBuildActivity()
     {
         BuildActivity.IsActive = false;
-        BuildBar.IsIndeterminate = false;
+        CurrentBar.IsIndeterminate = false;
     }
 
     private void ShowNotice(string title, string message,
@@ -188,7 +188,7 @@ public sealed partial class MainWindow
     }
 
     /// <summary>Where the Windows ADK Deployment Tools are offered.</summary>
-    private const string ImageToolsPage = "https://learn.microsoft.com/windows-hardware/get-started/adk-install";
+    private const string ImageToolsPage = ServicingToolsRequiredException.DownloadPage;
 
     private void OnOpenOutputFolder(object sender, RoutedEventArgs args)
     {
@@ -366,7 +366,7 @@ public sealed partial class MainWindow
         var folder = await picker.PickSingleFolderAsync();
         return folder?.Path;
     });
-    private Task<string?> SaveFile(string filename, string extension)
+    private Task<string?> PickSaveFile(string filename, string extension)
     {
         var picker = new FileSavePicker(AppWindow.Id) { SuggestedFileName = filename };
         // Any extension other than .iso or .txt is labelled as an image recipe.
@@ -408,7 +408,7 @@ public sealed partial class MainWindow
     private async void OnChooseOutput(object sender, RoutedEventArgs args) =>
         await RunOperation(OperationKind.Choose, async _ =>
         {
-            var path = await SaveFile("tiny11", ".iso");
+            var path = await PickSaveFile("tiny11", ".iso");
             if (path is not null) OutputBox.Text = path;
         });
 
@@ -422,7 +422,7 @@ public sealed partial class MainWindow
         // A new source makes the chosen edition and its inventory meaningless. Clamping reached to
         // 1 means the later steps must be reached again.
         image = null; 
-        reached = Math.Min(reached, 1);
+        reached = Math.Min(reached, Step.Sources);
         // Clearing the pending choice stops a remembered edition from being restored onto a
         // different source.
         if (!SourcePathBox.Text.Trim().Equals(pendingSourcePath, StringComparison.OrdinalIgnoreCase)) { pendingImageIndex = null; pendingSourcePath = ""; }
@@ -505,17 +505,17 @@ public sealed partial class MainWindow
             SkippedImageTools ? string.Join("\n", servicingDiagnostics) : null);
     }
 
-    private Func<DownloadProgress, string>? downloadText;
+    private Func<DownloadProgress, string>? downloadFormat;
     private void BeginDownloadText(Func<DownloadProgress, string> format)
     {
         // Drops one stale update left from an earlier download.
         downloadUpdates.TryTake(out _);
-        downloadText = format;
+        downloadFormat = format;
     }
-    private void EndDownloadText() { downloadText = null; DownloadBar.IsIndeterminate = false; }
+    private void EndDownloadText() { downloadFormat = null; DownloadBar.IsIndeterminate = false; }
     private void DrainDownload()
     {
-        var format = downloadText;
+        var format = downloadFormat;
         // Shows at most one queued update per call, and nothing once EndDownloadText has run. An
         // unknown percent switches the bar to indeterminate.
         if (format is null || !downloadUpdates.TryTake(out var current)) return;
@@ -539,7 +539,7 @@ public sealed partial class MainWindow
             var uri = OfficialImageDownloader.ValidateUrl(source);
             var published = OfficialImageDownloader.ValidateHash(PublishedHashBox.Text);
             // Suggests the last segment of the URL path as the file name.
-            var destination = await SaveFile(Path.GetFileName(uri.AbsolutePath), ".iso");
+            var destination = await PickSaveFile(Path.GetFileName(uri.AbsolutePath), ".iso");
             if (destination is null) return;
             Working("Downloading from Microsoft…");
             using var http = OfficialImageDownloader.CreateClient();
@@ -547,18 +547,18 @@ public sealed partial class MainWindow
             BeginDownloadText(p => FormatDownload(p, ""));
             try
             {
-                var result = await new OfficialImageDownloader(http).DownloadAsync(uri.AbsoluteUri, destination, published, downloadUpdates, token,
+                var download = await new OfficialImageDownloader(http).DownloadAsync(uri.AbsoluteUri, destination, published, downloadUpdates, token,
                     new UiProgress<string>(text => DispatcherQueue.TryEnqueue(
                         () => DownloadStatus.Text = text)));
                 // Takes the last queued update so the bar shows the final value before the status
                 // line is replaced by the hash.
                 DrainDownload();
-                SourcePathBox.Text = result.Path;
-                DownloadStatus.Text = $"SHA-256: {result.Sha256}";
-                ShowNotice(result.VerifiedAgainstPublishedHash
+                SourcePathBox.Text = download.Path;
+                DownloadStatus.Text = $"SHA-256: {download.Sha256}";
+                ShowNotice(download.VerifiedAgainstPublishedHash
                     ? "Official ISO downloaded and hash-verified."
                     : "Microsoft-hosted ISO downloaded.",
-                    result.VerifiedAgainstPublishedHash
+                    download.VerifiedAgainstPublishedHash
                         ? "The file matches the supplied published SHA-256. Inspect it to select an edition."
                         : "No published hash was supplied. The computed hash is shown, but authenticity has not been independently verified.",
                     InfoBarSeverity.Informational);
@@ -623,16 +623,16 @@ public sealed partial class MainWindow
                     Working("Downloading from Microsoft…");
                     using var http = OfficialImageDownloader.CreateClient();
                     BeginDownloadText(p => FormatDownload(p, media.Language + " · "));
-                    var result = await new OfficialImageDownloader(http)
+                    var download = await new OfficialImageDownloader(http)
                                      .DownloadAsync(media.Url.AbsoluteUri, destination,
                                                     media.Sha256, downloadUpdates, token, catalogProgress);
                     DrainDownload();
                     // The hash file is written only after a completed download, so the cache check
                     // above can trust the pair.
-                    await File.WriteAllTextAsync(destination + ".sha256", result.Sha256, token);
+                    await File.WriteAllTextAsync(destination + ".sha256", download.Sha256, token);
                     DownloadStatus.Text = "Downloaded " + media.Description
-                        + ". SHA-256: " + result.Sha256
-                        + (result.VerifiedAgainstPublishedHash
+                        + ". SHA-256: " + download.Sha256
+                        + (download.VerifiedAgainstPublishedHash
                             ? " (published hash verified)"
                             : " (computed hash; Microsoft supplied no published hash)");
                 }
@@ -700,7 +700,7 @@ public sealed partial class MainWindow
         var allItems = inventory.Select(choice => choice.Item).ToArray();
         await RunOperation(OperationKind.Choose, async token =>
         {
-            var destination = await SaveFile("tiny11-components", ".txt");
+            var destination = await PickSaveFile("tiny11-components", ".txt");
             if (destination is null) return;
             await File.WriteAllTextAsync(destination, InventoryTextExport.Create(allItems),
                                          new System.Text.UTF8Encoding(true), token);

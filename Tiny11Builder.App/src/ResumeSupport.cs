@@ -93,8 +93,8 @@ internal static class ResumeSupport
         text.AppendLine(UiText.Format("Resume.Mode", flavor, recipe.SelectedOptions.Length, recipe.ExpertActions.Length));
         text.AppendLine(UiText.Format("Resume.Compression", UiText.Get(compression)));
         text.AppendLine(UiText.Format("Updates.ReviewCount", recipe.UpdatePackages.Length));
-        foreach (var id in recipe.UpdatePackages)
-            text.AppendLine("  " + Path.GetFileName(id));
+        foreach (var path in recipe.UpdatePackages)
+            text.AppendLine("  " + Path.GetFileName(path));
 
         text.AppendLine();
         text.AppendLine(UiText.Get("Resume.FrozenChoices"));

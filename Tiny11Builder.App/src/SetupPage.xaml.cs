@@ -44,10 +44,10 @@ public sealed class OptionChoice : ObservableChoice
         Notify(nameof(Category));
         Notify(nameof(TechnicalDetail));
     }
-    private bool df, selected;
+    private bool presetRemovesEdgeFiles, selected;
     public OptionChoice(CleanupOption option, bool presetRemovesEdgeFiles = false)
     {
-        df = presetRemovesEdgeFiles;
+        this.presetRemovesEdgeFiles = presetRemovesEdgeFiles;
         // Selection starts from the option's Balanced flag.
         selected = option.Balanced;
         Option = option;
@@ -59,7 +59,7 @@ public sealed class OptionChoice : ObservableChoice
     /// With the preset flag set, only the "edge" option swaps its own description for the preset
     /// text.
     /// </summary>
-    public string Description => df && Option.Id == "edge"
+    public string Description => presetRemovesEdgeFiles && Option.Id == "edge"
         ? UiText.Get("Preset.EdgePolicyWithFileRemoval")
         : UiText.GetOrEnglish("Option." + Option.Id + ".Description", Option.Description);
     public string Category => UiText.FromEnglish(Option.Category);
@@ -153,8 +153,8 @@ public sealed class BuildStageBoard
     {
         // Stages before the last one holding operations are marked done earlier; with none holding
         // any, the index is -1 and nothing is marked.
-        int running = Array.FindLastIndex(Stages, stage => stage.Operations.Count > 0);
-        for (int index = 0; index < running; index++) Stages[index].MarkDoneEarlier();
+        int lastStarted = Array.FindLastIndex(Stages, stage => stage.Operations.Count > 0);
+        for (int index = 0; index < lastStarted; index++) Stages[index].MarkDoneEarlier();
     }
 }
 /// <summary>One phase header plus its child operations.</summary>
@@ -164,16 +164,16 @@ public sealed class BuildStageChoice : ObservableChoice
     /// Ids with this prefix are the phase's own header entry; all other ids are child items.
     /// </summary>
     private const string StagePrefix = "stage:";
-    private string dg, status;
+    private string englishTitle, status;
     private bool expanded, halted, doneEarlier;
     public BuildStageChoice(string title, string glyph)
     {
-        dg = title;
+        englishTitle = title;
         Glyph = glyph;
         status = "Waiting";
         Operations = [];
     }
-    public string Title => UiText.FromEnglish(dg);
+    public string Title => UiText.FromEnglish(englishTitle);
     public string Glyph { get; }
     public bool IsComplete { get; private set; }
     public string Status
@@ -218,11 +218,11 @@ public sealed class BuildStageChoice : ObservableChoice
             doneEarlier = false;
             // Child work stays with its DISM phase even when it starts after the phase's success marker.
             Operations.Insert(header ? Operations.Count : InsertIndex(progress.Stage), item);
-            if (!tallies.TryGetValue(progress.Stage, out var fresh)) tallies[progress.Stage] = fresh = new();
+            if (!tallies.TryGetValue(progress.Stage, out var stageTally)) tallies[progress.Stage] = stageTally = new();
             // Headers are tracked only in Own; a new child counts as Pending in ItemTotal until a
             // state arrives.
-            if (header) fresh.Own = BuildOperationState.Pending;
-            else { fresh.Items[(int)BuildOperationState.Pending]++; fresh.ItemTotal++; }
+            if (header) stageTally.Own = BuildOperationState.Pending;
+            else { stageTally.Items[(int)BuildOperationState.Pending]++; stageTally.ItemTotal++; }
         }
         // The tally comes from the item's first stage, so later messages carrying another stage
         // still update the original counts.

@@ -16,7 +16,7 @@ internal static class StageSummary
         var done = stages.Count(IsDone);
         // This counts stages with at least one failed operation, not failed operations.
         var failedStages = stages.Count(stage => stage.Operations.Any(o => o.State == BuildOperationState.Failed));
-        var cancelledStages = stages.Any(stage => stage.Operations.Any(o => o.State == BuildOperationState.Cancelled));
+        var anyStageCancelled = stages.Any(stage => stage.Operations.Any(o => o.State == BuildOperationState.Cancelled));
 
         // An empty board counts as all done, so zero stages reads as all stages finished.
         var overall = done == stages.Length
@@ -24,7 +24,7 @@ internal static class StageSummary
             : UiText.Format("Progress.StagesDone", done, stages.Length);
         // Failures take precedence. The cancelled suffix appears only when no stage failed.
         if (failedStages <= 0)
-            return cancelledStages ? overall + UiText.Get("Progress.CancelledSuffix") : overall;
+            return anyStageCancelled ? overall + UiText.Get("Progress.CancelledSuffix") : overall;
 
         return UiText.Format("Progress.StagesFailed", overall, failedStages);
     }
