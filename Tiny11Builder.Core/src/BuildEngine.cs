@@ -590,8 +590,8 @@ public sealed class BuildEngine(IProcessRunner runner, IMediaSourceFactory media
                 RedundantData = checkpoint.Report.RedundantData,
                 Checkpoint = checkpoint,
                 SetupPending = verified.SetupPending,
-                CompressPending = checkpoint.Phase == "committed",
-                StageName = "Check saved progress"};
+                CompressPending = checkpoint.Phase == ResumePhase.Committed,
+                StageName = BuildProgressText.ResumeCheckStage};
             session.Features.AddRange(checkpoint.Report.Features);
             session.Updates.AddRange(checkpoint.Report.Updates);
             session.UpdatePackageStates = checkpoint.Report.UpdatePackageStates;
@@ -601,7 +601,7 @@ public sealed class BuildEngine(IProcessRunner runner, IMediaSourceFactory media
 
             try
             {
-                job.State("running", "Check saved progress");
+                job.State("running", BuildProgressText.ResumeCheckStage);
                 Directory.CreateDirectory(scratch);
                 Directory.CreateDirectory(mount);
                 if (verified.StaleHiveJournals && OperatingSystem.IsWindows())
@@ -628,7 +628,7 @@ public sealed class BuildEngine(IProcessRunner runner, IMediaSourceFactory media
                     string bootWim = Path.Combine(session.Staging, "sources\\boot.wim");
                     UpdateCheckpoint(session, saved => saved with
                     {
-                        SetupState = "applied",
+                        SetupState = SetupProgress.Applied,
                         StagedMedia = ReplaceEntry(saved.StagedMedia, new(@"sources\boot.wim", new FileInfo(bootWim).Length, saved.EditedBootSha256))
                     });
                 }
@@ -660,16 +660,16 @@ public sealed class BuildEngine(IProcessRunner runner, IMediaSourceFactory media
         ResumeCheckpoint checkpoint = CheckpointStore.Read(directory);
         // Restored before the stage begins so the history continues from the saved operations.
         tracking.Restore(checkpoint.Operations);
-        tracking.BeginStage("Check saved progress",
+        tracking.BeginStage(BuildProgressText.ResumeCheckStage,
             "Verifying the saved image, setup files and settings before continuing.");
-        bool committed = checkpoint.Phase == "committed";
+        bool committed = checkpoint.Phase == ResumePhase.Committed;
         // The "is" pattern binds to SetupState alone, so this is a compressed checkpoint whose
         // Setup edit was still "pending" or "replacing". That state is accepted only when the
         // requested recipe needs the legacy installer.
-        bool setupUnfinished = !committed && checkpoint.SetupState is "pending" or "replacing";
+        bool setupUnfinished = !committed && checkpoint.SetupState is SetupProgress.Pending or SetupProgress.Replacing;
         if (setupUnfinished && !SetupInstaller.RequiresLegacy(requested))
             throw new InvalidDataException("The saved progress is inconsistent: the image is compressed but Setup was never finished.");
-        string recipePath = Path.Combine(directory, "recipe.json");
+        string recipePath = Path.Combine(directory, JobCheckpoint.RecipeFileName);
         PathSafety.RejectReparsePoints(recipePath);
         if (!File.Exists(recipePath))
             throw new InvalidDataException("The job's original recipe (recipe.json) is missing, so the saved work cannot be trusted.");
@@ -703,9 +703,9 @@ public sealed class BuildEngine(IProcessRunner runner, IMediaSourceFactory media
         // accepted: the recipe needs only the legacy installer, has no hardware-bypass, the
         // checkpoint says "not-required" and the report has no legacy installer enabled yet. That
         // case is then made pending by the last clause of setupPending.
-        if (SetupInstaller.RequiresBootEdit(original) != (checkpoint.SetupState != "not-required") &&
+        if (SetupInstaller.RequiresBootEdit(original) != (checkpoint.SetupState != SetupProgress.NotRequired) &&
             (!SetupInstaller.RequiresLegacy(original) || original.SelectedOptions.Contains("hardware-bypass") ||
-             checkpoint.SetupState != "not-required" || checkpoint.Report.LegacyInstallerEnabled))
+             checkpoint.SetupState != SetupProgress.NotRequired || checkpoint.Report.LegacyInstallerEnabled))
             throw new InvalidDataException("The saved Setup-image state does not match the job's recipe, so the saved work cannot be trusted.");
         // Space estimate passed to the host: twice the working image plus 3,221,225,472 bytes when
         // committed, otherwise the compressed image plus the same amount. A 4 GiB working image
@@ -752,7 +752,7 @@ public sealed class BuildEngine(IProcessRunner runner, IMediaSourceFactory media
             if (new FileInfo(working).Length != checkpoint.WorkingImage.Length)
                 throw new InvalidDataException("The saved working image has a different size than when it was committed.");
             Digest.RequireCompleteWim(working, "The saved working image");
-            await tracking.RunAsync("resume:image", "Check saved progress", "Verify the saved Windows image", async () =>
+            await tracking.RunAsync("resume:image", BuildProgressText.ResumeCheckStage, "Verify the saved Windows image", async () =>
             {
                 (long _, string hash) = await Digest.HashAsync(working,
                     observed => tracking.Output($"Verifying the saved Windows image: {observed:0}%"), token).ConfigureAwait(false);
@@ -766,13 +766,13 @@ public sealed class BuildEngine(IProcessRunner runner, IMediaSourceFactory media
         var alternates = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
         // Only boot.wim may match a hash other than the manifest's, and only in the "replacing"
         // state.
-        if (checkpoint.SetupState == "replacing") alternates[@"sources\boot.wim"] = checkpoint.EditedBootSha256!;
+        if (checkpoint.SetupState == SetupProgress.Replacing) alternates[@"sources\boot.wim"] = checkpoint.EditedBootSha256!;
         // In the committed phase the compress step deletes the staged install.wim and install.esd
         // before its export finishes, so an interruption can leave them missing or stale.
         HashSet<string> tolerated = committed ? new(new[] { @"sources\install.wim", @"sources\install.esd" }, StringComparer.OrdinalIgnoreCase) : new(StringComparer.OrdinalIgnoreCase);
         IReadOnlyList<string> matchedAlternate = [];
         double lastReported = 0;
-        await tracking.RunAsync("resume:media", "Check saved progress", "Verify the saved setup files", async () =>
+        await tracking.RunAsync("resume:media", BuildProgressText.ResumeCheckStage, "Verify the saved setup files", async () =>
         {
             matchedAlternate = await MediaManifest.VerifyAsync(Path.Combine(directory, "media"), checkpoint.StagedMedia,
                 alternates, tolerated, checkpoint.Report.Execution.CopyWorkers, percent =>
@@ -792,12 +792,12 @@ public sealed class BuildEngine(IProcessRunner runner, IMediaSourceFactory media
             Digest.RequireCompleteWim(compressedFile, "The saved compressed installation image");
             RequireSameImage(await dism.GetImagesAsync(compressedFile, token).ConfigureAwait(false), checkpoint.Image, "The saved compressed installation image");
         }
-        bool setupAlreadyApplied = checkpoint.SetupState == "replacing" &&
+        bool setupAlreadyApplied = checkpoint.SetupState == SetupProgress.Replacing &&
             matchedAlternate.Contains(@"sources\boot.wim", StringComparer.OrdinalIgnoreCase);
         // Setup runs again in three cases: it never started, it was "replacing" but the staged
         // boot.wim did not match the edited hash, or the recipe needs the legacy installer and the
         // saved report does not show it enabled.
-        bool setupPending = checkpoint.SetupState is "pending" || (checkpoint.SetupState == "replacing" && !setupAlreadyApplied) || (SetupInstaller.RequiresLegacy(original) && !checkpoint.Report.LegacyInstallerEnabled);
+        bool setupPending = checkpoint.SetupState is SetupProgress.Pending || (checkpoint.SetupState == SetupProgress.Replacing && !setupAlreadyApplied) || (SetupInstaller.RequiresLegacy(original) && !checkpoint.Report.LegacyInstallerEnabled);
         return new(checkpoint, setupPending, setupAlreadyApplied, staleSetupMount, staleHiveJournals);
     }
 
@@ -921,26 +921,24 @@ public sealed class BuildEngine(IProcessRunner runner, IMediaSourceFactory media
     {
         string directory = s.Job.Directory;
         Digest.RequireCompleteWim(s.WorkingWim, "The committed working image");
-        string recipeDigest = Digest.HashBytes(await File.ReadAllBytesAsync(Path.Combine(directory, "recipe.json")).ConfigureAwait(false));
-        var progress = new Action<double>(percent => s.Log($"Hashing the committed image: {percent:0}%"));
-        Task<(long bytes, string sha256)> image = Digest.HashAsync(s.WorkingWim, progress, CancellationToken.None);
+        string recipeDigest = Digest.HashBytes(await File.ReadAllBytesAsync(Path.Combine(directory, JobCheckpoint.RecipeFileName)).ConfigureAwait(false));
+        Task<(long bytes, string sha256)> image = Digest.HashAsync(s.WorkingWim, percent => s.Log($"Hashing the committed image: {percent:0}%"), CancellationToken.None);
         Task<IReadOnlyList<CheckpointFile>> media = MediaManifest.CreateAsync(s.Staging, s.Execution.CopyWorkers, CancellationToken.None);
         await Task.WhenAll(image, media).ConfigureAwait(false);
         (long workingBytes, string workingSha) = await image.ConfigureAwait(false);
 
-        bool setupNeeded = SetupInstaller.RequiresBootEdit(s.Recipe);
         ResumeCheckpoint checkpoint = new ResumeCheckpoint
         {
-            SchemaVersion = 1,
+            SchemaVersion = ResumeCheckpoint.CurrentSchema,
             JobId = Path.GetFileName(directory)["tiny11-".Length..],
-            Phase = "committed",
+            Phase = ResumePhase.Committed,
             CreatedUtc = DateTimeOffset.UtcNow,
             RecipeSha256 = recipeDigest,
             Source = source,
             Image = s.Image,
             WorkingImage = new("working.wim", workingBytes, workingSha),
             StagedMedia = await media.ConfigureAwait(false),
-            SetupState = setupNeeded ? "pending" : "not-required",
+            SetupState = SetupInstaller.RequiresBootEdit(s.Recipe) ? SetupProgress.Pending : SetupProgress.NotRequired,
             EfiBootImage = s.EfiRelative,
             Report = new()
             {
@@ -1057,7 +1055,7 @@ public sealed class BuildEngine(IProcessRunner runner, IMediaSourceFactory media
         // edited file; "applied" follows the move.
         if (!UpdateCheckpoint(s, saved => saved with
         {
-            SetupState = "replacing", EditedBootSha256 = editedSha,
+            SetupState = SetupProgress.Replacing, EditedBootSha256 = editedSha,
             Report = saved.Report with
             {
                 LegacyInstallerEnabled = SetupInstaller.RequiresLegacy(s.Recipe),
@@ -1069,7 +1067,7 @@ public sealed class BuildEngine(IProcessRunner runner, IMediaSourceFactory media
         // moved file through its edited hash.
         UpdateCheckpoint(s, saved => saved with
         {
-            SetupState = "applied", EditedBootSha256 = editedSha,
+            SetupState = SetupProgress.Applied, EditedBootSha256 = editedSha,
             StagedMedia = ReplaceEntry(saved.StagedMedia, new(@"sources\boot.wim", editedLength, editedSha))
         });
         s.SetupPending = false;
@@ -1148,7 +1146,7 @@ public sealed class BuildEngine(IProcessRunner runner, IMediaSourceFactory media
                 var image = new CheckpointFile(relative, bytes, sha256);
                 ResumeCheckpoint updated = s.Checkpoint with
                 {
-                    Phase = "compressed",
+                    Phase = ResumePhase.Compressed,
                     CompressedImage = image,
                     CompressedWith = compression,
                     Image = s.Image,
@@ -1161,7 +1159,7 @@ public sealed class BuildEngine(IProcessRunner runner, IMediaSourceFactory media
                 // Read back so the working image is deleted only when the file on disk holds this
                 // phase and hash.
                 ResumeCheckpoint roundTrip = CheckpointStore.Read(s.Job.Directory);
-                if (roundTrip.Phase != "compressed" || roundTrip.CompressedImage?.Sha256 != sha256)
+                if (roundTrip.Phase != ResumePhase.Compressed || roundTrip.CompressedImage?.Sha256 != sha256)
                     throw new InvalidDataException("the checkpoint read back differently from what was written");
                 s.Checkpoint = updated;
                 saved = true;
@@ -1295,28 +1293,20 @@ public sealed class BuildEngine(IProcessRunner runner, IMediaSourceFactory media
         Step("The saved-progress checkpoint could not be removed", () => CheckpointStore.Delete(s.Job.Directory));
         Step("The build report (report.json) could not be written", () =>
         {
-            string reportPath = s.ReportPath;
             const int reportSchema = 1;
-            var now = DateTimeOffset.UtcNow;
-            WindowsImage image = s.Image;
-            BuildFlavor flavor = recipe.Flavor;
-            bool legacyInstallerEnabled = SetupInstaller.RequiresLegacy(recipe);
-            bool optimizedBootImageRequested = recipe.ShrinkBootImage;
-            long? isoSizeLimitBytes = recipe.IsoSizeLimitBytes;
-            long? bootBefore = s.BootImageBytesBefore, bootAfter = s.BootImageBytesAfter;
             // Null when no limit was set.
             bool? withinIsoSizeLimit = recipe.IsoSizeLimitBytes is { } limit ? isoBytes <= limit : null;
-            File.WriteAllText(reportPath, JsonSerializer.Serialize(new
+            File.WriteAllText(s.ReportPath, JsonSerializer.Serialize(new
             {
                 SchemaVersion = reportSchema,
-                CreatedUtc = now,
-                Image = image,
-                Flavor = flavor,
-                LegacyInstallerEnabled = legacyInstallerEnabled,
-                OptimizedBootImageRequested = optimizedBootImageRequested,
-                IsoSizeLimitBytes = isoSizeLimitBytes,
-                BootImageBytesBefore = bootBefore,
-                BootImageBytesAfter = bootAfter,
+                CreatedUtc = DateTimeOffset.UtcNow,
+                Image = s.Image,
+                Flavor = recipe.Flavor,
+                LegacyInstallerEnabled = SetupInstaller.RequiresLegacy(recipe),
+                OptimizedBootImageRequested = recipe.ShrinkBootImage,
+                IsoSizeLimitBytes = recipe.IsoSizeLimitBytes,
+                BootImageBytesBefore = s.BootImageBytesBefore,
+                BootImageBytesAfter = s.BootImageBytesAfter,
                 WithinIsoSizeLimit = withinIsoSizeLimit,
                 SelectedOptions = recipe.SelectedOptions,
                 ExpertActions = recipe.ExpertActions,
@@ -1397,7 +1387,7 @@ public sealed class BuildEngine(IProcessRunner runner, IMediaSourceFactory media
         }
         // Observer failures attached to the error under the "Tiny11Builder.ObserverFailure."
         // prefix join the secondary list.
-        secondary.AddRange(error.Data.Keys.OfType<string>().Where(key => key.StartsWith("Tiny11Builder.ObserverFailure.", StringComparison.Ordinal)).Select(key => (object)error.Data[key]!).OfType<Exception>());
+        secondary.AddRange(error.Data.Keys.OfType<string>().Where(key => key.StartsWith(BuildOperationTracker.ObserverFailureKey, StringComparison.Ordinal)).Select(key => error.Data[key]).OfType<Exception>());
         ReportCancel("cancel:logs", "Saving logs and stopped-job status");
         Try(() => s.Job.Log(error.ToString()));
         if (discardFailure != null) Try(() => s.Job.Log(DiscardFailureText(discardFailure)));
@@ -1467,7 +1457,7 @@ public sealed class BuildEngine(IProcessRunner runner, IMediaSourceFactory media
         PathSafety.RejectReparsePoints(Path.Combine(directory, "job.lock"));
         using var jobLock = new FileStream(Path.Combine(directory, "job.lock"), FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.None);
         // Discarding a checkpointed job requires an explicit confirmation by the caller.
-        string checkpointPath = Path.Combine(directory, "checkpoint.json");
+        string checkpointPath = Path.Combine(directory, JobCheckpoint.FileName);
         PathSafety.RejectReparsePoints(checkpointPath);
         bool checkpointed = File.Exists(checkpointPath);
         if (checkpointed && !discardCommitted) throw new CheckpointedJobException("This job holds verified saved progress (a committed Windows image and its staged setup files). Use Resume to finish it without repeating that work. Recovery would permanently delete the saved image, so it needs explicit confirmation.");

@@ -24,7 +24,7 @@ public sealed class BuildHost : IBuildHost
         if (!ToolLocator.IsAdministrator) throw new UnauthorizedAccessException("Image servicing requires administrator privileges.");
         ToolLocator.Validate(recipe.DismPath, "dism.exe");
         // oscdimg is validated only when a path is configured.
-        if (!string.IsNullOrEmpty(recipe.OscdimgPath)) ToolLocator.Validate(recipe.OscdimgPath!, "oscdimg.exe");
+        if (!string.IsNullOrEmpty(recipe.OscdimgPath)) ToolLocator.Validate(recipe.OscdimgPath, "oscdimg.exe");
     }
 
     public void ValidateImage(BuildRecipe recipe, WindowsImage image)

@@ -53,7 +53,7 @@ internal static class CheckpointStore
 
     public static void WriteAtomic(string jobDirectory, ResumeCheckpoint checkpoint)
     {
-        var destination = Path.Combine(jobDirectory, "checkpoint.json");
+        var destination = Path.Combine(jobDirectory, JobCheckpoint.FileName);
         // GUID rather than PID: PIDs are reused, so a crash-leftover file could still be mid-write
         // when a new run picks the same number.
         var temporary = destination + "." + Guid.NewGuid().ToString("N") + ".tmp";
@@ -64,7 +64,7 @@ internal static class CheckpointStore
             using (var stream = new FileStream(temporary, FileMode.CreateNew, FileAccess.Write, FileShare.None))
             {
                 JsonSerializer.Serialize(stream, checkpoint, JsonDefaults.Options);
-                // write-through before the rename, so the committed file names a complete page list.
+                // Write-through before the rename, so the renamed file is complete on disk.
                 stream.Flush(flushToDisk: true);
             }
             // The temporary file sits beside the destination, so this is a rename within one
@@ -80,7 +80,7 @@ internal static class CheckpointStore
 
     public static ResumeCheckpoint Read(string jobDirectory)
     {
-        var path = Path.Combine(jobDirectory, "checkpoint.json");
+        var path = Path.Combine(jobDirectory, JobCheckpoint.FileName);
         // Runs before the existence and size checks, so nothing is opened through a link.
         PathSafety.RejectReparsePoints(path);
         if (!File.Exists(path))
@@ -114,9 +114,9 @@ internal static class CheckpointStore
         // An empty JobId is refused on its own, so a directory named just "tiny11-" never matches.
         if (checkpoint.JobId.Length == 0 || leaf != "tiny11-" + checkpoint.JobId)
             throw new InvalidDataException("The saved progress belongs to a different job.");
-        if (checkpoint.Phase is not ("committed" or "compressed"))
+        if (checkpoint.Phase is not (ResumePhase.Committed or ResumePhase.Compressed))
             throw new InvalidDataException($"The saved progress has an unknown phase '{checkpoint.Phase}'.");
-        if (checkpoint.SetupState is not ("not-required" or "pending" or "replacing" or "applied"))
+        if (checkpoint.SetupState is not (SetupProgress.NotRequired or SetupProgress.Pending or SetupProgress.Replacing or SetupProgress.Applied))
             throw new InvalidDataException($"The saved progress has an unknown setup state '{checkpoint.SetupState}'.");
         if (checkpoint.Image is null || checkpoint.Source is null || checkpoint.Report is null
             || checkpoint.StagedMedia is null || checkpoint.Operations is null || checkpoint.WorkingImage is null
@@ -152,7 +152,7 @@ internal static class CheckpointStore
         var compressedImage = checkpoint.CompressedImage;
         // The compressed file name must follow the recorded compression, for example Recovery needs
         // sources\install.esd. It must also be one of the staged media files.
-        if (checkpoint.Phase == "compressed")
+        if (checkpoint.Phase == ResumePhase.Compressed)
         {
             if (compressedImage is null
                 || !checkpoint.CompressedWith.HasValue
@@ -169,7 +169,7 @@ internal static class CheckpointStore
 
         // "replacing" requires the edited image digest, so the interrupted replacement can be
         // checked against it.
-        if (checkpoint.SetupState == "replacing" && checkpoint.EditedBootSha256 is null)
+        if (checkpoint.SetupState == SetupProgress.Replacing && checkpoint.EditedBootSha256 is null)
             throw new InvalidDataException("The saved setup-image state is incomplete.");
     }
 
@@ -182,7 +182,7 @@ internal static class CheckpointStore
     /// <summary>The checkpoint names the exact recipe digest, so a stale recipe file is harmless.</summary>
     public static void Delete(string jobDirectory)
     {
-        var path = Path.Combine(jobDirectory, "checkpoint.json");
+        var path = Path.Combine(jobDirectory, JobCheckpoint.FileName);
         // A missing checkpoint is not an error; the call does nothing.
         if (File.Exists(path)) File.Delete(path);
     }
@@ -190,7 +190,7 @@ internal static class CheckpointStore
     /// <summary>Move the checkpoint out of view without destroying it.</summary>
     public static void Retire(string jobDirectory, string newLeaf)
     {
-        var path = Path.Combine(jobDirectory, "checkpoint.json");
+        var path = Path.Combine(jobDirectory, JobCheckpoint.FileName);
         // Overwrites any earlier file already named newLeaf.
         if (File.Exists(path)) File.Move(path, Path.Combine(jobDirectory, newLeaf), overwrite: true);
     }

@@ -65,7 +65,7 @@ internal static class ImageFileAccess
         // deleted even if the path changed after ValidateFile.
         if (!GetFileInformationByHandleEx(handle, 9, out var attributes, Marshal.SizeOf<AttributeTagInfo>()))
             throw new Win32Exception(Marshal.GetLastWin32Error(), $"Cannot inspect offline deletion handle: {path}");
-        if ((attributes.Attributes & 0x400) != 0 && attributes.Tag is not Wim and not Wof)
+        if ((attributes.Attributes & (uint)FileAttributes.ReparsePoint) != 0 && attributes.Tag is not Wim and not Wof)
             throw new InvalidDataException($"Refusing to delete non-image reparse point: {path} (tag {attributes.Tag:X8}).");
         // FileDispositionInfoEx flags: delete, force image section check, and ignore read-only.
         uint flags = 0x15;

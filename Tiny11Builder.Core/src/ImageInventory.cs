@@ -16,12 +16,10 @@ public static class ImageInventory
         foreach (var feature in DismClient.ParseFeatures(await dism.RunAsync(token,
             $"/Image:{mount}", "/Get-Features").ConfigureAwait(false)))
             items.Add(new ImageInventoryItem(ImageItemKind.Feature, feature.Key, feature.Value, true));
-        string capabilitiesText = await dism.RunAsync(token,
-            $"/Image:{mount}", "/Get-Capabilities").ConfigureAwait(false);
-        items.AddRange(ParseIdentityStates(capabilitiesText, "Capability Identity", ImageItemKind.Capability));
-        string packagesText = await dism.RunAsync(token,
-            $"/Image:{mount}", "/Get-Packages").ConfigureAwait(false);
-        items.AddRange(ParseIdentityStates(packagesText, "Package Identity", ImageItemKind.Package));
+        items.AddRange(ParseIdentityStates(await dism.RunAsync(token,
+            $"/Image:{mount}", "/Get-Capabilities").ConfigureAwait(false), "Capability Identity", ImageItemKind.Capability));
+        items.AddRange(ParseIdentityStates(await dism.RunAsync(token,
+            $"/Image:{mount}", "/Get-Packages").ConfigureAwait(false), "Package Identity", ImageItemKind.Package));
         items.AddRange(native.ReadNativeInventory(mount));
         // Sorting by kind, then by identity ignoring case, makes the order independent of DISM
         // output order.

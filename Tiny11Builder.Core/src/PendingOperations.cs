@@ -26,8 +26,7 @@ internal static class PendingOperations
         // counts here do not mean an empty image.
         if (markers.Length > 0) return new(markers, 0, 0);
 
-        var packageOutput = await dism.RunAsync(token, $"/Image:{mount}", "/Get-Packages").ConfigureAwait(false);
-        var packages = Read(packageOutput, "Package Identity", ImageItemKind.Package);
+        var packages = Read(await dism.RunAsync(token, $"/Image:{mount}", "/Get-Packages").ConfigureAwait(false), "Package Identity", ImageItemKind.Package);
         var features = Read(
             await dism.RunAsync(token, $"/Image:{mount}", "/Get-Features").ConfigureAwait(false),
             "Feature Name",
