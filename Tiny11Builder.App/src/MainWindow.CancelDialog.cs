@@ -100,7 +100,7 @@ public sealed partial class MainWindow : Window
             content.Children.Add(progress);
             content.Children.Add(footnote);
 
-            ContentDialog created = new()
+            dialog = new()
             {
                 XamlRoot = root,
                 RequestedTheme = theme,
@@ -109,7 +109,6 @@ public sealed partial class MainWindow : Window
                 DefaultButton = ContentDialogButton.Close,
                 PrimaryButtonStyle = (Style)Application.Current.Resources["CriticalButtonStyle"],
             };
-            dialog = created;
             dialog.PrimaryButtonClick += OnConfirm;
             dialog.SecondaryButtonClick += OnLink;
             dialog.Closing += OnClosing;

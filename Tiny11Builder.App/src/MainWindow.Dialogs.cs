@@ -146,8 +146,7 @@ public sealed partial class MainWindow : Window
             Uri link = ProjectSupport.Link(destination);
             // LaunchUriAsync reports failure by returning false, so that is turned into an
             // exception to reach the same error bar.
-            bool opened = await Windows.System.Launcher.LaunchUriAsync(link);
-            if (!opened)
+            if (!await Windows.System.Launcher.LaunchUriAsync(link))
             {
                 throw new IOException($"Your browser could not open {link}. No payment was made.");
             }

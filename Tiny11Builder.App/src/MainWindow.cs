@@ -103,10 +103,9 @@ public sealed partial class MainWindow
             StopBuildActivity();
             board.Stop(outcome.Cancelled);
             stoppedWasCancelled = outcome.Cancelled;
-            var run = kind == OperationKind.Resume ? "Resume" : "Build";
             BuildHeading.Text = UiText.Format(
                 outcome.Cancelled ? "Build.CancelledHeading" : "Build.StoppedHeading",
-                UiText.FromEnglish(run));
+                UiText.FromEnglish(kind == OperationKind.Resume ? "Resume" : "Build"));
             CurrentMessage.Text = outcome.FullMessage;
             HistoryCount.Text = StageSummary.Describe(board);
         }

@@ -5,7 +5,7 @@ using System.Threading.Tasks;
 namespace Tiny11Builder.App;
 
 /// <summary>
-/// One background operation, tokened on its own.
+/// One background operation, with its own cancellation token source.
 /// </summary>
 internal sealed class OperationRun
 {

@@ -17,8 +17,7 @@ internal sealed record OperationOutcome(OperationKind Kind, bool Cancelled, stri
 }
 
 /// <summary>
-/// Classifies how each operation ended. Every screen used to re-discover cancellation by type and
-/// every one hard-coded its own words; this is the single answer.
+/// Classifies how each operation ended, in one place and with one set of words for every screen.
 /// </summary>
 internal static class OperationOutcomes
 {

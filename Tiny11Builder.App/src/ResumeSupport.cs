@@ -27,7 +27,7 @@ internal static class ResumeSupport
     /// Reads a job.json without touching the machine, so a wrong file is explained before anything runs.
     /// Checked in turn: the path, the file name, the checkpoint, and the saved recipe's presence and contents.
     /// </summary>
-    public static ResumeCandidate Inspect(string jobFile, Func<string, bool> hasCheckpoint, string recipeFileName = "recipe.json")
+    public static ResumeCandidate Inspect(string jobFile, Func<string, bool> hasCheckpoint, string recipeFileName = JobCheckpoint.RecipeFileName)
     {
         string file, directory;
         try

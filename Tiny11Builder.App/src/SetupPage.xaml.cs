@@ -258,7 +258,7 @@ public sealed class BuildStageChoice : ObservableChoice
         return Math.Clamp((resolved + running) / tally.ItemTotal, 0, 1);
     }
     /// <summary>Stop marks the interrupted child failed, or cancelled when the cancel button caused it.
-    /// Pending children stay **not run**: replacing them with terminal evidence misreported skipped work.</summary>
+    /// Pending children stay **not run**, so skipped work is not reported as finished.</summary>
     public void Stop(bool cancelled)
     {
         // A stage that never started keeps its waiting status.

@@ -6,7 +6,7 @@ namespace Tiny11Builder.App;
 
 /// <summary>
 /// The Properties value holds semicolon-separated "Property=key" pairs, for example
-/// "Header=KeyA;PlaceholderText=KeyB". Each key is looked up through UiText and assigned to the
+/// "Header=Source.PublishedHash;PlaceholderText=Source.PublishedHashPlaceholder". Each key is looked up through UiText and assigned to the
 /// named property.
 /// </summary>
 public static class Translation
