@@ -99,7 +99,7 @@ public sealed record BuildRecipe
         }
         foreach (var id in SelectedOptions)
             if (!CleanupCatalog.Options.Any(o => o.Id == id)) throw new InvalidDataException("Unknown cleanup option: " + id);
-        if (SelectedOptions.Any(NativePayloadOptions.IsSelected) &&
+        if (SelectedOptions.Any(NativePayloadOptions.Contains) &&
             (!ExpertAcknowledged || Mode is { } payloadMode && payloadMode != BuildMode.Custom)) throw new InvalidDataException(
             "Direct payload groups require Custom and the advanced-risk acknowledgement.");
         // A Tiny11 preset needs the Tiny11 flavor, and Tiny11Core needs Core. Either one needs no

@@ -140,7 +140,7 @@ public sealed class ImageOperations : IImageOperations
     public void RemoveOriginalFiles(string mount, string architecture, IReadOnlyList<string> options, Action<string> log, bool turboMode = false)
     {
         RequireOwnedMount(mount);
-        foreach (var selected in options.Where(NativePayloadOptions.IsSelected))
+        foreach (var selected in options.Where(NativePayloadOptions.Contains))
             log("Selected direct file group: " + selected + ". Missing targets are skipped.");
         foreach (var relative in NativePayloadOptions.Resolve(mount, options))
             Remove(mount, relative, log, turboMode: turboMode);

@@ -16,7 +16,7 @@ internal static class NativePayloadOptions
     /// An id missing from the table throws KeyNotFoundException.
     /// </summary>
     public static CleanupOption Option(string id, string title, string description) => new(id, title, description, "Advanced / original builder", OptionKind.File, false, false, Paths[id]) { CustomOnly = true };
-    public static bool IsSelected(string id) => Paths.ContainsKey(id);
+    public static bool Contains(string id) => Paths.ContainsKey(id);
     public static IReadOnlyList<string> Resolve(string mount, IReadOnlyList<string> selected)
     {
         // Ids absent from the table are skipped. remove-print-drivers adds nothing here because
